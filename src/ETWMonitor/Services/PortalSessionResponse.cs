@@ -1,0 +1,6 @@
+namespace ETWMonitor.Services;
+
+/// <summary>
+/// Response from creating a Stripe Portal session
+/// </summary>
+public record PortalSessionResponse(string Url);
