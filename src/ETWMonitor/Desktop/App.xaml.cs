@@ -70,6 +70,6 @@ public partial class App : Application
         _auth.InitializeAsync();
         
         // Check for updates on startup
-        _updateService.CheckForUpdatesAsync(silent: true);
+        _updateService.CheckForUpdatesAsync(interactive: false);
     }
 }

@@ -326,7 +326,7 @@ namespace ETWMonitor.Services
     }
 
     // Browser implementation that opens system browser and listens on localhost
-    public class LocalhostBrowser : IBrowser
+    public class LocalhostBrowser : Duende.IdentityModel.OidcClient.Browser.IBrowser
     {
         private readonly int _port;
 

@@ -16,7 +16,7 @@ namespace EtwMonitor.Desktop.Components
       __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Routing.Router>(0);
       // The router only finds pages whose route templates are in the assembly that holds
       // MauiProgram. Pages in other assemblies stay unreachable unless more assemblies are added.
-      __builder.AddComponentParameter(1, "AppAssembly", (System.Object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Reflection.Assembly>(typeof(global::MauiProgram).Assembly));
+      __builder.AddComponentParameter(1, "AppAssembly", (System.Object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Reflection.Assembly>(typeof(global::EtwMonitor.Desktop.MauiProgram).Assembly));
       // Runs for every matched address. routeData carries the page type and the parameters taken
       // from the address.
       __builder.AddAttribute(2, "Found", (global::Microsoft.AspNetCore.Components.RenderFragment<global::Microsoft.AspNetCore.Components.RouteData>)((global::Microsoft.AspNetCore.Components.RouteData routeData) => ((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
@@ -118,7 +118,7 @@ namespace EtwMonitor.Desktop.Components
     {
       __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Routing.Router>(0);
       // Route discovery covers only the assembly that contains MauiProgram.
-      __builder.AddComponentParameter(1, "AppAssembly", (System.Object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Reflection.Assembly>(typeof(global::MauiProgram).Assembly));
+      __builder.AddComponentParameter(1, "AppAssembly", (System.Object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Reflection.Assembly>(typeof(global::EtwMonitor.Desktop.MauiProgram).Assembly));
       __builder.AddAttribute(2, "Found", (global::Microsoft.AspNetCore.Components.RenderFragment<global::Microsoft.AspNetCore.Components.RouteData>)((global::Microsoft.AspNetCore.Components.RouteData routeData) => ((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
         __builder2.OpenComponent<global::Microsoft.AspNetCore.Components.RouteView>(3);
         __builder2.AddComponentParameter(4, "RouteData", (System.Object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.RouteData>(routeData));

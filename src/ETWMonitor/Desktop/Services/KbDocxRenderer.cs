@@ -91,7 +91,7 @@ internal static class KbDocxRenderer
         ));
 
         // Normal paragraph style (default).
-        styles.Append(new Style(
+        styles.Append(new Wml.Style(
             new StyleName { Val = "Normal" }
         )
         { Type = StyleValues.Paragraph, StyleId = "Normal", Default = true });
@@ -107,7 +107,7 @@ internal static class KbDocxRenderer
         styles.Append(BuildHeadingStyle("Heading6", "heading 6", 22, 5, 200, 80, false));
 
         // Inline code: monospace font with gray background.
-        styles.Append(new Style(
+        styles.Append(new Wml.Style(
             new StyleName { Val = "Inline Code" },
             new StyleRunProperties(
                 new RunFonts { Ascii = "Consolas", HighAnsi = "Consolas" },
@@ -117,7 +117,7 @@ internal static class KbDocxRenderer
         { Type = StyleValues.Character, StyleId = "InlineCode", CustomStyle = true });
 
         // Code block: monospace, light gray background, single line spacing (240 = single).
-        styles.Append(new Style(
+        styles.Append(new Wml.Style(
             new StyleName { Val = "Code Block" },
             new BasedOn { Val = "Normal" },
             new NextParagraphStyle { Val = "Normal" },
@@ -133,7 +133,7 @@ internal static class KbDocxRenderer
         { Type = StyleValues.Paragraph, StyleId = "CodeBlock", CustomStyle = true });
 
         // Hyperlink: blue, underlined.
-        styles.Append(new Style(
+        styles.Append(new Wml.Style(
             new StyleName { Val = "Hyperlink" },
             new StyleRunProperties(
                 new Wml.Color { Val = "0563C1", ThemeColor = ThemeColorValues.Hyperlink },

@@ -1,0 +1,39 @@
+using ETWMonitor.Services;
+using ETWMonitor_Desktop.Services;
+using EtwMonitor.Desktop.Services;
+using MudBlazor.Services;
+using Serilog;
+
+namespace EtwMonitor.Desktop;
+
+public static class MauiProgram
+{
+    public static MauiApp CreateMauiApp()
+    {
+        // Serilog is the one logging pipeline: services that take a Serilog ILogger, and every
+        // ILogger<T> through the Microsoft.Extensions.Logging bridge.
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Information()
+            .WriteTo.Console()
+            .CreateLogger();
+
+        var builder = MauiApp.CreateBuilder();
+        builder.UseMauiApp<App>();
+
+        builder.Services.AddMauiBlazorWebView();
+        builder.Services.AddMudServices();
+        builder.Logging.AddSerilog(dispose: true);
+        builder.Services.AddSingleton(Log.Logger);
+        builder.Services.AddHttpClient();
+
+        builder.Services.AddSingleton<ISubdomainContext, SubdomainContext>();
+        builder.Services.AddSingleton<AuthenticationService>();
+        builder.Services.AddSingleton<OrgSelectionService>();
+        builder.Services.AddSingleton<SettingsService>();
+        builder.Services.AddSingleton<DesktopUpdateService>();
+        builder.Services.AddSingleton<ProviderAvailabilityService>();
+        builder.Services.AddSingleton<ChatHistoryService>();
+
+        return builder.Build();
+    }
+}

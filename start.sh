@@ -1,0 +1,30 @@
+#!/usr/bin/env bash
+# Starts ET Ducky Desktop on this machine: the cloud API stand-in (stubs/CloudApi) and the app on
+# the Windows-platform stand-in, with the app's saved API address pointed at the stand-in, and the
+# Windows-program stand-ins (stubs/bin) on the PATH. Open the address it prints in a browser.
+# Settings: WEBVIEW_PORT (the app's page, 5080), CLOUD_PORT (the cloud stand-in, 5090).
+set -euo pipefail
+cd "$(dirname "$0")"
+WEBVIEW_PORT="${WEBVIEW_PORT:-5080}"
+CLOUD_PORT="${CLOUD_PORT:-5090}"
+CLOUD_URL="http://127.0.0.1:${CLOUD_PORT}"
+
+dotnet build ETWMonitor.slnx -nologo -v q
+export PATH="$PWD/stubs/bin:$PATH"
+
+dotnet stubs/CloudApi/bin/Debug/net10.0/CloudApi.dll --urls "$CLOUD_URL" &
+CLOUD_PID=$!
+trap 'kill $CLOUD_PID 2>/dev/null || true' EXIT
+
+# The app reads its API address from its saved preferences (as on Windows); seed it once.
+PREFS="${XDG_DATA_HOME:-$HOME/.local/share}/ET_Ducky/Data/preferences.json"
+python3 - "$PREFS" "$CLOUD_URL" <<'PY'
+import json, os, sys
+path, url = sys.argv[1], sys.argv[2]
+prefs = json.load(open(path)) if os.path.exists(path) else {}
+prefs.setdefault("jalnolia_last_base_url", url)
+os.makedirs(os.path.dirname(path), exist_ok=True)
+json.dump(prefs, open(path, "w"))
+PY
+
+ETWMONITOR_WEBVIEW_URL="http://127.0.0.1:${WEBVIEW_PORT}" dotnet src/ETWMonitor/bin/Debug/net10.0/ET_Ducky.dll "$@"

@@ -1,0 +1,22 @@
+// Stand-in for the product's cloud API: the endpoints the desktop app calls, each area in its own
+// file, over state held in memory. Settings come from the command line or environment (e.g.
+// --urls http://127.0.0.1:5090).
+using CloudApi;
+
+var app = CloudApiHost.Build(args);
+app.Run();
+
+namespace CloudApi
+{
+    public static class CloudApiHost
+    {
+        public static WebApplication Build(string[] args)
+        {
+            var builder = WebApplication.CreateSlimBuilder(args);
+            builder.Logging.SetMinimumLevel(LogLevel.Warning);
+            builder.Logging.AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
+            var app = builder.Build();
+            return app;
+        }
+    }
+}
