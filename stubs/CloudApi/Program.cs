@@ -15,7 +15,9 @@ namespace CloudApi
             var builder = WebApplication.CreateSlimBuilder(args);
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Logging.AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
+            builder.Services.Configure<StandInSettings>(builder.Configuration.GetSection("StandIn"));
             var app = builder.Build();
+            // Each area of the API maps its endpoints here.
             return app;
         }
     }

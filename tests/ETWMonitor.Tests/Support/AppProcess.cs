@@ -47,10 +47,15 @@ public sealed class AppProcess : IAsyncDisposable
         return (app._process.ExitCode, app.Output);
     }
 
-    /// <summary>Starts the program and waits for the address it prints.</summary>
-    public static async Task<AppProcess> StartAsync(IDictionary<string, string>? env = null, string? dataHome = null)
+    /// <summary>
+    /// Starts the program and waits for the address it prints. With a cloud address, the program's
+    /// saved API address is seeded with it first, as the start script does.
+    /// </summary>
+    public static async Task<AppProcess> StartAsync(IDictionary<string, string>? env = null, string? dataHome = null, Uri? cloud = null)
     {
-        var app = new AppProcess(dataHome ?? Directory.CreateTempSubdirectory("etw-app-").FullName, env);
+        dataHome ??= Directory.CreateTempSubdirectory("etw-app-").FullName;
+        if (cloud != null) SeedPreference(dataHome, "jalnolia_last_base_url", cloud.AbsoluteUri.TrimEnd('/'));
+        var app = new AppProcess(dataHome, env);
         var deadline = DateTime.UtcNow.AddSeconds(60);
         while (DateTime.UtcNow < deadline && !app._process.HasExited)
         {
@@ -76,6 +81,18 @@ public sealed class AppProcess : IAsyncDisposable
         await page.GotoAsync(new Uri(Address, path).AbsoluteUri);
         await page.WaitForSelectorAsync(".mud-layout", new() { Timeout = 30000 });
         return page;
+    }
+
+    /// <summary>Writes one value into the program's saved preferences, as the start script seeds them.</summary>
+    public static void SeedPreference(string dataHome, string key, string value)
+    {
+        var path = Path.Combine(dataHome, "ET_Ducky", "Data", "preferences.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var prefs = File.Exists(path)
+            ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path))!
+            : new Dictionary<string, string>();
+        prefs[key] = value;
+        File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(prefs));
     }
 
     public async ValueTask DisposeAsync()
