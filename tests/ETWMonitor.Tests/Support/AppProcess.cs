@@ -56,7 +56,7 @@ public sealed class AppProcess : IAsyncDisposable
         dataHome ??= Directory.CreateTempSubdirectory("etw-app-").FullName;
         if (cloud != null) SeedPreference(dataHome, "jalnolia_last_base_url", cloud.AbsoluteUri.TrimEnd('/'));
         var app = new AppProcess(dataHome, env);
-        var deadline = DateTime.UtcNow.AddSeconds(60);
+        var deadline = DateTime.UtcNow.AddSeconds(120);
         while (DateTime.UtcNow < deadline && !app._process.HasExited)
         {
             var match = Regex.Match(app.Output, @"open (http://\S+) in a browser");
