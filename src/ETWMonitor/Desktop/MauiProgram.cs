@@ -33,6 +33,8 @@ public static class MauiProgram
         builder.Services.AddSingleton<DesktopUpdateService>();
         builder.Services.AddSingleton<ProviderAvailabilityService>();
         builder.Services.AddSingleton<ChatHistoryService>();
+        builder.Services.AddSingleton(sp => new CloudAnalysisClient(sp.GetRequiredService<IHttpClientFactory>().CreateClient("ETDuckyAPI"), sp.GetRequiredService<AuthenticationService>(), sp.GetRequiredService<OrgSelectionService>(), sp.GetService<Microsoft.Extensions.Logging.ILogger<CloudAnalysisClient>>()));
+        builder.Services.AddSingleton(sp => new SubscriptionService(sp.GetRequiredService<IHttpClientFactory>().CreateClient("ETDuckyAPI"), sp.GetRequiredService<AuthenticationService>(), sp.GetRequiredService<OrgSelectionService>()));
 
         return builder.Build();
     }

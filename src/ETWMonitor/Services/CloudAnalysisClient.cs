@@ -1,4 +1,4 @@
-using JalnoLia.Core.Analysis;
+using ETDucky.Core.Analysis;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -52,7 +52,7 @@ namespace ETWMonitor.Services
             _authService = authService;
             _orgService = orgService;
             _logger = logger;
-            _subscriptionService = new SubscriptionService(httpClient, authService, settings: null);
+            _subscriptionService = new SubscriptionService(httpClient, authService, orgService: orgService);
         }
 
         // Stamp X-Org-Id on cloud calls so server scopes to active org.

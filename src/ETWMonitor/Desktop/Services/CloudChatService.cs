@@ -1,5 +1,5 @@
-using JalnoLia.Core.Models;
-using JalnoLia.Core.Services;
+using ETDucky.Core.Models;
+using ETDucky.Core.Services;
 using ETWMonitor.Services;
 using Microsoft.Extensions.Logging;
 

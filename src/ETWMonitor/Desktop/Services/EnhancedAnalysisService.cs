@@ -1,8 +1,8 @@
 using System.Runtime.Versioning;
 using System.Text;
 using Serilog;
-using JalnoLia.Core.Analysis;
-using JalnoLia.Core.Models;
+using ETDucky.Core.Analysis;
+using ETDucky.Core.Models;
 
 namespace EtwMonitor.Desktop.Services;
 

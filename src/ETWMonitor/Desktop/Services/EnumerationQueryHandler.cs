@@ -1,6 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using JalnoLia.Core.Models;
+using ETDucky.Core.Models;
 
 namespace EtwMonitor.Desktop.Services;
 

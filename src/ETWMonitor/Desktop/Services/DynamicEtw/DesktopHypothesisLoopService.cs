@@ -1,8 +1,8 @@
 using System.Runtime.CompilerServices;
 using System.Text;
-using JalnoLia.Core.Capture;
-using JalnoLia.Core.Capture.Profiles;
-using JalnoLia.Core.Dynamic;
+using ETDucky.Core.Capture;
+using ETDucky.Core.Capture.Profiles;
+using ETDucky.Core.Dynamic;
 using Microsoft.Extensions.Logging;
 using DesktopProgress = EtwMonitor.Desktop.Services.DynamicEtw.DesktopHypothesisLoopProgress;
 
