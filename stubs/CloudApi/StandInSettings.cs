@@ -13,6 +13,9 @@ public class StandInSettings
     /// <summary>Workspace slugs listed by /api/subdomains/me; each one's base URL is the stand-in's own address.</summary>
     public List<string> Workspaces { get; set; } = new() { "standin" };
 
+    /// <summary>The organisation the session's tokens name as active (their "o" claim), or none.</summary>
+    public string? ActiveOrganization { get; set; }
+
     public List<StandInOrganization> Organizations { get; set; } = new() { new() { Id = "org_standin", Name = "Stand-in Org", Slug = "standin" } };
 }
 

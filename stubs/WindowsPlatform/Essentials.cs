@@ -109,7 +109,7 @@ namespace Microsoft.Maui
             RemoveWhere(k => sharedName == null ? !k.Contains(':') : k.StartsWith(sharedName + ":"));
 
         public void Set<T>(string key, T value, string? sharedName = null) =>
-            Set(Key(key, sharedName), value switch
+            base.Set(Key(key, sharedName), value switch
             {
                 null => null,
                 DateTime d => d.ToBinary().ToString(CultureInfo.InvariantCulture),

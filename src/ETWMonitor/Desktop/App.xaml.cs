@@ -27,7 +27,7 @@ public partial class App : Application
     /// </summary>
     protected override Window CreateWindow(IActivationState? activationState)
     {
-        var window = new Window(new MainPage())
+        var window = new Window(new Shell { Items = { new MainPage() } })
         {
             Title = "ET Ducky Desktop",
             MinimumHeight = 600,

@@ -1,4 +1,5 @@
 using ETWMonitor.Services;
+using ETWMonitor_Desktop.Pages;
 using ETWMonitor_Desktop.Services;
 using EtwMonitor.Desktop.Services;
 using MudBlazor.Services;
@@ -27,7 +28,20 @@ public static class MauiProgram
         builder.Services.AddHttpClient();
 
         builder.Services.AddSingleton<ISubdomainContext, SubdomainContext>();
-        builder.Services.AddSingleton<AuthenticationService>();
+        // AuthenticationService and SubdomainSelectionService take each other: both are made here, joined.
+        builder.Services.AddSingleton(sp =>
+        {
+            var auth = new AuthenticationService(null, sp.GetService<Microsoft.Extensions.Logging.ILogger<AuthenticationService>>());
+            auth._subdomainService = ActivatorUtilities.CreateInstance<SubdomainSelectionService>(sp, auth);
+            return auth;
+        });
+        builder.Services.AddSingleton(sp => sp.GetRequiredService<AuthenticationService>()._subdomainService!);
+        builder.Services.AddTransient<SubdomainPickerPage>();
+        // The cloud API's clients, sent to the active workspace's address.
+        builder.Services.AddTransient<SubdomainRoutingHandler>();
+        foreach (var client in new[] { "ETDuckyAPI", "JalnoLiaAPI" })
+            builder.Services.AddHttpClient(client, (sp, c) => c.BaseAddress = new Uri(sp.GetRequiredService<ISubdomainContext>().BaseUrl))
+                .AddHttpMessageHandler<SubdomainRoutingHandler>();
         builder.Services.AddSingleton<OrgSelectionService>();
         builder.Services.AddSingleton<SettingsService>();
         builder.Services.AddSingleton<DesktopUpdateService>();

@@ -33,7 +33,7 @@ namespace ETWMonitor.Services
         private const string REDIRECT_URI = "http://localhost:7890/callback";
         private const int CALLBACK_PORT = 7890;
 
-        private EtwMonitor.Desktop.Services.SubdomainSelectionService? _subdomainService;
+        internal EtwMonitor.Desktop.Services.SubdomainSelectionService? _subdomainService;
 
         // Logger — populated via the optional ctor param below; falls back to
         // null when DI doesn't supply one, in which case logging is skipped.
@@ -59,7 +59,7 @@ namespace ETWMonitor.Services
         {
             var options = new OidcClientOptions
             {
-                Authority = $"https://{CLERK_DOMAIN}",
+                Authority = Environment.GetEnvironmentVariable("ETWMONITOR_AUTH_AUTHORITY") ?? $"https://{CLERK_DOMAIN}",
                 ClientId = CLIENT_ID,
                 RedirectUri = REDIRECT_URI,
                 Scope = "openid profile email",
@@ -221,7 +221,7 @@ namespace ETWMonitor.Services
                         }
                         else
                         {
-                            var lastSelected = await SecureStorage.GetAsync("LastSelectedSubdomain");
+                            var lastSelected = await SecureStorage.GetAsync("SubdomainSel_ActiveSlug");
                             if (!string.IsNullOrEmpty(lastSelected)
                                 && subdomains.Any(s => s.Slug == lastSelected))
                             {
@@ -230,6 +230,7 @@ namespace ETWMonitor.Services
                             else
                             {
                                 _logger?.LogInformation("User has multiple subdomains — show picker");
+                                await Shell.Current.Navigation.PushAsync(IPlatformApplication.Current!.Services.GetRequiredService<ETWMonitor_Desktop.Pages.SubdomainPickerPage>());
                             }
                         }
                     }
