@@ -143,7 +143,7 @@ public class SubdomainPickerViewModel : INotifyPropertyChanged
             _logger.LogInformation("[SubdomainPicker] Selected subdomain: {Slug}", subdomain.Slug);
             
             // Navigate to main app
-            await Shell.Current.GoToAsync("///");
+            await Shell.Current.GoToAsync("..");
         }
         catch (Exception ex)
         {
