@@ -16,8 +16,11 @@ namespace CloudApi
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Logging.AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
             builder.Services.Configure<StandInSettings>(builder.Configuration.GetSection("StandIn"));
+            builder.Services.AddSingleton<FleetState>();
             var app = builder.Build();
             // Each area of the API maps its endpoints here.
+            app.MapFleet();
+            app.MapBilling();
             return app;
         }
     }

@@ -33,6 +33,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<DesktopUpdateService>();
         builder.Services.AddSingleton<ProviderAvailabilityService>();
         builder.Services.AddSingleton<ChatHistoryService>();
+        builder.Services.AddSingleton<FleetApiService>();
 
         return builder.Build();
     }

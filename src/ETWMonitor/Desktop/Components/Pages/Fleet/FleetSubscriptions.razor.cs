@@ -35,7 +35,7 @@ namespace EtwMonitor.Desktop.Components.Pages.Fleet
         public class SubInfoDto
         {
             public bool IsActive { get; set; }
-            public int Tier { get; set; }
+            public string Tier { get; set; } = "Free";
             public string TierName { get; set; } = "Free";
             public int QueriesPerMonth { get; set; }
         }
