@@ -18,6 +18,7 @@ namespace CloudApi
             builder.Services.Configure<StandInSettings>(builder.Configuration.GetSection("StandIn"));
             var app = builder.Build();
             // Each area of the API maps its endpoints here.
+            app.MapAi();
             return app;
         }
     }

@@ -35,6 +35,8 @@ public static class MauiProgram
         builder.Services.AddSingleton<ChatHistoryService>();
         builder.Services.AddSingleton(sp => new CloudAnalysisClient(sp.GetRequiredService<IHttpClientFactory>().CreateClient("ETDuckyAPI"), sp.GetRequiredService<AuthenticationService>(), sp.GetRequiredService<OrgSelectionService>(), sp.GetService<Microsoft.Extensions.Logging.ILogger<CloudAnalysisClient>>()));
         builder.Services.AddSingleton(sp => new SubscriptionService(sp.GetRequiredService<IHttpClientFactory>().CreateClient("ETDuckyAPI"), sp.GetRequiredService<AuthenticationService>(), sp.GetRequiredService<OrgSelectionService>()));
+        builder.Services.AddSingleton<EnhancedAnalysisService>();
+        builder.Services.AddSingleton<ETDucky.Core.Services.QueryEngine>();
 
         return builder.Build();
     }

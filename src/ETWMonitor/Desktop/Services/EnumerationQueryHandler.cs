@@ -183,7 +183,7 @@ public static class EnumerationQueryHandler
     private static bool IsFileAccess(SystemEvent e)
     {
         var p = e.ProviderName ?? string.Empty;
-        return e.Type == EventType.File
+        return e.Type == EventType.FileSystem
                || p.Contains("File", StringComparison.OrdinalIgnoreCase)
                || p.Contains("FileIO", StringComparison.OrdinalIgnoreCase);
     }
