@@ -30,6 +30,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<AuthenticationService>();
         builder.Services.AddSingleton<OrgSelectionService>();
         builder.Services.AddSingleton<SettingsService>();
+        builder.Services.AddSingleton<MonitorStateService>();
         builder.Services.AddSingleton<DesktopUpdateService>();
         builder.Services.AddSingleton<ProviderAvailabilityService>();
         builder.Services.AddSingleton<ChatHistoryService>();
