@@ -6,6 +6,7 @@ using ETDucky.Core.Services;
 using ETWMonitor.Services;
 using ETWMonitor.Tests.Support;
 using EtwMonitor.Desktop.Services;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ETWMonitor.Tests;
 
@@ -174,6 +175,32 @@ public class CoreAnalysisTests
         // File events are found by their type, whatever their provider.
         Assert.Contains($"| 1 | `{Sheet}` | 3 |", files);
         Assert.Equal(EnumerationQueryHandler.EnumerationKind.None, EnumerationQueryHandler.Classify("Why is it slow?"));
+    }
+
+    /// <summary>Builds a service whose files live under <paramref name="dataHome"/> (the app-data folder on this machine).</summary>
+    private static T InDataHome<T>(string dataHome, Func<T> create)
+    {
+        lock (typeof(CoreAnalysisTests))
+        {
+            var old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            try { return create(); }
+            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); }
+        }
+    }
+
+    private static CloudChatService Chat(CloudAnalysisClient client, string dataHome) => new(client, new MonitorStateService(),
+        new QueryEngine(Logger), InDataHome(dataHome, () => new SettingsService()), NullLogger<CloudChatService>.Instance);
+
+    [Fact]
+    public async Task Chat_errors_come_back_as_the_codes_own_text()
+    {
+        var dataHome = Directory.CreateTempSubdirectory("chat-").FullName;
+
+        var notSignedIn = await Chat(Client(new HttpClient()), dataHome).ChatAsync("Why does report.exe fail?");
+
+        Assert.Equal("Analysis error: Not authenticated", notSignedIn.Text);
+        Assert.Empty(notSignedIn.SuggestedProviders);
     }
 
     [Fact]

@@ -38,6 +38,7 @@ public static class MauiProgram
         builder.Services.AddSingleton(sp => new SubscriptionService(sp.GetRequiredService<IHttpClientFactory>().CreateClient("ETDuckyAPI"), sp.GetRequiredService<AuthenticationService>(), sp.GetRequiredService<OrgSelectionService>()));
         builder.Services.AddSingleton<EnhancedAnalysisService>();
         builder.Services.AddSingleton<ETDucky.Core.Services.QueryEngine>();
+        builder.Services.AddSingleton<CloudChatService>();
 
         return builder.Build();
     }
