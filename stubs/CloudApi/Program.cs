@@ -19,6 +19,7 @@ namespace CloudApi
             builder.Services.AddSingleton<FleetState>();
             var app = builder.Build();
             // Each area of the API maps its endpoints here.
+            app.MapAi();
             app.MapFleet();
             app.MapBilling();
             return app;
