@@ -17,9 +17,13 @@ namespace CloudApi
             builder.Logging.AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
             builder.Services.Configure<StandInSettings>(builder.Configuration.GetSection("StandIn"));
             builder.Services.AddSingleton<SignInProvider>();
+            builder.Services.AddSingleton<FleetState>();
             var app = builder.Build();
             // Each area of the API maps its endpoints here.
             app.MapAuth();
+            app.MapAi();
+            app.MapFleet();
+            app.MapBilling();
             return app;
         }
     }

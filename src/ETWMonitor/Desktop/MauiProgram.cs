@@ -44,11 +44,16 @@ public static class MauiProgram
                 .AddHttpMessageHandler<SubdomainRoutingHandler>();
         builder.Services.AddSingleton<OrgSelectionService>();
         builder.Services.AddSingleton<SettingsService>();
+        builder.Services.AddSingleton<MonitorStateService>();
         builder.Services.AddSingleton<DesktopUpdateService>();
         builder.Services.AddSingleton<ProviderAvailabilityService>();
         builder.Services.AddSingleton<ChatHistoryService>();
         builder.Services.AddSingleton(sp => new CloudAnalysisClient(sp.GetRequiredService<IHttpClientFactory>().CreateClient("ETDuckyAPI"), sp.GetRequiredService<AuthenticationService>(), sp.GetRequiredService<OrgSelectionService>(), sp.GetService<Microsoft.Extensions.Logging.ILogger<CloudAnalysisClient>>()));
         builder.Services.AddSingleton(sp => new SubscriptionService(sp.GetRequiredService<IHttpClientFactory>().CreateClient("ETDuckyAPI"), sp.GetRequiredService<AuthenticationService>(), sp.GetRequiredService<OrgSelectionService>()));
+        builder.Services.AddSingleton<EnhancedAnalysisService>();
+        builder.Services.AddSingleton<ETDucky.Core.Services.QueryEngine>();
+        builder.Services.AddSingleton<CloudChatService>();
+        builder.Services.AddSingleton<FleetApiService>();
 
         return builder.Build();
     }
