@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts ET Ducky Desktop on this machine: the cloud API stand-in (stubs/CloudApi) and the app on
 # the Windows-platform stand-in, with the app's saved API address pointed at the stand-in, and the
-# Windows-program stand-ins (stubs/bin) on the PATH. Open the address it prints in a browser.
+# Windows-program stand-ins (stubs/bin) on the PATH, and its sign-in authority pointed at the
+# stand-in's sign-in provider. Open the address it prints in a browser.
 # Settings: WEBVIEW_PORT (the app's page, 5080), CLOUD_PORT (the cloud stand-in, 5090).
 set -euo pipefail
 cd "$(dirname "$0")"

@@ -19,6 +19,86 @@ public class SignInTests
     public SignInTests(InProcessProgram program) => _program = program;
 
     [Fact]
+    public async Task SignInFromLicense_ShowsTheUserWithTheWorkspaceActive_ARestartStaysSignedIn_SignOutLasts()
+    {
+        await using var cloud = await CloudStandIn.StartAsync();
+        string dataHome;
+        await using (var app = await SignIn.StartAsync(cloud))
+        {
+            dataHome = app.DataHome;
+            await SignIn.SignInAsync(app);
+            Assert.Contains("\"jalnolia_last_subdomain_slug\":\"standin\"", File.ReadAllText(Stored(dataHome, "preferences")));
+        }
+        await using (var app = await SignIn.StartAsync(cloud, dataHome))
+        {
+            var page = await app.OpenAsync("/license");
+            await page.WaitForSelectorAsync("text=Email: user@standin.local");
+            await page.ClickAsync("text=Sign Out");
+            await page.WaitForSelectorAsync("text=Sign in to manage your subscription");
+        }
+        await using (var app = await SignIn.StartAsync(cloud, dataHome))
+        {
+            var page = await app.OpenAsync("/license");
+            await page.WaitForSelectorAsync("text=Sign in to manage your subscription");
+            Assert.DoesNotContain("Auth_", File.ReadAllText(Stored(dataHome, "securestorage")));
+        }
+    }
+
+    [Fact]
+    public async Task SignIn_WithTheStandInStopped_ShowsThePagesError_AndStoresNothing()
+    {
+        var cloud = await CloudStandIn.StartAsync();
+        await cloud.DisposeAsync();
+        await using var app = await SignIn.StartAsync(cloud);
+
+        var page = await app.OpenAsync("/license");
+        await page.ClickAsync("text=Sign In / Create Account");
+
+        await page.WaitForSelectorAsync("text=Sign in failed");
+        Assert.Contains("Sign in to manage your subscription", await page.InnerTextAsync("body"));
+        var stored = Stored(app.DataHome, "securestorage");
+        Assert.False(File.Exists(stored) && File.ReadAllText(stored).Contains("Auth_"));
+    }
+
+    [Fact]
+    public async Task TwoOrganisations_TheFleetOrgPickerListsThem_ChoosingOneSendsItsId_AndARestartKeepsIt()
+    {
+        await using var cloud = await CloudStandIn.StartAsync("--StandIn:Organizations:1:Id=org_second",
+            "--StandIn:Organizations:1:Name=Second Org", "--StandIn:Organizations:1:Slug=second");
+        string dataHome;
+        await using (var app = await SignIn.StartSignedInAsync(cloud))
+        {
+            dataHome = app.DataHome;
+            var page = await app.OpenAsync("/fleet/agents");
+            await page.WaitForSelectorAsync("text=Select an organization to manage:");
+            Assert.Contains("Stand-in Org", await page.TextContentAsync(".mud-alert"));
+            await page.ClickAsync(".mud-alert >> text=Second Org");
+            await page.WaitForSelectorAsync("td >> text=/^second-/");
+            Assert.DoesNotContain("standin-", await page.InnerTextAsync("table"));
+        }
+        await using (var app = await SignIn.StartAsync(cloud, dataHome))
+        {
+            var page = await app.OpenAsync("/fleet/agents");
+            await page.WaitForSelectorAsync("td >> text=/^second-/");
+        }
+    }
+
+    [Fact]
+    public async Task TheTokensOrganisation_IsActiveAfterSignIn_AmongSeveral()
+    {
+        var auth = _program.Services.GetRequiredService<AuthenticationService>();
+        var orgs = _program.Services.GetRequiredService<OrgSelectionService>();
+
+        Assert.True(await auth.LoginAsync());
+
+        await Until(() => orgs.HasActiveOrg);
+        Assert.Equal("org_second", orgs.ActiveOrg!.Id);
+        Assert.Equal(2, orgs.Orgs.Count);
+        await auth.LogoutAsync();
+        await Microsoft.Maui.Controls.Application.Current!.Windows[0].Page!.Navigation.PopToRootAsync();
+    }
+
+    [Fact]
     public async Task TwoWorkspaces_SignInShowsThePicker_ChoosingOneMakesItActive_AndTheNextSignInPicksItAgain()
     {
         var auth = _program.Services.GetRequiredService<AuthenticationService>();
@@ -43,6 +123,8 @@ public class SignInTests
         Assert.IsNotType<SubdomainPickerPage>(shell.CurrentPage);
         Assert.Equal("second", _program.Services.GetRequiredService<SubdomainSelectionService>().ActiveSubdomain?.Slug);
     }
+
+    private static string Stored(string dataHome, string name) => Path.Combine(dataHome, "ET_Ducky", "Data", name + ".json");
 
     private static async Task Until(Func<bool> condition)
     {

@@ -38,7 +38,7 @@ public static class SignIn
 /// <summary>
 /// The program run inside the test process (its Main on a thread of its own, once per test run) so
 /// that a test can reach its services and its MAUI pages, which have no renderer here. Its cloud
-/// stand-in lists two workspaces and two organisations.
+/// stand-in lists two workspaces and two organisations, the second named in the session's tokens.
 /// </summary>
 public sealed class InProcessProgram : IAsyncLifetime
 {
@@ -48,7 +48,7 @@ public sealed class InProcessProgram : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Cloud = await CloudStandIn.StartAsync("--StandIn:Workspaces:1=second",
-            "--StandIn:Organizations:1:Id=org_second", "--StandIn:Organizations:1:Name=Second Org");
+            "--StandIn:Organizations:1:Id=org_second", "--StandIn:Organizations:1:Name=Second Org", "--StandIn:ActiveOrganization=org_second");
         var dataHome = Directory.CreateTempSubdirectory("etw-app-").FullName;
         // The program's data folder is named after the entry assembly: the test host here.
         var prefs = Directory.CreateDirectory(Path.Combine(dataHome, System.Reflection.Assembly.GetEntryAssembly()!.GetName().Name!, "Data")).FullName;
