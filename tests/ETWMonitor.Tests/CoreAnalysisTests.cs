@@ -73,7 +73,7 @@ public class CoreAnalysisTests
         events.Add(Ev(120, EventType.FileSystem, "report.exe", "Open", @"C:\Data\b.xlsx", "NAME_NOT_FOUND"));
         events.Add(Ev(130, EventType.FileSystem, "report.exe", "Open", @"C:\Data\c.xlsx", "SHARING_VIOLATION"));
 
-        var answer = await service.AnalyzeWithCorrelationAsync("What is wrong with my files?", events, authToken: "token-1");
+        var answer = await service.AnalyzeWithCorrelationAsync("What is wrong with my files?", events, authToken: SignIn.Token(cloud));
 
         Assert.Contains("stands in for the language model", answer);
         Assert.Contains("**Question:** What is wrong with my files?", answer);

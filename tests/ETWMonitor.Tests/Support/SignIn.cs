@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Playwright;
 
@@ -25,6 +26,11 @@ public static class SignIn
         await page.WaitForSelectorAsync($"text=Email: {email}", new() { Timeout = 60000 });
         return page;
     }
+
+    /// <summary>A bearer token of the stand-in's user, signed by the stand-in, for tests that call its API directly.</summary>
+    public static string Token(CloudStandIn cloud) =>
+        cloud.App.Services.GetRequiredService<CloudApi.SignInProvider>().Sign(cloud.Address.AbsoluteUri.TrimEnd('/'), "tests",
+            new() { ["sub"] = "user_standin", ["email"] = "user@standin.local" }, TimeSpan.FromHours(1));
 
     /// <summary>A running program signed in to the stand-in, for tests of the pages behind sign-in.</summary>
     public static async Task<AppProcess> StartSignedInAsync(CloudStandIn cloud)
