@@ -24,6 +24,7 @@ namespace CloudApi
             app.MapAi();
             app.MapFleet();
             app.MapBilling();
+            app.MapDesktop();
             return app;
         }
     }

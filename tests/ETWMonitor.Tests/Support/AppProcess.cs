@@ -27,6 +27,7 @@ public sealed class AppProcess : IAsyncDisposable
         psi.ArgumentList.Add(appDll);
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["XDG_DATA_HOME"] = dataHome;
+        psi.Environment["TMPDIR"] = Directory.CreateDirectory(Path.Combine(dataHome, "tmp")).FullName;
         psi.Environment["ETWMONITOR_WEBVIEW_URL"] = "http://127.0.0.1:0";
         psi.Environment["PATH"] = Path.Combine(RepoRoot, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         foreach (var (k, v) in env ?? new Dictionary<string, string>()) psi.Environment[k] = v;
