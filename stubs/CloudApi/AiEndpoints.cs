@@ -128,7 +128,8 @@ public static class AiEndpoints
         answer.AppendLine();
         answer.AppendLine($"**Question:** {Str(payload, "userQuestion")}");
         answer.AppendLine();
-        answer.AppendLine($"{Str(payload, "statistics", "originalEventCount")} events over {Str(payload, "preprocessedData", "eventSummary", "timeSpan")}, " +
+        var seconds = TimeSpan.TryParse(Str(payload, "preprocessedData", "eventSummary", "timeSpan"), System.Globalization.CultureInfo.InvariantCulture, out var span) ? span.TotalSeconds : 0;
+        answer.AppendLine($"{Str(payload, "statistics", "originalEventCount")} events over {seconds:F1}s, " +
                           $"{Str(payload, "preprocessedData", "eventSummary", "failureCount")} failures; data quality {Str(payload, "aiContext", "dataQuality", "quality")}.");
 
         var clusters = payload.TryGetProperty("preprocessedData", out var data) && data.ValueKind == JsonValueKind.Object && data.TryGetProperty("clusters", out var c)
@@ -153,10 +154,10 @@ public static class AiEndpoints
             answer.AppendLine("**Finding:** no operation failed in the capture, so the cause lies outside what was recorded.");
         }
 
-        var confidence = Str(payload, "localCorrelation", "confidenceScore");
+        var confidence = double.TryParse(Str(payload, "localCorrelation", "confidenceScore"), System.Globalization.CultureInfo.InvariantCulture, out var score) ? score : 0;
         var rootCause = Str(payload, "localCorrelation", "analysis", "rootCause");
         if (rootCause != null)
-            answer.AppendLine().AppendLine($"The local candidate ({confidence} confidence) was: {rootCause}");
+            answer.AppendLine().AppendLine($"The local candidate ({confidence:P0} confidence) was: {rootCause}");
         if (payload.TryGetProperty("localCorrelation", out var lc) && lc.ValueKind == JsonValueKind.Object
             && lc.TryGetProperty("analysis", out var an) && an.ValueKind == JsonValueKind.Object
             && an.TryGetProperty("missing", out var missing) && missing.GetArrayLength() > 0)

@@ -44,7 +44,8 @@ public class CorrelationOrchestrator
         var ordered = events.OrderBy(e => e.Timestamp).ToList();
         var failures = ordered.Where(IsFailure).ToList();
         var clusters = BuildClusters(ordered);
-        var kept = clusters.Sum(c => c.KeyEvents.Count);
+        // The trigger cluster repeats events held by the others.
+        var kept = clusters.Where(c => c.Type != ClusterType.Trigger).Sum(c => c.KeyEvents.Count);
         var correlation = Correlate(userQuestion, ordered, failures);
 
         _logger.Debug("Correlated {Count} events: {Failures} failures, {Clusters} clusters, confidence {Confidence:P0}",
@@ -116,7 +117,8 @@ public class CorrelationOrchestrator
                 distinct = distinct.OrderByDescending(d => d.Count).ThenBy(d => d.First.Timestamp).ToList();
             }
 
-            var name = $"{Label(group.Key)} ({group.Count()} events, {distinct.Count} distinct)";
+            var count = group.Count();
+            var name = $"{Label(group.Key)} ({count} event{(count == 1 ? "" : "s")}, {distinct.Count} distinct)";
             if (group.Key == ClusterType.Failure)
             {
                 name += ": " + string.Join(", ", group.GroupBy(e => e.Result!, StringComparer.OrdinalIgnoreCase)
