@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts ET Ducky Desktop on this machine: the cloud API stand-in (stubs/CloudApi) and the app on
 # the Windows-platform stand-in, with the app's saved API address pointed at the stand-in, and the
-# Windows-program stand-ins (stubs/bin) on the PATH. Open the address it prints in a browser.
+# Windows-program stand-ins (stubs/bin) on the PATH, and its sign-in authority pointed at the
+# stand-in's sign-in provider. Open the address it prints in a browser.
 # Settings: WEBVIEW_PORT (the app's page, 5080), CLOUD_PORT (the cloud stand-in, 5090).
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -27,4 +28,5 @@ os.makedirs(os.path.dirname(path), exist_ok=True)
 json.dump(prefs, open(path, "w"))
 PY
 
-ETWMONITOR_WEBVIEW_URL="http://127.0.0.1:${WEBVIEW_PORT}" dotnet src/ETWMonitor/bin/Debug/net10.0/ET_Ducky.dll "$@"
+# The sign-in authority is the stand-in too.
+ETWMONITOR_AUTH_AUTHORITY="$CLOUD_URL" ETWMONITOR_WEBVIEW_URL="http://127.0.0.1:${WEBVIEW_PORT}" dotnet src/ETWMonitor/bin/Debug/net10.0/ET_Ducky.dll "$@"
