@@ -177,30 +177,16 @@ public class CoreAnalysisTests
         Assert.Equal(EnumerationQueryHandler.EnumerationKind.None, EnumerationQueryHandler.Classify("Why is it slow?"));
     }
 
-    /// <summary>Builds a service whose files live under <paramref name="dataHome"/> (the app-data folder on this machine).</summary>
-    private static T InDataHome<T>(string dataHome, Func<T> create)
-    {
-        lock (typeof(CoreAnalysisTests))
-        {
-            var old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            try { return create(); }
-            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); }
-        }
-    }
-
-    private static CloudChatService Chat(CloudAnalysisClient client, string dataHome) => new(client, new MonitorStateService(),
-        new QueryEngine(Logger), InDataHome(dataHome, () => new SettingsService()), NullLogger<CloudChatService>.Instance);
-
     [Fact]
-    public async Task Chat_errors_come_back_as_the_codes_own_text()
+    public async Task Chat_without_sign_in_gives_the_codes_own_error_text()
     {
-        var dataHome = Directory.CreateTempSubdirectory("chat-").FullName;
+        var chat = new CloudChatService(Client(new HttpClient()), new MonitorStateService(), new QueryEngine(Logger),
+            new SettingsService(), NullLogger<CloudChatService>.Instance);
 
-        var notSignedIn = await Chat(Client(new HttpClient()), dataHome).ChatAsync("Why does report.exe fail?");
+        var answer = await chat.ChatAsync("Why does report.exe fail?");
 
-        Assert.Equal("Analysis error: Not authenticated", notSignedIn.Text);
-        Assert.Empty(notSignedIn.SuggestedProviders);
+        Assert.Equal("Analysis error: Not authenticated", answer.Text);
+        Assert.Empty(answer.SuggestedProviders);
     }
 
     [Fact]
