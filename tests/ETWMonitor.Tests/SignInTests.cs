@@ -122,6 +122,9 @@ public class SignInTests
         Assert.True(await auth.LoginAsync());
         Assert.IsNotType<SubdomainPickerPage>(shell.CurrentPage);
         Assert.Equal("second", _program.Services.GetRequiredService<SubdomainSelectionService>().ActiveSubdomain?.Slug);
+        var next = (SubdomainPickerViewModel)_program.Services.GetRequiredService<SubdomainPickerPage>().BindingContext;
+        await next.LoadSubdomainsAsync();
+        Assert.Equal("second", Assert.Single(next.RecentSubdomains).Slug);
     }
 
     private static string Stored(string dataHome, string name) => Path.Combine(dataHome, "ET_Ducky", "Data", name + ".json");

@@ -64,7 +64,7 @@ public sealed class InProcessProgram : IAsyncLifetime
         Environment.SetEnvironmentVariable("PATH", Path.Combine(AppProcess.RepoRoot, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         foreach (var (k, v) in SignIn.Env(Cloud)) Environment.SetEnvironmentVariable(k, v);
         new Thread(() => ETWMonitor_Desktop.WinUI.Program.Main(Array.Empty<string>())) { IsBackground = true }.Start();
-        while (Microsoft.Maui.Controls.Application.Current?.Windows.Count is not > 0) await Task.Delay(100);
+        for (var i = 0; i < 1200 && Microsoft.Maui.Controls.Application.Current?.Windows.Count is not > 0; i++) await Task.Delay(100);
     }
 
     public async Task DisposeAsync() => await Cloud.DisposeAsync();
