@@ -1,48 +1,135 @@
+using ETDucky.Core.Capture.Dynamic;
+using ETDucky.Core.Capture.Profiles;
 using ETDucky.Core.Models;
+using Microsoft.Diagnostics.Tracing;
 
 namespace EtwMonitor.Desktop.Services;
 
 /// <summary>
 /// The local monitoring session shared by the layout's monitoring control, the Events page, the
-/// AI insights and the chat: starts and stops the capture and holds the events it captured.
-/// Thread-safe; every list it hands out is a copy.
+/// AI insights and the chat: starts and stops the capture with the providers the settings enable
+/// and holds the events it captured. Thread-safe; every list it hands out is a copy.
 /// </summary>
 public class MonitorStateService
 {
-    /// <summary>Oldest events are dropped past this many.</summary>
+    /// <summary>Past this many, the oldest tenth is dropped.</summary>
     private const int MaxBufferedEvents = 100_000;
 
+    private readonly SettingsService _settingsService;
+    private readonly ProviderAvailabilityService _providerAvailability;
+    private readonly Serilog.ILogger _logger;
+    private readonly SemaphoreSlim _startStop = new(1, 1);
     private readonly object _lock = new();
     private readonly List<SystemEvent> _events = new();
     private int _totalEvents;
     private DateTime? _startedUtc;
     private DateTime? _stoppedUtc;
 
-    public bool IsMonitoring { get; private set; }
+    private WindowsDynamicCaptureEngine? _engine;
 
-    public Task StartMonitoringAsync()
+    public MonitorStateService(SettingsService settingsService, ProviderAvailabilityService providerAvailability, Serilog.ILogger logger)
     {
-        lock (_lock)
-        {
-            if (IsMonitoring) return Task.CompletedTask;
-            _events.Clear();
-            _totalEvents = 0;
-            _startedUtc = DateTime.UtcNow;
-            _stoppedUtc = null;
-            IsMonitoring = true;
-        }
-        return Task.CompletedTask;
+        _settingsService = settingsService;
+        _providerAvailability = providerAvailability;
+        _logger = logger;
     }
 
-    public Task StopMonitoringAsync()
+    public bool IsMonitoring { get; private set; }
+
+    /// <summary>
+    /// Starts a new capture with the providers enabled in the saved settings; the previous
+    /// session's events are cleared. Throws when the session cannot be opened.
+    /// </summary>
+    public async Task StartMonitoringAsync()
     {
-        lock (_lock)
+        await _startStop.WaitAsync();
+        try
         {
-            if (!IsMonitoring) return Task.CompletedTask;
-            IsMonitoring = false;
-            _stoppedUtc = DateTime.UtcNow;
+            if (IsMonitoring) return;
+            var engine = new WindowsDynamicCaptureEngine(_logger);
+            engine.EventCaptured += OnEventCaptured;
+            lock (_lock)
+            {
+                _events.Clear();
+                _totalEvents = 0;
+                _startedUtc = DateTime.UtcNow;
+                _stoppedUtc = null;
+                IsMonitoring = true;
+            }
+            try
+            {
+                await engine.StartAsync(BuildProfile(_settingsService.GetSettings().Monitoring), CancellationToken.None);
+            }
+            catch
+            {
+                lock (_lock) IsMonitoring = false;
+                throw;
+            }
+            _engine = engine;
         }
-        return Task.CompletedTask;
+        finally
+        {
+            _startStop.Release();
+        }
+    }
+
+    public async Task StopMonitoringAsync()
+    {
+        await _startStop.WaitAsync();
+        try
+        {
+            if (_engine is not { } engine) return;
+            _engine = null;
+            lock (_lock)
+            {
+                IsMonitoring = false;
+                _stoppedUtc = DateTime.UtcNow;
+            }
+            await engine.DisposeAsync();
+        }
+        finally
+        {
+            _startStop.Release();
+        }
+    }
+
+    private SessionProfile BuildProfile(MonitoringSettings m)
+    {
+        var p = m.Providers;
+        // (availability name, enabled, keywords); the four .NET entries share one provider.
+        var userMode = new (string Name, bool Enabled, ulong Keywords)[]
+        {
+            (".NET Runtime", p.EnableDotNetRuntime, 0x8), (".NET Exceptions", p.EnableDotNetExceptions, 0x8000),
+            (".NET GC", p.EnableDotNetGC, 0x1), (".NET JIT", p.EnableDotNetJIT, 0x10),
+            ("DNS Client", p.EnableDNSClient, ulong.MaxValue), ("WinHTTP", p.EnableWinHTTP, ulong.MaxValue),
+            ("WinInet", p.EnableWinInet, ulong.MaxValue), ("Group Policy", p.EnableGroupPolicy, ulong.MaxValue),
+            ("Windows Update", p.EnableWindowsUpdate, ulong.MaxValue), ("WMI", p.EnableWMI, ulong.MaxValue),
+            ("Remote Desktop", p.EnableRDP, ulong.MaxValue), ("Windows Defender", p.EnableWindowsDefender, ulong.MaxValue),
+            ("Firewall", p.EnableFirewall, ulong.MaxValue), ("LSASS", p.EnableLSASS, ulong.MaxValue),
+            ("AppLocker", p.EnableAppLocker, ulong.MaxValue), ("USB", p.EnableUSB, ulong.MaxValue),
+            ("WiFi", p.EnableWiFi, ulong.MaxValue), ("Bluetooth", p.EnableBluetooth, ulong.MaxValue),
+            ("Storage", p.EnableStorage, ulong.MaxValue),
+        };
+        var providers = userMode
+            .Where(u => u.Enabled)
+            .GroupBy(u => _providerAvailability.GetProviderGuid(u.Name)!.Value)
+            .Select(g => new ProviderSpec(g.Key, g.First().Name, g.Aggregate(0UL, (k, u) => k | u.Keywords), 0, TraceEventLevel.Informational))
+            .ToList();
+        return new SessionProfile
+        {
+            Name = "monitor",
+            Version = 1,
+            Description = "Local monitoring with the providers enabled in the settings.",
+            KernelProviders = new KernelProviderConfig
+            {
+                FileSystem = m.EnableFileSystem, Registry = m.EnableRegistry, Process = m.EnableProcess,
+                Network = m.EnableNetwork, Memory = m.EnableMemory, Disk = m.EnableDisk, Thread = m.EnableThread,
+                ImageLoad = m.EnableImageLoad, ContextSwitch = m.EnableContextSwitch, Power = m.EnablePower,
+                SystemCall = m.EnableSystemCall,
+            },
+            UserModeProviders = new UserModeProviderConfig { Providers = providers },
+            SkipOwnProcessEvents = m.SkipOwnProcessEvents,
+        };
     }
 
     private void OnEventCaptured(SystemEvent evt)
@@ -50,7 +137,7 @@ public class MonitorStateService
         lock (_lock)
         {
             if (!IsMonitoring) return;
-            if (_events.Count == MaxBufferedEvents) _events.RemoveAt(0);
+            if (_events.Count == MaxBufferedEvents) _events.RemoveRange(0, MaxBufferedEvents / 10);
             _events.Add(evt);
             _totalEvents++;
         }

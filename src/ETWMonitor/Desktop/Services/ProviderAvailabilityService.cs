@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Microsoft.Diagnostics.Tracing.Session;
+using ETDucky.Core.Capture;
 using Microsoft.Extensions.Logging;
 
 namespace EtwMonitor.Desktop.Services;
@@ -117,7 +117,7 @@ public sealed class ProviderAvailabilityService
     {
         try
         {
-            _published = TraceEventProviders.GetPublishedProviders().ToHashSet();
+            _published = EtwSession.GetPublishedProviders().ToHashSet();
             // The timestamp moves only on success.
             _lastRefreshUtc = DateTime.UtcNow;
             _logger.LogInformation("ProviderAvailabilityService refreshed: {Count} providers published on host",

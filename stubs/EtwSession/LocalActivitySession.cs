@@ -1,0 +1,137 @@
+// ETW stand-in: stands in for a real-time ETW session (Windows event tracing) on a machine without
+// ETW. It yields the raw events the Windows kernel logger would give for this machine's own
+// activity: FileIO events for files under a watched folder (setting ETW_WATCHED_FOLDER, default
+// ~/ETW-Watched), Process Start/Stop events and TcpIp Connect/Accept/Disconnect events, each
+// charged to the process that caused it. User-mode providers and the other kernel groups are
+// accepted and yield nothing. Compiled into ETDucky.Core, which opens it on non-Windows systems.
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using ETDucky.Core.Capture.Dynamic;
+using ETDucky.Core.Capture.Profiles;
+
+namespace ETDucky.Core.Capture;
+
+internal sealed class LocalActivitySession : EtwSession
+{
+    /// <summary>Only the kernel logger is "registered" here: no user-mode provider exists on this machine.</summary>
+    public static IEnumerable<Guid> PublishedProviders => new[] { RawEtwEvent.KernelProviderGuid };
+
+    public static string WatchedFolder =>
+        Environment.GetEnvironmentVariable("ETW_WATCHED_FOLDER") is { Length: > 0 } folder
+            ? folder
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "ETW-Watched");
+
+    private readonly ConcurrentDictionary<int, string> _processNames = new();
+    private readonly CancellationTokenSource _stop = new();
+    private KernelProviderConfig _kernel = new();
+    private ProcessActivityWatcher? _processes;
+    private FileActivityWatcher? _files;
+    private TcpActivityWatcher? _tcp;
+    private Thread? _thread;
+
+    public LocalActivitySession(string sessionName)
+    {
+    }
+
+    public override void EnableKernelProvider(KernelProviderConfig kernel) => _kernel = kernel;
+
+    public override void EnableProvider(ProviderSpec provider)
+    {
+    }
+
+    public override void DisableProvider(Guid providerGuid)
+    {
+    }
+
+    public override void Start(Action<RawEtwEvent> onEvent)
+    {
+        if (!_kernel.FileSystem && !_kernel.Process && !_kernel.Network) return;
+        // Process starts also name the processes that file and TCP events are charged to.
+        _processes = new ProcessActivityWatcher(this, _kernel.Process ? onEvent : _ => { });
+        if (_kernel.FileSystem) _files = new FileActivityWatcher(this, WatchedFolder, onEvent);
+        if (_kernel.Network) _tcp = new TcpActivityWatcher(this, onEvent, _stop.Token);
+        _thread = Run("process and file activity", Loop);
+    }
+
+    /// <summary>
+    /// Process events are read before file events, so a program that starts and at once touches a
+    /// file is known by name when its file event is read.
+    /// </summary>
+    private void Loop()
+    {
+        var fds = new[] { new Libc.PollFd { Fd = _processes!.Fd, Events = 1 }, new Libc.PollFd { Fd = _files?.Fd ?? -1, Events = 1 } };
+        while (!_stop.IsCancellationRequested)
+        {
+            if (Libc.poll(fds, 2, 250) <= 0) continue;
+            if ((fds[0].Revents & 1) != 0) _processes.ReadAll();
+            if ((fds[1].Revents & 1) != 0) _files!.ReadAll();
+        }
+    }
+
+    public override void Dispose()
+    {
+        _stop.Cancel();
+        _thread?.Join(TimeSpan.FromSeconds(2));
+        _tcp?.Dispose();
+        _files?.Dispose();
+        _processes?.Dispose();
+    }
+
+    /// <summary>The process's name as the kernel logger reports it (here its comm), remembered past its exit.</summary>
+    public string? ProcessName(int pid)
+    {
+        if (_processNames.TryGetValue(pid, out var name)) return name;
+        try
+        {
+            name = File.ReadAllText($"/proc/{pid}/comm").TrimEnd('\n');
+            return _processNames[pid] = name;
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
+    public void RememberProcess(int pid, string name) => _processNames[pid] = name;
+
+    public RawEtwEvent KernelEvent(string task, string opcode, int pid, Dictionary<string, object?> payload) =>
+        new(RawEtwEvent.KernelProviderGuid, RawEtwEvent.KernelProviderName, RawEtwEvent.ClassicEventId, task, opcode,
+            DateTime.Now, pid, ProcessName(pid), payload);
+
+    /// <summary>Runs a loop on its own background thread; an error ends it and is logged.</summary>
+    public static Thread Run(string name, Action loop)
+    {
+        var thread = new Thread(() =>
+        {
+            try { loop(); }
+            catch (Exception ex) { Serilog.Log.Warning(ex, "ETW stand-in: {Watcher} stopped", name); }
+        }) { IsBackground = true, Name = "ETW stand-in " + name };
+        thread.Start();
+        return thread;
+    }
+}
+
+/// <summary>The few libc calls the stand-in's watchers make.</summary>
+internal static class Libc
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public struct PollFd
+    {
+        public int Fd;
+        public short Events;
+        public short Revents;
+    }
+
+    [DllImport("libc", SetLastError = true)] public static extern int fanotify_init(uint flags, uint eventFlags);
+    [DllImport("libc", SetLastError = true)] public static extern int fanotify_mark(int fd, uint flags, ulong mask, int dirFd, string path);
+    [DllImport("libc", SetLastError = true)] public static extern int name_to_handle_at(int dirFd, string path, byte[] handle, out int mountId, int flags);
+    [DllImport("libc", SetLastError = true)] public static extern int socket(int domain, int type, int protocol);
+    [DllImport("libc", SetLastError = true)] public static extern int bind(int fd, byte[] address, int length);
+    [DllImport("libc", SetLastError = true)] public static extern nint send(int fd, byte[] buffer, nint length, int flags);
+    [DllImport("libc", SetLastError = true)] public static extern nint read(int fd, byte[] buffer, nint count);
+    [DllImport("libc", SetLastError = true)] public static extern int poll([In, Out] PollFd[] fds, ulong count, int timeoutMs);
+    [DllImport("libc")] public static extern int close(int fd);
+
+    public static Exception Error(string call) =>
+        new IOException($"{call} failed: {Marshal.GetLastPInvokeErrorMessage()} (errno {Marshal.GetLastPInvokeError()})");
+}
