@@ -189,7 +189,8 @@ public class CoreAnalysisTests
         }
     }
 
-    private static CloudChatService Chat(CloudAnalysisClient client, string dataHome) => new(client, new MonitorStateService(),
+    private static CloudChatService Chat(CloudAnalysisClient client, string dataHome) => new(client,
+        new MonitorStateService(new SettingsService(), new ProviderAvailabilityService(NullLogger<ProviderAvailabilityService>.Instance), Logger),
         new QueryEngine(Logger), InDataHome(dataHome, () => new SettingsService()), NullLogger<CloudChatService>.Instance);
 
     [Fact]
