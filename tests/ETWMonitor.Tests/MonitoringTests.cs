@@ -40,6 +40,7 @@ public class MonitoringTests
             Assert.Contains(expected, text);
 
         await SearchAsync(page, $":{port}");
+        await UntilEveryRowAsync(page, 6, path => path.Contains($":{port}"));
         await Expect(rows).ToContainTextAsync("TcpAccept", Soon);
         Assert.Contains("TcpConnect", await rows.InnerTextAsync());
         Assert.Contains($"127.0.0.1:{port}", await rows.InnerTextAsync());
@@ -52,14 +53,14 @@ public class MonitoringTests
         var typeFilter = page.Locator(".mud-main-content .mud-card").First;
         foreach (var type in new[] { "Reg", "Proc", "Net" })
             await typeFilter.GetByText(type, new() { Exact = true }).ClickAsync();
-        await Expect(page.Locator(".mud-main-content")).ToContainTextAsync("filtered", Soon);
-        text = await rows.InnerTextAsync();
-        Assert.DoesNotContain("Network", text);
-        Assert.DoesNotContain("ProcessStart", text);
+        await UntilEveryRowAsync(page, 2, type => type == "FileSystem");
         await page.ClickAsync("th >> text=PID");
-        await Expect(page.Locator("th", new() { HasText = "PID" })).ToContainTextAsync("▼");
-        var pids = (await page.Locator("tbody tr td:nth-child(4)").AllInnerTextsAsync()).Select(int.Parse).ToList();
-        Assert.Equal(pids.OrderByDescending(p => p), pids);
+        // Newest first, the page held the shell's bulk writes; by PID, the later mv and rm lead.
+        await WaitUntilAsync(async () =>
+        {
+            var pids = (await page.Locator("tbody tr td:nth-child(4)").AllInnerTextsAsync()).Select(int.Parse).ToList();
+            return pids.Count > 0 && pids[0] > shellPid && pids.SequenceEqual(pids.OrderByDescending(p => p));
+        });
         await page.GetByLabel("Go to page").FillAsync("2");
         await page.ClickAsync("button:has-text('Go')");
         await Expect(page.Locator(".mud-main-content")).ToContainTextAsync("Page 2 of", Soon);
@@ -70,16 +71,16 @@ public class MonitoringTests
         await page.ClickAsync("button:has-text('Advanced')");
         await page.GetByLabel("Process Name").FillAsync("sleep");
         await page.GetByLabel("Process Name").PressAsync("Enter");
-        await Expect(rows).ToContainTextAsync("ProcessStop", Soon);
+        await UntilEveryRowAsync(page, 3, name => name == "sleep");
         text = await rows.InnerTextAsync();
+        Assert.Contains("ProcessStop", text);
         Assert.Contains("ProcessStart", text);
         Assert.Contains(sleepPid.ToString(), text);
-        Assert.DoesNotContain("FileSystem", text);
         await page.GetByLabel("Process Name").FillAsync("");
         await page.GetByLabel("Process ID (PID)").FillAsync(shellPid.ToString());
         await page.GetByLabel("Process ID (PID)").PressAsync("Enter");
+        await UntilEveryRowAsync(page, 4, pid => pid == shellPid.ToString());
         await Expect(rows).ToContainTextAsync("CreateFile", Soon);
-        Assert.All(await page.Locator("tbody tr td:nth-child(4)").AllInnerTextsAsync(), pid => Assert.Equal(shellPid.ToString(), pid));
 
         await page.Locator("tbody tr").First.ClickAsync();
         var dialog = page.Locator(".mud-dialog");
@@ -107,6 +108,7 @@ public class MonitoringTests
 
         await page.ClickAsync("text=Stop Monitoring");
         await page.WaitForSelectorAsync("text=Start Monitoring");
+        await Task.Delay(1000); // the page's next refresh shows the final count
         var stopped = await TotalCapturedAsync(page);
         await RunAsync("sh", "-c", "echo after > stopped.txt", watched);
         await Task.Delay(2000);
@@ -114,7 +116,7 @@ public class MonitoringTests
 
         await netToggle.ClickAsync();
         var settings = Path.Combine(app.DataHome, "ETWMonitor", "settings.json");
-        await WaitUntilAsync(() => File.Exists(settings) && Regex.IsMatch(File.ReadAllText(settings), "\"EnableNetwork\": false"));
+        await WaitUntilAsync(() => Task.FromResult(File.Exists(settings) && File.ReadAllText(settings).Contains("\"EnableNetwork\": false")));
         Assert.Contains("\"EnableFileSystem\": true", File.ReadAllText(settings));
 
         await StartMonitoringAsync(page);
@@ -169,9 +171,22 @@ public class MonitoringTests
         return port;
     }
 
-    private static async Task WaitUntilAsync(Func<bool> condition)
+    /// <summary>Waits until the table has rows and every row's <paramref name="column"/> (1-based) passes.</summary>
+    private static async Task UntilEveryRowAsync(IPage page, int column, Func<string, bool> test)
     {
-        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
-        Assert.True(condition());
+        IReadOnlyList<string> cells = Array.Empty<string>();
+        for (var i = 0; i < 150; i++)
+        {
+            cells = await page.Locator($"tbody tr td:nth-child({column})").AllInnerTextsAsync();
+            if (cells.Count > 0 && cells.All(c => test(c.Trim()))) return;
+            await Task.Delay(100);
+        }
+        Assert.Fail($"Rows still show: {string.Join(", ", cells.Distinct().Take(10))}");
+    }
+
+    private static async Task WaitUntilAsync(Func<Task<bool>> condition)
+    {
+        for (var i = 0; i < 100 && !await condition(); i++) await Task.Delay(100);
+        Assert.True(await condition());
     }
 }
