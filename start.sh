@@ -11,6 +11,8 @@ CLOUD_PORT="${CLOUD_PORT:-5090}"
 CLOUD_URL="http://127.0.0.1:${CLOUD_PORT}"
 
 dotnet build ETWMonitor.slnx -nologo -v q
+# The powershell.exe stand-in (stubs/bin) runs PowerShell 7.6.10, the served .NET tool.
+[ -x "$HOME/.dotnet/tools/pwsh" ] || dotnet tool install -g PowerShell --version 7.6.10 >/dev/null
 export PATH="$PWD/stubs/bin:$PATH"
 
 dotnet stubs/CloudApi/bin/Debug/net10.0/CloudApi.dll --urls "$CLOUD_URL" &

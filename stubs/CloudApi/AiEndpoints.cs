@@ -17,6 +17,9 @@ public static class AiEndpoints
     /// </summary>
     public static readonly List<Func<string, ChatAnswer?>> ChatAnswerers = new()
     {
+        DynamicEtwAnswers.SelectProfile,
+        DynamicEtwAnswers.PlanRound,
+        DynamicEtwAnswers.ProposeScript,
         AnswerEventQuestion,
         AnswerAnyPrompt,
     };
@@ -168,7 +171,7 @@ public static class AiEndpoints
         return answer.ToString();
     }
 
-    private static Dictionary<string, string> Sections(string prompt)
+    internal static Dictionary<string, string> Sections(string prompt)
     {
         var sections = new Dictionary<string, string>();
         foreach (Match m in Regex.Matches(prompt.Replace("\r", ""), @"^## (.+)\n((?:(?!## ).*\n?)*)", RegexOptions.Multiline))

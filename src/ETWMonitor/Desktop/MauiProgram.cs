@@ -1,7 +1,10 @@
 using ETWMonitor.Services;
 using ETWMonitor_Desktop.Pages;
 using ETWMonitor_Desktop.Services;
+using ETDucky.Core.Capture.Profiles;
+using ETDucky.Core.Dynamic;
 using EtwMonitor.Desktop.Services;
+using EtwMonitor.Desktop.Services.DynamicEtw;
 using MudBlazor.Services;
 using Serilog;
 
@@ -54,6 +57,13 @@ public static class MauiProgram
         builder.Services.AddSingleton<ETDucky.Core.Services.QueryEngine>();
         builder.Services.AddSingleton<CloudChatService>();
         builder.Services.AddSingleton<FleetApiService>();
+        // Dynamic-ETW investigations and remediation scripts; their AI is the cloud's chat.
+        builder.Services.AddSingleton<IProfileSelector, CloudProfileSelector>();
+        builder.Services.AddSingleton<IAiInvestigationPlanner, CloudInvestigationPlanner>();
+        builder.Services.AddSingleton<IAiCompletionClient, CloudCompletionClient>();
+        builder.Services.AddSingleton<DesktopHypothesisLoopService>();
+        builder.Services.AddSingleton<DesktopLiveHypothesisLoopService>();
+        builder.Services.AddSingleton<DesktopRemediationService>();
 
         return builder.Build();
     }

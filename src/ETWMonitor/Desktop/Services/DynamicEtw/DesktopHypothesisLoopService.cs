@@ -93,8 +93,8 @@ public sealed record DesktopHypothesisRoundOutcome
         => new() { RoundIndex = idx, Status = "already-ran", Notes = $"'{profileName}' already captured this run." };
     public static DesktopHypothesisRoundOutcome UnknownProfile(int idx, string profileName)
         => new() { RoundIndex = idx, Status = "unknown-profile", Notes = $"Selector picked '{profileName}' which is not registered in the local ProfileCatalog." };
-    public static DesktopHypothesisRoundOutcome SidecarError(int idx, ProfileSelection? sel, string error)
-        => new() { RoundIndex = idx, Status = "sidecar-error", Selection = sel, Notes = error };
+    public static DesktopHypothesisRoundOutcome SidecarError(int roundIndex, ProfileSelection? selection, string message)
+        => new() { RoundIndex = roundIndex, Status = "sidecar-error", Selection = selection, Notes = message };
 }
 
 public sealed class DesktopInvestigationEvidencePacket
