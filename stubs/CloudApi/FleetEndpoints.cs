@@ -160,7 +160,7 @@ public static class FleetEndpoints
     /// organisation; refuses a request without the stand-in's bearer token or without an
     /// organisation of its user.
     /// </summary>
-    private static IResult InOrg(HttpContext context, FleetState state, Func<FleetOrg, IResult> handler)
+    internal static IResult InOrg(HttpContext context, FleetState state, Func<FleetOrg, IResult> handler)
     {
         if (context.UserId() == null) return Error(401, "Sign in required");
         var orgId = context.OrgId();
@@ -197,5 +197,5 @@ public static class FleetEndpoints
         return Results.File(Encoding.UTF8.GetBytes(text), "application/octet-stream", $"ETDucky_Installer_{token.Name.Replace(" ", "_")}.exe");
     }
 
-    private static IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);
+    internal static IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);
 }

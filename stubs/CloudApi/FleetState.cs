@@ -1,7 +1,7 @@
 // Stand-in for the fleet the product's cloud API manages: the agents (simulated machines; the
 // real server commands remote machines, this one only keeps their state), their alerts, alert
 // rules and notification channels, device tickets, agent registration tokens and the sessions
-// started on agents. Held in memory, one fleet per organisation, created on the organisation's
+// started on agents with their event feeds, and the troubleshooting jobs run on agents. Held in memory, one fleet per organisation, created on the organisation's
 // first request; the requests in FleetEndpoints.cs change it.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -25,6 +25,8 @@ public class FleetState
     }
 
     /// <summary>A token of any organisation the stand-in holds (installer downloads name no organisation).</summary>
+    public IEnumerable<FleetOrg> Orgs => _orgs.Values;
+
     public FleetToken? FindToken(int id) =>
         _orgs.Values.SelectMany(o => { lock (o) return o.Tokens.ToList(); }).FirstOrDefault(t => t.Id == id);
 
@@ -40,6 +42,7 @@ public class FleetOrg
     public List<FleetTicket> Tickets { get; } = new();
     public List<FleetToken> Tokens { get; } = new();
     public List<FleetSession> Sessions { get; } = new();
+    public List<TroubleshootingJob> Jobs { get; } = new();
 
     /// <summary>Seats every organisation has without paying (billing stays unpaid).</summary>
     public const int FreeSeats = 5;
@@ -119,6 +122,12 @@ public class FleetAgent
 
     public DateTime LastSeen => SilentSince ?? DateTime.UtcNow;
 
+    /// <summary>Until when the agent sends its events to the sessions it is in; null while it does not.</summary>
+    public DateTime? CollectingUntil { get; set; }
+
+    /// <summary>When its main service was last restarted (by an approved troubleshooting action).</summary>
+    public DateTime? ServiceRestartedAt { get; set; }
+
     /// <summary>Online below two minutes since the last heartbeat, stale below an hour, else offline.</summary>
     public string Status => (DateTime.UtcNow - LastSeen) switch
     {
@@ -169,6 +178,7 @@ public class FleetTicket
     public string? CreatedByUserId { get; init; }
     public DateTime CreatedAt { get; init; }
     public DateTime? UpdatedAt { get; set; }
+    public List<string> Notes { get; } = new();
 }
 
 public class FleetToken
@@ -199,4 +209,33 @@ public class FleetSession
     public List<string> AgentIds { get; init; } = new();
     public DateTime StartedAt { get; } = DateTime.UtcNow;
     public DateTime? EndedAt { get; set; }
+
+    /// <summary>The agents' events that reached the session, oldest first (the newest 5000).</summary>
+    public List<AgentEvent> Events { get; } = new();
+
+    /// <summary>The last second of each agent's activity sent to the session.</summary>
+    public Dictionary<string, long> SentUntil { get; } = new();
+
+    /// <summary>What /api/events/stream sends for the session.</summary>
+    public EventFeed Feed { get; } = new();
+}
+
+/// <summary>A troubleshooting run on one agent (TroubleshootingEndpoints.cs runs it).</summary>
+public class TroubleshootingJob
+{
+    public string JobId { get; } = Guid.NewGuid().ToString("N");
+    public string AgentId { get; init; } = "";
+    public string Issue { get; init; } = "";
+    public string? TicketId { get; init; }
+    public string? TicketSystem { get; init; }
+    /// <summary>Queued, Running, Completed or Failed.</summary>
+    public string Status { get; set; } = "Queued";
+    public string? ReportSummary { get; set; }
+    public string? ReportJson { get; set; }
+    public string? Error { get; set; }
+
+    /// <summary>The proposed action waiting for its decision, and its number.</summary>
+    public TaskCompletionSource<(string Decision, string? Command)>? PendingAction { get; set; }
+    public int PendingIndex { get; set; }
+    public EventFeed Feed { get; } = new();
 }

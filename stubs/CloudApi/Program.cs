@@ -24,6 +24,8 @@ namespace CloudApi
             app.MapAi();
             app.MapFleet();
             app.MapBilling();
+            app.MapLive();
+            app.MapTroubleshooting();
             return app;
         }
     }

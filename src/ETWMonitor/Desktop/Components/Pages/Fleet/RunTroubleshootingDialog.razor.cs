@@ -282,8 +282,8 @@ public class RunTroubleshootingDialog : ComponentBase
 
             builder.OpenComponent<MudRadioGroup<string>>(210);
             builder.AddAttribute(211, "Class", "mb-3");
-            builder.AddAttribute(212, "SelectedOption", _selectedTicketId);
-            builder.AddAttribute(213, "SelectedOptionChanged", EventCallback.Factory.Create<string>(this, value => _selectedTicketId = value));
+            builder.AddAttribute(212, "Value", _selectedTicketId);
+            builder.AddAttribute(213, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _selectedTicketId = value));
             builder.AddAttribute(214, "ChildContent", new RenderFragment(RenderTicketOptions));
             builder.CloseComponent();
         }
@@ -323,7 +323,7 @@ public class RunTroubleshootingDialog : ComponentBase
         {
             builder.OpenComponent<MudRadio<string>>(300);
             // Must match the format built in OnInitializedAsync and parsed in Run.
-            builder.AddAttribute(301, "Option", ticket.TicketId + "|" + ticket.TicketSystem);
+            builder.AddAttribute(301, "Value", ticket.TicketId + "|" + ticket.TicketSystem);
             builder.AddAttribute(302, "Color", Color.Primary);
             builder.AddAttribute(303, "ChildContent", (RenderFragment)(b =>
             {
@@ -343,7 +343,7 @@ public class RunTroubleshootingDialog : ComponentBase
         builder.OpenComponent<MudRadio<string>>(310);
         // The empty option value is what Run treats as "no ticket", because an empty first part
         // fails the ticket check.
-        builder.AddAttribute(311, "Option", string.Empty);
+        builder.AddAttribute(311, "Value", string.Empty);
         builder.AddAttribute(312, "Color", Color.Primary);
         builder.AddAttribute(313, "ChildContent", (RenderFragment)(b => b.AddContent(314, "No ticket — I'll describe the issue below")));
         builder.CloseComponent();
