@@ -44,7 +44,8 @@ public class CloudChatTests
             Assert.Equal(history.GetChatHistory().Select(m => (m.Role, m.Text)), reloaded.GetChatHistory().Select(m => (m.Role, m.Text)));
 
             var unreachable = new CloudChatService(new CloudAnalysisClient(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:1") }, auth),
-                new MonitorStateService(), new QueryEngine(Serilog.Log.Logger), new SettingsService(), NullLogger<CloudChatService>.Instance);
+                new MonitorStateService(new SettingsService(), new ProviderAvailabilityService(NullLogger<ProviderAvailabilityService>.Instance), Serilog.Log.Logger),
+                new QueryEngine(Serilog.Log.Logger), new SettingsService(), NullLogger<CloudChatService>.Instance);
             Assert.Equal("Analysis error: Failed to connect to cloud AI service", (await unreachable.ChatAsync("Why?")).Text);
         }
         finally

@@ -180,7 +180,8 @@ public class CoreAnalysisTests
     [Fact]
     public async Task Chat_without_sign_in_gives_the_codes_own_error_text()
     {
-        var chat = new CloudChatService(Client(new HttpClient()), new MonitorStateService(), new QueryEngine(Logger),
+        var chat = new CloudChatService(Client(new HttpClient()), new MonitorStateService(new SettingsService(),
+            new ProviderAvailabilityService(NullLogger<ProviderAvailabilityService>.Instance), Logger), new QueryEngine(Logger),
             new SettingsService(), NullLogger<CloudChatService>.Instance);
 
         var answer = await chat.ChatAsync("Why does report.exe fail?");
