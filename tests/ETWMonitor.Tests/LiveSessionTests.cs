@@ -40,10 +40,10 @@ public class LiveSessionTests : IClassFixture<SignedInFleet>
         // Collection started on the agent: its events reach the session.
         await Until(() => stream.Contains("event: event"));
 
-        await page.FillAsync("input", "What processes started in the last minute?");
-        await page.PressAsync("input", "Enter");
+        await page.FillAsync(Ask, "What processes started in the last minute?");
+        await page.PressAsync(Ask, "Enter");
         var first = await AnswerAsync(page, "What processes started in the last minute?");
-        await page.FillAsync("input", "Were there any errors or crashes?");
+        await page.FillAsync(Ask, "Were there any errors or crashes?");
         await page.ClickAsync("button:has-text('Ask AI')");
         var second = await AnswerAsync(page, "Were there any errors or crashes?");
 
@@ -65,8 +65,8 @@ public class LiveSessionTests : IClassFixture<SignedInFleet>
         await AgentButton(page, "standin-build-01", 0).ClickAsync();
         await page.WaitForURLAsync(new Regex("/fleet/live-session/"));
 
-        await page.FillAsync("input", "What happened?");
-        await page.PressAsync("input", "Enter");
+        await page.FillAsync(Ask, "What happened?");
+        await page.PressAsync(Ask, "Enter");
 
         await page.WaitForSelectorAsync(".fleet-live-response >> text=/standin-build-01 sent its last heartbeat \\d+ minutes ago/");
         Assert.Equal(0, await page.Locator(".ai-formatted-response").CountAsync());
@@ -88,7 +88,7 @@ public class LiveSessionTests : IClassFixture<SignedInFleet>
         Assert.Contains("standin-web-01", await panels.Nth(0).InnerTextAsync() + await panels.Nth(1).InnerTextAsync());
         Assert.Contains("standin-db-01", await panels.Nth(0).InnerTextAsync() + await panels.Nth(1).InnerTextAsync());
 
-        await page.FillAsync("input", "Which agents have the highest memory pressure right now?");
+        await page.FillAsync(Ask, "Which agents have the highest memory pressure right now?");
         await page.ClickAsync("button:has-text('Ask AI')");
 
         await page.WaitForSelectorAsync("text=Memory per agent");
@@ -109,7 +109,7 @@ public class LiveSessionTests : IClassFixture<SignedInFleet>
         await dialog.Locator("text=No ticket").ClickAsync();
         await Until(() => run.IsDisabledAsync());
         await dialog.Locator("textarea").FillAsync("Reports are slow and the database server crashes");
-        Assert.False(await run.IsDisabledAsync());
+        await Until(async () => !await run.IsDisabledAsync());
 
         await run.ClickAsync();
         await dialog.Locator("button:has-text('Approve')").WaitForAsync(new() { Timeout = 30000 });
@@ -140,6 +140,9 @@ public class LiveSessionTests : IClassFixture<SignedInFleet>
         await dialog.Locator("text=Troubleshooting failed.").WaitForAsync(new() { Timeout = 30000 });
         Assert.Matches("standin-build-01 did not answer: its last heartbeat was \\d+ minutes ago", await dialog.InnerTextAsync());
     }
+
+    /// <summary>The page's question field (the app bar has inputs of its own).</summary>
+    private const string Ask = ".mud-main-content input";
 
     private async Task<IPage> OpenFleetAsync()
     {
