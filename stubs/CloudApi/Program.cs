@@ -26,6 +26,7 @@ namespace CloudApi
             app.MapBilling();
             app.MapLive();
             app.MapTroubleshooting();
+            app.MapDesktop();
             return app;
         }
     }
