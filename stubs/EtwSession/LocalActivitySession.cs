@@ -54,17 +54,18 @@ internal sealed class LocalActivitySession : EtwSession
     }
 
     /// <summary>
-    /// Process events are read before file events, so a program that starts and at once touches a
-    /// file is known by name when its file event is read.
+    /// Execs and process events are read before file events, so a program that starts and at once
+    /// touches a file is known by name when its file event is read.
     /// </summary>
     private void Loop()
     {
-        var fds = new[] { new Libc.PollFd { Fd = _processes!.Fd, Events = 1 }, new Libc.PollFd { Fd = _files?.Fd ?? -1, Events = 1 } };
+        var fds = new[] { _processes!.ExecFd, _processes.Fd, _files?.Fd ?? -1 }.Select(fd => new Libc.PollFd { Fd = fd, Events = 1 }).ToArray();
         while (!_stop.IsCancellationRequested)
         {
-            if (Libc.poll(fds, 2, 250) <= 0) continue;
-            if ((fds[0].Revents & 1) != 0) _processes.ReadAll();
-            if ((fds[1].Revents & 1) != 0) _files!.ReadAll();
+            if (Libc.poll(fds, (ulong)fds.Length, 250) <= 0) continue;
+            if ((fds[0].Revents & 1) != 0) _processes.ReadExecs();
+            if ((fds[1].Revents & 1) != 0) _processes.ReadAll();
+            if ((fds[2].Revents & 1) != 0) _files!.ReadAll();
         }
     }
 

@@ -1,6 +1,8 @@
 // ETW stand-in: stands in for the Windows kernel logger's Process events. Listens to the Linux
 // kernel's process events (the netlink process connector; needs root) and yields Process/Start for
 // each program started (exec) and Process/Stop with its exit status for each process that ends.
+// The program file each exec opens (fanotify on the root file system) names a process that ends
+// before its /proc entry can be read.
 using System.Buffers.Binary;
 
 namespace ETDucky.Core.Capture;
@@ -10,10 +12,14 @@ internal sealed class ProcessActivityWatcher : IDisposable
     private const int AfNetlink = 16, SockDgram = 2, SockNonBlock = 0x800, NetlinkConnector = 11;
     private const uint CnIdxProc = 1, ProcCnMcastListen = 1;
     private const uint ProcEventExec = 0x2, ProcEventExit = 0x80000000;
+    private const uint FanCloexec = 0x1, FanNonBlock = 0x2, FanMarkAdd = 0x1, FanMarkFilesystem = 0x100;
+    private const ulong FanOpenExec = 0x1000;
 
     private readonly LocalActivitySession _session;
     private readonly Action<RawEtwEvent> _onEvent;
     private readonly byte[] _buffer = new byte[4096];
+    /// <summary>The first file each process opened for exec since its last exec: the program, then its loader.</summary>
+    private readonly Dictionary<int, string> _programs = new();
 
     public ProcessActivityWatcher(LocalActivitySession session, Action<RawEtwEvent> onEvent)
     {
@@ -35,9 +41,37 @@ internal sealed class ProcessActivityWatcher : IDisposable
         BinaryPrimitives.WriteUInt16LittleEndian(subscribe.AsSpan(32), 4);
         BinaryPrimitives.WriteUInt32LittleEndian(subscribe.AsSpan(36), ProcCnMcastListen);
         if (Libc.send(Fd, subscribe, subscribe.Length, 0) < 0) { Libc.close(Fd); throw Libc.Error("send(PROC_CN_MCAST_LISTEN)"); }
+        ExecFd = Libc.fanotify_init(FanCloexec | FanNonBlock, 0);
+        if (ExecFd < 0 || Libc.fanotify_mark(ExecFd, FanMarkAdd | FanMarkFilesystem, FanOpenExec, -100, "/") < 0)
+        {
+            var error = Libc.Error("fanotify(FAN_OPEN_EXEC)");
+            Dispose();
+            throw error;
+        }
     }
 
     public int Fd { get; }
+    public int ExecFd { get; } = -1;
+
+    /// <summary>Reads the files opened for exec (each event holds an open descriptor of the file).</summary>
+    public void ReadExecs()
+    {
+        int length;
+        while ((length = (int)Libc.read(ExecFd, _buffer, _buffer.Length)) > 0)
+        {
+            for (var offset = 0; offset + 24 <= length;)
+            {
+                var fd = BinaryPrimitives.ReadInt32LittleEndian(_buffer.AsSpan(offset + 16));
+                var pid = BinaryPrimitives.ReadInt32LittleEndian(_buffer.AsSpan(offset + 20));
+                if (fd >= 0)
+                {
+                    if (new FileInfo($"/proc/self/fd/{fd}").LinkTarget is { } program) _programs.TryAdd(pid, program);
+                    Libc.close(fd);
+                }
+                offset += (int)BinaryPrimitives.ReadUInt32LittleEndian(_buffer.AsSpan(offset));
+            }
+        }
+    }
 
     /// <summary>Reads and dispatches the queued messages, one event each.</summary>
     public void ReadAll()
@@ -58,6 +92,7 @@ internal sealed class ProcessActivityWatcher : IDisposable
 
     private void Started(int pid)
     {
+        _programs.Remove(pid, out var program);
         string? name = null, commandLine = null;
         var parent = 0;
         try
@@ -71,7 +106,8 @@ internal sealed class ProcessActivityWatcher : IDisposable
         }
         catch (IOException)
         {
-            // Ended before it could be read: the start is still reported, without a name.
+            // Ended before it could be read: named after its program file.
+            name = program == null ? null : Path.GetFileName(program);
         }
         if (name != null) _session.RememberProcess(pid, name);
         _onEvent(_session.KernelEvent("Process", "Start", pid, new Dictionary<string, object?>
@@ -86,6 +122,7 @@ internal sealed class ProcessActivityWatcher : IDisposable
     /// <summary><paramref name="waitStatus"/> is the wait(2) status: an exit code, or 128 + the signal that ended it.</summary>
     private void Stopped(int pid, int waitStatus)
     {
+        _programs.Remove(pid);
         var exitStatus = (waitStatus & 0x7f) == 0 ? (waitStatus >> 8) & 0xff : 128 + (waitStatus & 0x7f);
         _onEvent(_session.KernelEvent("Process", "Stop", pid, new Dictionary<string, object?>
         {
@@ -95,5 +132,9 @@ internal sealed class ProcessActivityWatcher : IDisposable
         }));
     }
 
-    public void Dispose() => Libc.close(Fd);
+    public void Dispose()
+    {
+        Libc.close(Fd);
+        if (ExecFd >= 0) Libc.close(ExecFd);
+    }
 }

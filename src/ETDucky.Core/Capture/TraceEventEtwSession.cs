@@ -49,8 +49,7 @@ internal sealed class TraceEventEtwSession : EtwSession
         var source = _session.Source;
         Action<TraceEvent> deliver = e => onEvent(ToRaw(e));
         source.Kernel.All += deliver;
-        source.Clr.All += deliver;
-        source.Registered.All += deliver;
+        source.Dynamic.All += deliver; // manifest-registered and EventSource providers
         _thread = new Thread(() => source.Process()) { IsBackground = true, Name = "ETW " + _session.SessionName };
         _thread.Start();
     }
