@@ -118,12 +118,13 @@ public static class DynamicEtwAnswers
     {
         var sections = AiEndpoints.Sections(prompt);
         if (!sections.TryGetValue("ORIGINAL ISSUE", out var issue) || !prompt.Contains("\"declined\"")) return null;
-        var lower = issue.Replace("(no dynamic-ETW evidence gathered)", "").Trim().ToLowerInvariant();
-        var action = Regex.Match(lower, @"\b(kill|stop|close|exit|terminate|quit|end|restart|uninstall|remove)\s+(?:all\s+)?(?:the\s+)?([\w.\-]+)");
-        var target = action.Success ? Regex.Replace(action.Groups[2].Value, @"\.exe$", "") : "";
+        var text = issue.Replace("(no dynamic-ETW evidence gathered)", "").Trim();
+        var lower = text.ToLowerInvariant();
+        var action = Regex.Match(text, @"\b(kill|stop|close|exit|terminate|quit|end|restart|uninstall|remove)\s+(?:all\s+)?(?:the\s+)?([\w.\-]+)", RegexOptions.IgnoreCase);
+        var target = action.Success ? Regex.Replace(action.Groups[2].Value, @"\.exe$", "", RegexOptions.IgnoreCase) : "";
         var evidence = sections.GetValueOrDefault("DYNAMIC-ETW EVIDENCE", "");
 
-        (string Description, string Script, string Risk)? proposal = action.Groups[1].Value switch
+        (string Description, string Script, string Risk)? proposal = action.Groups[1].Value.ToLowerInvariant() switch
         {
             "restart" => ($"Restarts the {target} service.", $"Restart-Service -Name '{target}' -ErrorAction Stop\n\"Restarted {target}.\"", "medium"),
             "uninstall" or "remove" => ($"Uninstalls the installed packages named like {target}.",
