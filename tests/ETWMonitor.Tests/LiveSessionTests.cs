@@ -13,7 +13,17 @@ public sealed class SignedInFleet : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Cloud = await CloudStandIn.StartAsync();
-        App = await SignIn.StartSignedInAsync(Cloud);
+        App = await SignIn.StartAsync(Cloud);
+        try
+        {
+            await SignIn.SignInAsync(App);
+        }
+        catch
+        {
+            // A failed fixture is not disposed: stop the program here.
+            await DisposeAsync();
+            throw;
+        }
     }
 
     public async Task DisposeAsync()
