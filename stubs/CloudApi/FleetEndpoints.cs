@@ -19,6 +19,7 @@ public static class FleetEndpoints
     public static void MapFleet(this WebApplication app)
     {
         var state = app.Services.GetRequiredService<FleetState>();
+        var billing = app.Services.GetRequiredService<BillingState>();
 
         // ── Reports and agents ────────────────────────────────────────
         app.MapGet("/api/reports/summary", (HttpContext c) => InOrg(c, state, org =>
@@ -142,12 +143,14 @@ public static class FleetEndpoints
             c.UserId() == null ? Error(401, "Sign in required") : Installer(state.FindToken(id), publicLink: false));
         app.MapGet("/api/agent-tokens/{id:int}/installer/public", (int id) => Installer(state.FindToken(id), publicLink: true));
 
-        // ── Seats and retention (billing stays unpaid: free seats and the free retention tier) ──
+        // ── Seats and retention (billing stays unpaid: free seats and the free retention tier; the
+        //    organisation's plan is Free unless a test sets it in BillingState) ──
         app.MapGet("/api/agent-seats/info", (HttpContext c) => InOrg(c, state, org => Results.Ok(new
         {
             totalSeats = FleetOrg.FreeSeats, usedSeats = org.Agents.Count,
             availableSeats = Math.Max(0, FleetOrg.FreeSeats - org.Agents.Count),
-            freeSeatsIncluded = FleetOrg.FreeSeats, purchasedSeats = 0, tier = 0, subscriptionTier = "Free",
+            freeSeatsIncluded = FleetOrg.FreeSeats, purchasedSeats = 0, tier = billing.Tier(c.OrgId()),
+            subscriptionTier = BillingState.TierNames[billing.Tier(c.OrgId())],
         })));
         app.MapGet("/api/stripe/retention-info", (HttpContext c) => InOrg(c, state, org => Results.Ok(new
         {

@@ -18,12 +18,14 @@ namespace CloudApi
             builder.Services.Configure<StandInSettings>(builder.Configuration.GetSection("StandIn"));
             builder.Services.AddSingleton<SignInProvider>();
             builder.Services.AddSingleton<FleetState>();
+            builder.Services.AddSingleton<BillingState>();
             var app = builder.Build();
             // Each area of the API maps its endpoints here.
             app.MapAuth();
             app.MapAi();
             app.MapFleet();
             app.MapBilling();
+            app.MapLicense();
             return app;
         }
     }

@@ -54,6 +54,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<ETDucky.Core.Services.QueryEngine>();
         builder.Services.AddSingleton<CloudChatService>();
         builder.Services.AddSingleton<FleetApiService>();
+        builder.Services.AddSingleton<AIProviderService>();
 
         return builder.Build();
     }

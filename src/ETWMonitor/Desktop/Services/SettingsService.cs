@@ -14,6 +14,9 @@ public class SettingsService
 
     public string GetSettingsPath() => _settingsPath;
 
+    /// <summary>Raised after each save with what was saved (the layout's theme follows it).</summary>
+    public event Action<AppSettings>? SettingsSaved;
+
     /// <summary>
     /// Read from disk on every call, so each caller gets its own copy of the saved state.
     /// </summary>
@@ -34,6 +37,7 @@ public class SettingsService
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
         await File.WriteAllTextAsync(_settingsPath, JsonSerializer.Serialize(settings, JsonOptions));
+        SettingsSaved?.Invoke(settings);
     }
 }
 
