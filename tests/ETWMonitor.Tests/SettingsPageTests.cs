@@ -16,7 +16,7 @@ public class SettingsPageTests
         await page.ClickAsync("button:has-text('Connect')");
         await page.WaitForSelectorAsync("text=Please enter a license key");
 
-        await page.FillAsync("input >> nth=0", "ETD-1234-5678");
+        await page.FillAsync(".mud-input-control:has-text('License Key') input", "ETD-1234-5678");
         await page.ClickAsync("button:has-text('Connect')");
         await page.WaitForSelectorAsync("text=Invalid license key");
         Assert.DoesNotContain("Connected", await page.InnerTextAsync("body"));
