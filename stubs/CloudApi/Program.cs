@@ -26,6 +26,7 @@ namespace CloudApi
             app.MapFleet();
             app.MapBilling();
             app.MapLicense();
+            app.MapDesktop();
             return app;
         }
     }
