@@ -26,6 +26,8 @@ namespace CloudApi
             app.MapFleet();
             app.MapBilling();
             app.MapLicense();
+            app.MapLive();
+            app.MapTroubleshooting();
             app.MapDesktop();
             return app;
         }
