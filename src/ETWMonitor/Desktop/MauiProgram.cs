@@ -57,6 +57,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<ETDucky.Core.Services.QueryEngine>();
         builder.Services.AddSingleton<CloudChatService>();
         builder.Services.AddSingleton<FleetApiService>();
+        builder.Services.AddSingleton<AIProviderService>();
         // Dynamic-ETW investigations and remediation scripts; their AI is the cloud's chat.
         builder.Services.AddSingleton<IProfileSelector, CloudProfileSelector>();
         builder.Services.AddSingleton<IAiInvestigationPlanner, CloudInvestigationPlanner>();
