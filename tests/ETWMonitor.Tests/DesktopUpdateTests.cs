@@ -26,6 +26,13 @@ public class DesktopUpdateTests
 
     private static string Installer(AppProcess app) => Path.Combine(app.DataHome, "tmp", "JalnoLia_Setup.exe");
 
+    /// <summary>A refused installer is deleted just after the refusal is logged.</summary>
+    private static async Task AssertDeletedAsync(AppProcess app)
+    {
+        for (var i = 0; i < 50 && File.Exists(Installer(app)); i++) await Task.Delay(100);
+        Assert.False(File.Exists(Installer(app)));
+    }
+
     [Fact]
     public async Task NewerAutoUpdateRelease_IsDownloadedHashChecked_AndARefusedStartLeavesTheProgramRunning()
     {
@@ -72,7 +79,7 @@ public class DesktopUpdateTests
         await using var __ = app;
 
         await WaitForLogAsync(app, "hash mismatch");
-        Assert.False(File.Exists(Installer(app)));
+        await AssertDeletedAsync(app);
         Assert.DoesNotContain("installer launch", app.Output);
     }
 
@@ -84,7 +91,7 @@ public class DesktopUpdateTests
         await using var __ = app;
 
         await WaitForLogAsync(app, "signature invalid or missing");
-        Assert.False(File.Exists(Installer(app)));
+        await AssertDeletedAsync(app);
         Assert.DoesNotContain("installer launch", app.Output);
     }
 }
