@@ -17,6 +17,8 @@ public sealed class SignedInFleet : IAsyncLifetime
         try
         {
             await SignIn.SignInAsync(App);
+            // Once the fleet shows, the organisation is chosen: no later change reloads the tests' pages under their clicks.
+            await (await App.OpenAsync("/fleet")).WaitForSelectorAsync("td >> text=standin-web-01");
         }
         catch
         {
