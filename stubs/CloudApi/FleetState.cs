@@ -218,6 +218,9 @@ public class FleetSession
 
     /// <summary>What /api/events/stream sends for the session.</summary>
     public EventFeed Feed { get; } = new();
+
+    /// <summary>The agent's screen a remote-desktop session shows, once its channel opened (RemoteDesktopEndpoints.cs).</summary>
+    public RemoteScreen? Screen { get; set; }
 }
 
 /// <summary>A troubleshooting run on one agent (TroubleshootingEndpoints.cs runs it).</summary>

@@ -27,6 +27,7 @@ namespace CloudApi
             app.MapLive();
             app.MapTroubleshooting();
             app.MapDesktop();
+            app.MapRemoteDesktop();
             return app;
         }
     }

@@ -221,7 +221,7 @@ namespace EtwMonitor.Desktop.Components.Pages.Fleet
                 builder.OpenComponent<MudPaper>(109);
                 // The panel has a fixed width and does not shrink, so the canvas column absorbs
                 // all width changes.
-                builder.AddComponentParameter(110, "Style", "width: 360px; flex-shrink: 0; background: var(--mud-palette-surface); border: 1px solid var(--mud-palette-lines-default); border-radius: 12px; padding: 1rem 1.1rem; display: flex; flex-direction: column; gap: 0.75rem; min-height: 500px;");
+                builder.AddComponentParameter(110, "Style", "width: 360px; flex-shrink: 0; background: var(--mud-palette-surface); border: 1px solid var(--mud-palette-lines-default); border-radius: 12px; padding: 1rem 1.1rem; display: flex; flex-direction: column; gap: 0.75rem; min-height: 500px; max-height: 75vh;");
                 builder.AddAttribute(111, "ChildContent", (RenderFragment)(chat =>
                 {
                     chat.OpenElement(112, "div");
