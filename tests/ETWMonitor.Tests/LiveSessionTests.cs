@@ -13,7 +13,19 @@ public sealed class SignedInFleet : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Cloud = await CloudStandIn.StartAsync();
-        App = await SignIn.StartSignedInAsync(Cloud);
+        App = await SignIn.StartAsync(Cloud);
+        try
+        {
+            await SignIn.SignInAsync(App);
+            // Once the fleet shows, the organisation is chosen: no later change reloads the tests' pages under their clicks.
+            await (await App.OpenAsync("/fleet")).WaitForSelectorAsync("td >> text=standin-web-01");
+        }
+        catch
+        {
+            // A failed fixture is not disposed: stop the program here.
+            await DisposeAsync();
+            throw;
+        }
     }
 
     public async Task DisposeAsync()
