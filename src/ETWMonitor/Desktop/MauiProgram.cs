@@ -39,6 +39,10 @@ public static class MauiProgram
         builder.Services.AddSingleton<EnhancedAnalysisService>();
         builder.Services.AddSingleton<ETDucky.Core.Services.QueryEngine>();
         builder.Services.AddSingleton<CloudChatService>();
+        builder.Services.AddSingleton<AIAnalysisService>();
+        builder.Services.AddSingleton<DiagnosticsService>();
+        builder.Services.AddSingleton<ILocalAnalysisService, LocalAnalysisService>();
+        builder.Services.AddSingleton<HybridAnalysisService>();
 
         return builder.Build();
     }
