@@ -1,0 +1,85 @@
+using ETWMonitor.Services;
+using EtwMonitor.Desktop;
+using EtwMonitor.Desktop.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ETWMonitor.Tests;
+
+/// <summary>
+/// The AI insights in the program's own composition: the diagnostics, the insights they give, and
+/// the hybrid event analysis that answers from this machine when the cloud is not licensed.
+/// </summary>
+public class InsightsTests
+{
+    private static IServiceProvider Program() => MauiProgram.CreateMauiApp().Services;
+
+    private static void Fill(string path, long bytes)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var file = File.Create(path);
+        file.SetLength(bytes);
+    }
+
+    [Fact]
+    public async Task LargeFileScan_ListsTheLargeFilesOfTheTree_LargestFirst_AndAMissingFolderEndsInNotFound()
+    {
+        var services = Program();
+        var diagnostics = services.GetRequiredService<DiagnosticsService>();
+        var ai = services.GetRequiredService<AIAnalysisService>();
+        var folder = Directory.CreateTempSubdirectory("large-files-").FullName;
+        const long MB = 1024 * 1024;
+        Fill(Path.Combine(folder, "backup.vhd"), 150 * MB);
+        Fill(Path.Combine(folder, "deep", "er", "video.mp4"), 300 * MB);
+        Fill(Path.Combine(folder, ".cache", "blob.bin"), 100 * MB);
+        Fill(Path.Combine(folder, "almost.log"), 100 * MB - 1);
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "small");
+
+        var result = await diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, folder);
+        await ai.AnalyzeDiagnosticResultAsync("Scan for large files", result);
+        var missing = await diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, @"C:\");
+
+        Assert.True(result.Success);
+        Assert.Equal($"3 large files in {folder} (550 MB)", result.Summary);
+        var lines = result.Details.Split('\n');
+        Assert.Equal("Scanned 5 files; 3 of at least 100 MB.", lines[0]);
+        Assert.EndsWith(Path.Combine(folder, "deep", "er", "video.mp4"), lines[1]);
+        Assert.EndsWith(Path.Combine(folder, "backup.vhd"), lines[2]);
+        Assert.EndsWith(Path.Combine(folder, ".cache", "blob.bin"), lines[3]);
+        Assert.Equal(4, lines.Length);
+        Assert.Equal(InsightSeverity.Medium, result.Severity);
+
+        var insight = Assert.Single(ai.RecentInsights);
+        Assert.Equal(result.Summary, insight.Title);
+        Assert.Contains("video.mp4", insight.Analysis);
+        Assert.Equal(InsightSeverity.Medium, insight.Severity);
+
+        Assert.False(missing.Success);
+        Assert.Equal(@"Folder not found: C:\", missing.Summary);
+        Assert.Equal(InsightSeverity.Low, missing.Severity);
+    }
+
+    [Fact]
+    public async Task HybridAnalysis_WithoutAValidatedLicence_AnswersFromTheLocalCorrelation()
+    {
+        var hybrid = Program().GetRequiredService<HybridAnalysisService>();
+
+        var usesCloud = await hybrid.InitializeAsync();
+        var error = await hybrid.AnalyzeEventAsync(new EventAnalysisRequest
+        {
+            ProviderName = "Microsoft-Windows-Kernel-File", EventId = 12, EventName = "Create", Level = 2, Context = @"C:\Data\report.xlsx",
+        });
+        var info = await hybrid.AnalyzeEventAsync(new EventAnalysisRequest
+        {
+            ProviderName = "Microsoft-Windows-Kernel-Process", EventId = 1, EventName = "ProcessStart", Level = 4,
+        });
+
+        Assert.False(usesCloud);
+        Assert.False(hybrid.IsUsingCloud);
+        Assert.Equal("Error", error.Severity);
+        Assert.StartsWith("`unknown` failed 1 time on `Create (event 12)` (Create (event 12): ERROR x1).", error.Analysis);
+        Assert.False(error.FromCache);
+        Assert.Equal("Information", info.Severity);
+        Assert.StartsWith("Microsoft-Windows-Kernel-Process logged ProcessStart (event 1) at level Information; no event", info.Analysis);
+        Assert.Contains("Capture again to see: A failed operation: no captured event reported an error", info.Recommendations);
+    }
+}
