@@ -1,5 +1,5 @@
 using ETWMonitor.Services;
-using EtwMonitor.Desktop;
+using ETWMonitor.Tests.Support;
 using EtwMonitor.Desktop.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -7,11 +7,15 @@ namespace ETWMonitor.Tests;
 
 /// <summary>
 /// The AI insights in the program's own composition: the diagnostics, the insights they give, and
-/// the hybrid event analysis that answers from this machine when the cloud is not licensed.
+/// the hybrid event analysis that answers from this machine when the cloud is not licensed. The
+/// program runs in the test process (shared with the sign-in tests, hence their collection).
 /// </summary>
+[Collection("SignIn")]
 public class InsightsTests
 {
-    private static IServiceProvider Program() => MauiProgram.CreateMauiApp().Services;
+    private readonly InProcessProgram _program;
+
+    public InsightsTests(InProcessProgram program) => _program = program;
 
     private static void Fill(string path, long bytes)
     {
@@ -23,9 +27,8 @@ public class InsightsTests
     [Fact]
     public async Task LargeFileScan_ListsTheLargeFilesOfTheTree_LargestFirst_AndAMissingFolderEndsInNotFound()
     {
-        var services = Program();
-        var diagnostics = services.GetRequiredService<DiagnosticsService>();
-        var ai = services.GetRequiredService<AIAnalysisService>();
+        var diagnostics = _program.Services.GetRequiredService<DiagnosticsService>();
+        var ai = _program.Services.GetRequiredService<AIAnalysisService>();
         var folder = Directory.CreateTempSubdirectory("large-files-").FullName;
         const long MB = 1024 * 1024;
         Fill(Path.Combine(folder, "backup.vhd"), 150 * MB);
@@ -48,7 +51,7 @@ public class InsightsTests
         Assert.Equal(4, lines.Length);
         Assert.Equal(InsightSeverity.Medium, result.Severity);
 
-        var insight = Assert.Single(ai.RecentInsights);
+        var insight = ai.RecentInsights.Last();
         Assert.Equal(result.Summary, insight.Title);
         Assert.Contains("video.mp4", insight.Analysis);
         Assert.Equal(InsightSeverity.Medium, insight.Severity);
@@ -59,15 +62,17 @@ public class InsightsTests
     }
 
     [Fact]
-    public async Task HybridAnalysis_WithoutAValidatedLicence_AnswersFromTheLocalCorrelation()
+    public async Task HybridAnalysis_WithoutAValidatedLicence_AnswersFromTheLocalCorrelation_SignedOutAndSignedIn()
     {
-        var hybrid = Program().GetRequiredService<HybridAnalysisService>();
-
-        var usesCloud = await hybrid.InitializeAsync();
-        var error = await hybrid.AnalyzeEventAsync(new EventAnalysisRequest
+        var hybrid = _program.Services.GetRequiredService<HybridAnalysisService>();
+        var auth = _program.Services.GetRequiredService<AuthenticationService>();
+        var request = new EventAnalysisRequest
         {
             ProviderName = "Microsoft-Windows-Kernel-File", EventId = 12, EventName = "Create", Level = 2, Context = @"C:\Data\report.xlsx",
-        });
+        };
+
+        var usesCloud = await hybrid.InitializeAsync();
+        var error = await hybrid.AnalyzeEventAsync(request);
         var info = await hybrid.AnalyzeEventAsync(new EventAnalysisRequest
         {
             ProviderName = "Microsoft-Windows-Kernel-Process", EventId = 1, EventName = "ProcessStart", Level = 4,
@@ -81,5 +86,18 @@ public class InsightsTests
         Assert.Equal("Information", info.Severity);
         Assert.StartsWith("Microsoft-Windows-Kernel-Process logged ProcessStart (event 1) at level Information; no event", info.Analysis);
         Assert.Contains("Capture again to see: A failed operation: no captured event reported an error", info.Recommendations);
+
+        // Signed in, the licence is asked for and refused: still the local analysis.
+        Assert.True(await auth.LoginAsync());
+        try
+        {
+            Assert.False(await hybrid.InitializeAsync());
+            Assert.Equal(error.Analysis, (await hybrid.AnalyzeEventAsync(request)).Analysis);
+        }
+        finally
+        {
+            await auth.LogoutAsync();
+            await Microsoft.Maui.Controls.Application.Current!.Windows[0].Page!.Navigation.PopToRootAsync();
+        }
     }
 }
