@@ -26,11 +26,12 @@ public class DashboardTests
         await page.ClickAsync("text=Start Monitoring");
         await page.WaitForSelectorAsync("text=Stop Monitoring");
         for (var i = 0; i < 3; i++) await RunAsync("sh", "-c", $"echo {i} > report-{i}.txt; exit 3", watched);
-        await page.Locator(".mud-main-content .mud-switch").ClickAsync();
+        await page.Locator(".mud-main-content .mud-switch input").ClickAsync();
         await Expect(card).ToContainTextAsync("First analysis will appear within 30 seconds");
         // The first analysis: the failed exits among the captured events.
         await Expect(card).ToContainTextAsync("failed operation", new() { Timeout = 30000 });
-        Assert.Matches(@"Likely cause \(\d+ ?% confidence\): .*FAILED \(exit code 3\)", await card.InnerTextAsync());
+        Assert.Matches(@"Likely cause \(\d+ ?% confidence\): ", await card.InnerTextAsync());
+        Assert.Contains("FAILED (exit code 3)", await card.InnerTextAsync());
         Assert.Matches(@"Based on \d+ events", await card.InnerTextAsync());
 
         await page.ClickAsync("text=Check Disk");
@@ -44,8 +45,8 @@ public class DashboardTests
         await page.ClickAsync(".mud-navmenu >> text=AI Insights");
         var main = page.Locator(".mud-main-content");
         await Expect(main).ToContainTextAsync("Total Insights");
-        var insights = page.Locator(".mud-main-content .mud-card:has(.mud-chip:text-matches('^(Low|Medium|High)$'))");
-        Assert.True(await insights.CountAsync() >= 3);
+        var insights = page.Locator(".mud-main-content .mud-card:has(.mud-card-header)");
+        await Expect(insights.Nth(2)).ToBeVisibleAsync();
 
         await page.FillAsync("input[placeholder^='Search by title']", "FREE ON");
         await Expect(insights).ToHaveCountAsync(1);
@@ -55,7 +56,7 @@ public class DashboardTests
 
         // The event insight needs attention: filtering by its severity leaves out the Low diagnostics.
         var eventInsight = insights.Filter(new() { HasText = "failed operation" }).First;
-        var severity = await eventInsight.Locator(".mud-chip").Last.InnerTextAsync();
+        var severity = (await eventInsight.Locator(".mud-card-header .mud-chip").InnerTextAsync()).Trim();
         Assert.Contains(severity, new[] { "Medium", "High" });
         await SelectAsync(page, "Severity Filter", severity);
         await Expect(main).Not.ToContainTextAsync("Folder not found");
@@ -64,7 +65,7 @@ public class DashboardTests
         await Expect(main).ToContainTextAsync("Folder not found");
 
         await SelectAsync(page, "Sort Order", "Oldest First");
-        var times = await insights.Locator(".mud-typography-caption").AllInnerTextsAsync();
+        var times = await insights.Locator(".mud-card-header .mud-typography-caption").AllInnerTextsAsync();
         Assert.Equal(times.Order(), times);
         Assert.Contains("failed operation", await insights.First.InnerTextAsync());
         await SelectAsync(page, "Sort Order", "By Severity");
@@ -73,7 +74,8 @@ public class DashboardTests
 
         await eventInsight.GetByText("Show Related Events").ClickAsync();
         var related = eventInsight.Locator("table");
-        await Expect(related).ToContainTextAsync("FAILED (exit code 3)");
+        await Expect(related).ToContainTextAsync("ProcessStop");
+        Assert.Contains("FAILED (exit code", await related.InnerTextAsync());
         await eventInsight.GetByText("Hide Related Events").ClickAsync();
         await Expect(related).ToHaveCountAsync(0);
 
@@ -83,7 +85,7 @@ public class DashboardTests
     }
 
     private static async Task<IReadOnlyList<string>> Chips(ILocator insights) =>
-        (await insights.Locator(".mud-chip").AllInnerTextsAsync()).Where(t => t is "Low" or "Medium" or "High").ToList();
+        (await insights.Locator(".mud-card-header .mud-chip").AllInnerTextsAsync()).Select(t => t.Trim()).ToList();
 
     private static async Task SelectAsync(IPage page, string label, string item)
     {

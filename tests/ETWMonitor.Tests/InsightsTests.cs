@@ -100,4 +100,44 @@ public class InsightsTests
             await Microsoft.Maui.Controls.Application.Current!.Windows[0].Page!.Navigation.PopToRootAsync();
         }
     }
+
+    [Fact]
+    public async Task EventAnalysis_OfTheCapturedEvents_AddsTheCloudAIsAnswerOnlyWhenSignedIn()
+    {
+        var ai = _program.Services.GetRequiredService<AIAnalysisService>();
+        var monitor = _program.Services.GetRequiredService<MonitorStateService>();
+        var auth = _program.Services.GetRequiredService<AuthenticationService>();
+        Environment.SetEnvironmentVariable("ETW_WATCHED_FOLDER", Directory.CreateTempSubdirectory("etw-watched-").FullName);
+
+        Assert.Null(await ai.AnalyzeCurrentEventsAsync());
+        await monitor.StartMonitoringAsync();
+        try
+        {
+            using (var failing = System.Diagnostics.Process.Start("sh", "-c \"exit 4\"")) await failing.WaitForExitAsync();
+            for (var i = 0; i < 50 && !monitor.GetCapturedEvents().Any(e => e.Result == "FAILED (exit code 4)"); i++) await Task.Delay(100);
+
+            var local = await ai.AnalyzeCurrentEventsAsync();
+            Assert.True(await auth.LoginAsync());
+            AIInsight? signedIn;
+            try { signedIn = await ai.AnalyzeCurrentEventsAsync(); }
+            finally
+            {
+                await auth.LogoutAsync();
+                await Microsoft.Maui.Controls.Application.Current!.Windows[0].Page!.Navigation.PopToRootAsync();
+            }
+
+            Assert.Contains("failed operation", local!.Title);
+            Assert.NotEqual(InsightSeverity.Low, local.Severity);
+            Assert.Contains(local.RelatedEvents, e => e.Result == "FAILED (exit code 4)");
+            Assert.All(local.RelatedEvents, e => Assert.StartsWith("FAILED", e.Result));
+            Assert.DoesNotContain("Cloud AI:", local.Analysis);
+            Assert.Contains("Cloud AI:", signedIn!.Analysis);
+            Assert.Contains("stands in for the language model", signedIn.Analysis);
+            Assert.Contains("**Question:** What happened on this system while it was monitored?", signedIn.Analysis);
+        }
+        finally
+        {
+            await monitor.StopMonitoringAsync();
+        }
+    }
 }
