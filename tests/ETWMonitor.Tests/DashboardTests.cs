@@ -81,6 +81,7 @@ public class DashboardTests
 
         await page.ClickAsync("text=Back to Dashboard");
         await page.WaitForURLAsync(new Uri(app.Address, "/").AbsoluteUri);
+        await Expect(main).Not.ToContainTextAsync("AI Insights History");
         await Expect(card).ToContainTextAsync("GB free on /");
     }
 

@@ -104,8 +104,9 @@ public class InsightsTests
     [Fact]
     public async Task EventAnalysis_OfTheCapturedEvents_AddsTheCloudAIsAnswerOnlyWhenSignedIn()
     {
-        var ai = _program.Services.GetRequiredService<AIAnalysisService>();
-        var monitor = _program.Services.GetRequiredService<MonitorStateService>();
+        // A capture of its own, so that the program's shared one stays empty for the other tests.
+        var monitor = ActivatorUtilities.CreateInstance<MonitorStateService>(_program.Services);
+        var ai = ActivatorUtilities.CreateInstance<AIAnalysisService>(_program.Services, monitor);
         var auth = _program.Services.GetRequiredService<AuthenticationService>();
         Environment.SetEnvironmentVariable("ETW_WATCHED_FOLDER", Directory.CreateTempSubdirectory("etw-watched-").FullName);
 
