@@ -58,6 +58,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<ILocalAnalysisService, LocalAnalysisService>();
         builder.Services.AddSingleton<HybridAnalysisService>();
         builder.Services.AddSingleton<FleetApiService>();
+        builder.Services.AddSingleton<AIProviderService>();
 
         return builder.Build();
     }
