@@ -29,6 +29,7 @@ namespace CloudApi
             app.MapLive();
             app.MapTroubleshooting();
             app.MapDesktop();
+            app.MapRemoteDesktop();
             return app;
         }
     }
