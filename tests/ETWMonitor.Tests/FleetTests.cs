@@ -42,12 +42,22 @@ public class FleetTests
             }
         }
 
-        /// <summary>Opens a fleet page from the menu and waits for a text of its data.</summary>
+        private static readonly Dictionary<string, string> Titles = new()
+        {
+            ["Overview"] = "Fleet Dashboard", ["Agents"] = "Agents", ["Alerts"] = "Alerting", ["Tickets"] = "Tickets",
+            ["Tokens"] = "Token Deployment", ["Subscriptions"] = "Subscriptions",
+        };
+
+        /// <summary>Opens a fleet page from the menu and waits for its title and a text of its data.</summary>
         public async Task MenuAsync(string item, string shows)
         {
             await Page.ClickAsync($".mud-nav-link-text:text-is('{item}')");
+            await Expect(Main.Locator("h4").First).ToHaveTextAsync(Titles[item]);
             await Expect(Main).ToContainTextAsync(shows);
         }
+
+        /// <summary>Waits until the page shown is no longer the one holding this text (the address changes first).</summary>
+        public Task LeftAsync(string text) => Expect(Main).Not.ToContainTextAsync(text);
 
         public async Task ReloadAsync(string shows)
         {
@@ -78,6 +88,7 @@ public class FleetTests
 
         await s.Row("standin-web-01").Locator("button").Nth(0).ClickAsync();
         await s.Page.WaitForURLAsync($"**/fleet/live-session/*?agentId={web.AgentId}");
+        await s.LeftAsync("Agent Overview");
         var live = Assert.Single(s.Fleet().Sessions);
         Assert.Equal(("live", web.AgentId), (live.Kind, Assert.Single(live.AgentIds)));
         Assert.EndsWith($"/fleet/live-session/{live.SessionId}?agentId={web.AgentId}", s.Page.Url);
@@ -85,6 +96,7 @@ public class FleetTests
         await s.MenuAsync("Overview", "standin-web-01");
         await s.Row("standin-db-01").Locator("button").Nth(1).ClickAsync();
         await s.Page.WaitForURLAsync("**/fleet/remote-desktop/*");
+        await s.LeftAsync("Agent Overview");
         var remote = s.Fleet().Sessions.Last();
         Assert.Equal(("remote-desktop", db.AgentId), (remote.Kind, Assert.Single(remote.AgentIds)));
         Assert.EndsWith($"/fleet/remote-desktop/{remote.SessionId}", s.Page.Url);
@@ -94,6 +106,7 @@ public class FleetTests
         await s.Row("standin-db-01").Locator("button").Nth(3).ClickAsync();
         await s.Page.ClickAsync("button:has-text('Multi-Agent Session (2)')");
         await s.Page.WaitForURLAsync("**/fleet/multi-session/*");
+        await s.LeftAsync("Agent Overview");
         var multi = s.Fleet().Sessions.Last();
         Assert.Equal("multi", multi.Kind);
         Assert.Equal(new[] { db.AgentId, web.AgentId }.Order(), multi.AgentIds.Order());
@@ -145,7 +158,7 @@ public class FleetTests
         await s.Row("Low disk space").Locator("button").ClickAsync();
         await Expect(s.Row("Low disk space")).ToHaveCountAsync(0);
         await s.Page.Locator(".mud-tab", new() { HasText = "Channels" }).ClickAsync();
-        await alerts.Locator(".mud-paper", new() { HasText = "On-call webhook" }).Locator("button").ClickAsync();
+        await alerts.Locator(".mud-grid-item", new() { HasText = "On-call webhook" }).Locator("button").ClickAsync();
         await Expect(alerts).Not.ToContainTextAsync("On-call webhook");
 
         var fleet = s.Fleet();
