@@ -24,9 +24,9 @@ public class FleetState
         return org == null ? null : _orgs.GetOrAdd(orgId, _ => FleetOrg.Seed(org.Slug ?? org.Id));
     }
 
-    /// <summary>A token of any organisation the stand-in holds (installer downloads name no organisation).</summary>
     public IEnumerable<FleetOrg> Orgs => _orgs.Values;
 
+    /// <summary>A token of any organisation the stand-in holds (installer downloads name no organisation).</summary>
     public FleetToken? FindToken(int id) =>
         _orgs.Values.SelectMany(o => { lock (o) return o.Tokens.ToList(); }).FirstOrDefault(t => t.Id == id);
 
