@@ -284,7 +284,7 @@ public class FleetSignedOutTests
         })
         {
             await page.ClickAsync($".mud-nav-link-text:text-is('{item}')");
-            await Expect(page.Locator(".mud-main-content .mud-alert")).ToHaveTextAsync(text);
+            await Expect(page.Locator(".mud-main-content .mud-alert", new() { HasText = text })).ToBeVisibleAsync();
         }
         await Expect(page.Locator(".mud-main-content")).Not.ToContainTextAsync("Create Token");
     }
