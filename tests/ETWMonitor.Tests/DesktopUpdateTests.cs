@@ -17,21 +17,16 @@ public class DesktopUpdateTests
         return (await AppProcess.StartAsync(dataHome: dataHome, cloud: cloud.Address), cloud);
     }
 
-    private static async Task<string> WaitForLogAsync(AppProcess app, string text)
+    private static async Task WaitForLogAsync(AppProcess app, string text)
     {
         for (var i = 0; i < 300 && !app.Output.Contains(text); i++) await Task.Delay(100);
         Assert.Contains(text, app.Output);
-        return app.Output;
     }
 
     private static string Installer(AppProcess app) => Path.Combine(app.DataHome, "tmp", "JalnoLia_Setup.exe");
 
     /// <summary>A refused installer is deleted just after the refusal is logged.</summary>
-    private static async Task AssertDeletedAsync(AppProcess app)
-    {
-        for (var i = 0; i < 50 && File.Exists(Installer(app)); i++) await Task.Delay(100);
-        Assert.False(File.Exists(Installer(app)));
-    }
+    private static Task AssertDeletedAsync(AppProcess app) => Wait.Until(() => !File.Exists(Installer(app)), tries: 50);
 
     [Fact]
     public async Task NewerAutoUpdateRelease_IsDownloadedHashChecked_AndARefusedStartLeavesTheProgramRunning()

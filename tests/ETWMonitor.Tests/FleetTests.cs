@@ -248,9 +248,8 @@ public class FleetTests
         await Expect(s.Main).ToContainTextAsync("7 days");
 
         await s.Page.ClickAsync("button:has-text('Manage Plan')");
-        var log = Path.Combine(s.App.DataHome, "xdg-open.log");
-        for (var i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("/billing/portal")); i++) await Task.Delay(100);
-        var portal = File.ReadAllLines(log).Last();
+        await LicenceTests.LogShows(s.App, "xdg-open", "/billing/portal");
+        var portal = File.ReadAllLines(Path.Combine(s.App.DataHome, "xdg-open.log")).Last();
         Assert.StartsWith(new Uri(s.Cloud.Address, "/billing/portal").AbsoluteUri, portal);
         Assert.Contains("no payment is taken", await s.Cloud.Client().GetStringAsync(portal));
     }

@@ -115,7 +115,7 @@ public class InsightsTests
         try
         {
             using (var failing = System.Diagnostics.Process.Start("sh", "-c \"exit 4\"")) await failing.WaitForExitAsync();
-            for (var i = 0; i < 50 && !monitor.GetCapturedEvents().Any(e => e.Result == "FAILED (exit code 4)"); i++) await Task.Delay(100);
+            await Wait.Until(() => monitor.GetCapturedEvents().Any(e => e.Result == "FAILED (exit code 4)"), tries: 50);
 
             var local = await ai.AnalyzeCurrentEventsAsync();
             Assert.True(await auth.LoginAsync());

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using ETWMonitor.Tests.Support;
+using static ETWMonitor.Tests.Support.Wait;
 using Microsoft.Playwright;
 
 namespace ETWMonitor.Tests;
@@ -197,13 +198,5 @@ public class LiveSessionTests : IClassFixture<SignedInFleet>
         private readonly List<string> _lines = new();
         public void Add(string line) { lock (_lines) _lines.Add(line); }
         public bool Contains(string line) { lock (_lines) return _lines.Contains(line); }
-    }
-
-    private static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
-
-    private static async Task Until(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 200 && !await condition(); i++) await Task.Delay(100);
-        Assert.True(await condition());
     }
 }

@@ -56,11 +56,11 @@ public class MonitoringTests
         await UntilEveryRowAsync(page, 2, type => type == "FileSystem");
         await page.ClickAsync("th >> text=PID");
         // Newest first, the page held the shell's bulk writes; by PID, the later mv and rm lead.
-        await WaitUntilAsync(async () =>
+        await Wait.Until(async () =>
         {
             var pids = (await page.Locator("tbody tr td:nth-child(4)").AllInnerTextsAsync()).Select(int.Parse).ToList();
             return pids.Count > 0 && pids[0] > shellPid && pids.SequenceEqual(pids.OrderByDescending(p => p));
-        });
+        }, tries: 100);
         await page.GetByLabel("Go to page").FillAsync("2");
         await page.ClickAsync("button:has-text('Go')");
         await Expect(page.Locator(".mud-main-content")).ToContainTextAsync("Page 2 of", Soon);
@@ -116,7 +116,7 @@ public class MonitoringTests
 
         await netToggle.ClickAsync();
         var settings = Path.Combine(app.DataHome, "ETWMonitor", "settings.json");
-        await WaitUntilAsync(() => Task.FromResult(File.Exists(settings) && File.ReadAllText(settings).Contains("\"EnableNetwork\": false")));
+        await Wait.Until(() => File.Exists(settings) && File.ReadAllText(settings).Contains("\"EnableNetwork\": false"), tries: 100);
         Assert.Contains("\"EnableFileSystem\": true", File.ReadAllText(settings));
 
         await StartMonitoringAsync(page);
@@ -182,11 +182,5 @@ public class MonitoringTests
             await Task.Delay(100);
         }
         Assert.Fail($"Rows still show: {string.Join(", ", cells.Distinct().Take(10))}");
-    }
-
-    private static async Task WaitUntilAsync(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 100 && !await condition(); i++) await Task.Delay(100);
-        Assert.True(await condition());
     }
 }

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using CloudApi;
 using ETWMonitor.Tests.Support;
+using static ETWMonitor.Tests.Support.Wait;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Playwright;
 
@@ -130,10 +131,4 @@ public class RemoteDesktopTests : IClassFixture<SignedInFleet>
     private static Task<int> BlackPixelsAsync(IPage page, int x, int y, int w, int h) =>
         page.EvaluateAsync<int>($@"() => {{ const d = document.getElementById('remote-desktop-canvas').getContext('2d').getImageData({x}, {y}, {w}, {h}).data;
             let n = 0; for (let i = 0; i < d.length; i += 4) if (d[i] + d[i + 1] + d[i + 2] === 0) n++; return n; }}");
-
-    private static async Task Until(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 200 && !await condition(); i++) await Task.Delay(100);
-        Assert.True(await condition());
-    }
 }

@@ -1,4 +1,5 @@
 using ETWMonitor.Tests.Support;
+using static ETWMonitor.Tests.Support.Wait;
 using Microsoft.Playwright;
 
 namespace ETWMonitor.Tests;
@@ -72,7 +73,7 @@ public class SettingsPageTests
 
             var light = await Background(page);
             await page.ClickAsync("label:has-text('Dark Mode')");
-            await Until(async () => await Background(page) != light);
+            await Until(async () => await Background(page) != light, tries: 100);
 
             await page.ClickAsync("text=Open Settings Folder");
             await LicenceTests.LogShows(app, "explorer", Path.GetDirectoryName(SettingsFile(dataHome)) + "\n");
@@ -92,12 +93,6 @@ public class SettingsPageTests
 
     private static Task<string> Background(IPage page) =>
         page.EvaluateAsync<string>("getComputedStyle(document.body).backgroundColor");
-
-    private static async Task Until(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 100 && !await condition(); i++) await Task.Delay(100);
-        Assert.True(await condition());
-    }
 
     private static string SettingsFile(string dataHome) => Path.Combine(dataHome, "ETWMonitor", "settings.json");
 

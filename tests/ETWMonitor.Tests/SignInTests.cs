@@ -1,5 +1,6 @@
 using ETWMonitor.Services;
 using ETWMonitor.Tests.Support;
+using static ETWMonitor.Tests.Support.Wait;
 using ETWMonitor_Desktop.Pages;
 using ETWMonitor_Desktop.Services;
 using EtwMonitor.Desktop.Services;
@@ -91,7 +92,7 @@ public class SignInTests
 
         Assert.True(await auth.LoginAsync());
 
-        await Until(() => orgs.HasActiveOrg);
+        await Until(() => orgs.HasActiveOrg, tries: 100);
         Assert.Equal("org_second", orgs.ActiveOrg!.Id);
         Assert.Equal(2, orgs.Orgs.Count);
         await auth.LogoutAsync();
@@ -109,12 +110,12 @@ public class SignInTests
 
         var picker = Assert.IsType<SubdomainPickerPage>(shell.CurrentPage);
         var vm = (SubdomainPickerViewModel)picker.BindingContext;
-        await Until(() => vm.FilteredSubdomains.Count > 0);
+        await Until(() => vm.FilteredSubdomains.Count > 0, tries: 100);
         Assert.Equal(new[] { "standin", "second" }, vm.FilteredSubdomains.Select(s => s.Slug));
         vm.SearchCommand.Execute("SEC");
         var second = Assert.Single(vm.FilteredSubdomains);
         vm.SelectSubdomainCommand.Execute(second);
-        await Until(() => shell.CurrentPage is not SubdomainPickerPage);
+        await Until(() => shell.CurrentPage is not SubdomainPickerPage, tries: 100);
         Assert.Null(vm.ErrorMessage);
         Assert.Equal("second", context.CurrentSlug);
 
@@ -128,10 +129,4 @@ public class SignInTests
     }
 
     private static string Stored(string dataHome, string name) => Path.Combine(dataHome, "ET_Ducky", "Data", name + ".json");
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
 }
