@@ -10,7 +10,9 @@ WEBVIEW_PORT="${WEBVIEW_PORT:-5080}"
 CLOUD_PORT="${CLOUD_PORT:-5090}"
 CLOUD_URL="http://127.0.0.1:${CLOUD_PORT}"
 
-dotnet build ETWMonitor.slnx -nologo -v q
+# The two programs it starts (the solution's test project is not needed here).
+dotnet build src/ETWMonitor/ETWMonitor.csproj -nologo -v q
+dotnet build stubs/CloudApi/CloudApi.csproj -nologo -v q
 # The powershell.exe stand-in (stubs/bin) runs PowerShell 7.6.10, the served .NET tool.
 [ -x "$HOME/.dotnet/tools/pwsh" ] || dotnet tool install -g PowerShell --version 7.6.10 >/dev/null
 export PATH="$PWD/stubs/bin:$PATH"

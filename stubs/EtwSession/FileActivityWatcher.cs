@@ -9,12 +9,10 @@ namespace ETDucky.Core.Capture;
 
 internal sealed class FileActivityWatcher : IDisposable
 {
-    private const uint FanNonBlock = 0x2, FanReportDfidName = 0x400 | 0x800;
-    private const uint FanMarkAdd = 0x1;
+    private const uint FanReportDfidName = 0x400 | 0x800;
     private const ulong FanAccess = 0x1, FanModify = 0x2, FanCreate = 0x100, FanDelete = 0x200, FanRename = 0x10000000;
     private const ulong FanEventOnChild = 0x08000000, FanOnDir = 0x40000000;
     private const byte InfoDfidName = 2, InfoOldDfidName = 10, InfoNewDfidName = 12;
-    private const int AtFdCwd = -100;
 
     private readonly LocalActivitySession _session;
     private readonly Action<RawEtwEvent> _onEvent;
@@ -28,7 +26,7 @@ internal sealed class FileActivityWatcher : IDisposable
         _onEvent = onEvent;
         folder = Path.GetFullPath(folder);
         Directory.CreateDirectory(folder);
-        Fd = Libc.fanotify_init(FanNonBlock | FanReportDfidName, 0);
+        Fd = Libc.fanotify_init(Libc.FanNonBlock | FanReportDfidName, 0);
         if (Fd < 0) throw Libc.Error("fanotify_init");
         Watch(folder);
         foreach (var sub in Directory.EnumerateDirectories(folder, "*", SearchOption.AllDirectories)) Watch(sub);
@@ -39,10 +37,10 @@ internal sealed class FileActivityWatcher : IDisposable
     private void Watch(string directory)
     {
         var mask = FanAccess | FanModify | FanCreate | FanDelete | FanRename | FanEventOnChild | FanOnDir;
-        if (Libc.fanotify_mark(Fd, FanMarkAdd, mask, AtFdCwd, directory) < 0) throw Libc.Error("fanotify_mark " + directory);
+        if (Libc.fanotify_mark(Fd, Libc.FanMarkAdd, mask, Libc.AtFdCwd, directory) < 0) throw Libc.Error("fanotify_mark " + directory);
         var handle = new byte[8 + 128];
         BinaryPrimitives.WriteUInt32LittleEndian(handle, 128);
-        if (Libc.name_to_handle_at(AtFdCwd, directory, handle, out _, 0) < 0) throw Libc.Error("name_to_handle_at " + directory);
+        if (Libc.name_to_handle_at(Libc.AtFdCwd, directory, handle, out _, 0) < 0) throw Libc.Error("name_to_handle_at " + directory);
         _directories[HandleKey(handle, 0)] = directory;
     }
 
@@ -54,20 +52,7 @@ internal sealed class FileActivityWatcher : IDisposable
     }
 
     /// <summary>Reads and dispatches the queued events.</summary>
-    public void ReadAll()
-    {
-        int length;
-        while ((length = (int)Libc.read(Fd, _buffer, _buffer.Length)) > 0)
-        {
-            for (var offset = 0; offset + 24 <= length;)
-            {
-                var eventLength = (int)BinaryPrimitives.ReadUInt32LittleEndian(_buffer.AsSpan(offset));
-                if (eventLength <= 0) break;
-                Dispatch(_buffer, offset, eventLength);
-                offset += eventLength;
-            }
-        }
-    }
+    public void ReadAll() => Libc.ReadFanotify(Fd, _buffer, Dispatch);
 
     /// <summary>
     /// One fanotify event: metadata (event_len, vers, reserved, metadata_len, mask, fd, pid), then

@@ -4,6 +4,7 @@
 // ~/ETW-Watched), Process Start/Stop events and TcpIp Connect/Accept/Disconnect events, each
 // charged to the process that caused it. User-mode providers and the other kernel groups are
 // accepted and yield nothing. Compiled into ETDucky.Core, which opens it on non-Windows systems.
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using ETDucky.Core.Capture.Dynamic;
@@ -28,10 +29,6 @@ internal sealed class LocalActivitySession : EtwSession
     private FileActivityWatcher? _files;
     private TcpActivityWatcher? _tcp;
     private Thread? _thread;
-
-    public LocalActivitySession(string sessionName)
-    {
-    }
 
     public override void EnableKernelProvider(KernelProviderConfig kernel) => _kernel = kernel;
 
@@ -81,6 +78,7 @@ internal sealed class LocalActivitySession : EtwSession
     /// <summary>The process's name as the kernel logger reports it (here its comm), remembered past its exit.</summary>
     public string? ProcessName(int pid)
     {
+        if (pid < 0) return null;
         if (_processNames.TryGetValue(pid, out var name)) return name;
         try
         {
@@ -95,9 +93,9 @@ internal sealed class LocalActivitySession : EtwSession
 
     public void RememberProcess(int pid, string name) => _processNames[pid] = name;
 
-    public RawEtwEvent KernelEvent(string task, string opcode, int pid, Dictionary<string, object?> payload) =>
+    public RawEtwEvent KernelEvent(string task, string opcode, int pid, Dictionary<string, object?> payload, string? name = null) =>
         new(RawEtwEvent.KernelProviderGuid, RawEtwEvent.KernelProviderName, RawEtwEvent.ClassicEventId, task, opcode,
-            DateTime.Now, pid, ProcessName(pid), payload);
+            DateTime.Now, pid, name ?? ProcessName(pid), payload);
 
     /// <summary>Runs a loop on its own background thread; an error ends it and is logged.</summary>
     public static Thread Run(string name, Action loop)
@@ -115,6 +113,9 @@ internal sealed class LocalActivitySession : EtwSession
 /// <summary>The few libc calls the stand-in's watchers make.</summary>
 internal static class Libc
 {
+    public const uint FanNonBlock = 0x2, FanMarkAdd = 0x1;
+    public const int AtFdCwd = -100;
+
     [StructLayout(LayoutKind.Sequential)]
     public struct PollFd
     {
@@ -132,6 +133,25 @@ internal static class Libc
     [DllImport("libc", SetLastError = true)] public static extern nint read(int fd, byte[] buffer, nint count);
     [DllImport("libc", SetLastError = true)] public static extern int poll([In, Out] PollFd[] fds, ulong count, int timeoutMs);
     [DllImport("libc")] public static extern int close(int fd);
+
+    /// <summary>
+    /// Reads the fanotify events queued on <paramref name="fd"/> until none is left and hands each
+    /// to <paramref name="onEvent"/> with its offset in <paramref name="buffer"/> and its event_len.
+    /// </summary>
+    public static void ReadFanotify(int fd, byte[] buffer, Action<byte[], int, int> onEvent)
+    {
+        int length;
+        while ((length = (int)read(fd, buffer, buffer.Length)) > 0)
+        {
+            for (var offset = 0; offset + 24 <= length;)
+            {
+                var eventLength = (int)BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(offset));
+                if (eventLength <= 0) break;
+                onEvent(buffer, offset, eventLength);
+                offset += eventLength;
+            }
+        }
+    }
 
     public static Exception Error(string call) =>
         new IOException($"{call} failed: {Marshal.GetLastPInvokeErrorMessage()} (errno {Marshal.GetLastPInvokeError()})");

@@ -12,7 +12,7 @@ internal sealed class ProcessActivityWatcher : IDisposable
     private const int AfNetlink = 16, SockDgram = 2, SockNonBlock = 0x800, NetlinkConnector = 11;
     private const uint CnIdxProc = 1, ProcCnMcastListen = 1;
     private const uint ProcEventExec = 0x2, ProcEventExit = 0x80000000;
-    private const uint FanCloexec = 0x1, FanNonBlock = 0x2, FanMarkAdd = 0x1, FanMarkFilesystem = 0x100;
+    private const uint FanCloexec = 0x1, FanMarkFilesystem = 0x100;
     private const ulong FanOpenExec = 0x1000;
 
     private readonly LocalActivitySession _session;
@@ -41,8 +41,8 @@ internal sealed class ProcessActivityWatcher : IDisposable
         BinaryPrimitives.WriteUInt16LittleEndian(subscribe.AsSpan(32), 4);
         BinaryPrimitives.WriteUInt32LittleEndian(subscribe.AsSpan(36), ProcCnMcastListen);
         if (Libc.send(Fd, subscribe, subscribe.Length, 0) < 0) { Libc.close(Fd); throw Libc.Error("send(PROC_CN_MCAST_LISTEN)"); }
-        ExecFd = Libc.fanotify_init(FanCloexec | FanNonBlock, 0);
-        if (ExecFd < 0 || Libc.fanotify_mark(ExecFd, FanMarkAdd | FanMarkFilesystem, FanOpenExec, -100, "/") < 0)
+        ExecFd = Libc.fanotify_init(FanCloexec | Libc.FanNonBlock, 0);
+        if (ExecFd < 0 || Libc.fanotify_mark(ExecFd, Libc.FanMarkAdd | FanMarkFilesystem, FanOpenExec, Libc.AtFdCwd, "/") < 0)
         {
             var error = Libc.Error("fanotify(FAN_OPEN_EXEC)");
             Dispose();
@@ -54,24 +54,16 @@ internal sealed class ProcessActivityWatcher : IDisposable
     public int ExecFd { get; } = -1;
 
     /// <summary>Reads the files opened for exec (each event holds an open descriptor of the file).</summary>
-    public void ReadExecs()
+    public void ReadExecs() => Libc.ReadFanotify(ExecFd, _buffer, (buffer, offset, _) =>
     {
-        int length;
-        while ((length = (int)Libc.read(ExecFd, _buffer, _buffer.Length)) > 0)
+        var fd = BinaryPrimitives.ReadInt32LittleEndian(buffer.AsSpan(offset + 16));
+        var pid = BinaryPrimitives.ReadInt32LittleEndian(buffer.AsSpan(offset + 20));
+        if (fd >= 0)
         {
-            for (var offset = 0; offset + 24 <= length;)
-            {
-                var fd = BinaryPrimitives.ReadInt32LittleEndian(_buffer.AsSpan(offset + 16));
-                var pid = BinaryPrimitives.ReadInt32LittleEndian(_buffer.AsSpan(offset + 20));
-                if (fd >= 0)
-                {
-                    if (new FileInfo($"/proc/self/fd/{fd}").LinkTarget is { } program) _programs.TryAdd(pid, program);
-                    Libc.close(fd);
-                }
-                offset += (int)BinaryPrimitives.ReadUInt32LittleEndian(_buffer.AsSpan(offset));
-            }
+            if (new FileInfo($"/proc/self/fd/{fd}").LinkTarget is { } program) _programs.TryAdd(pid, program);
+            Libc.close(fd);
         }
-    }
+    });
 
     /// <summary>Reads and dispatches the queued messages, one event each.</summary>
     public void ReadAll()
@@ -124,12 +116,13 @@ internal sealed class ProcessActivityWatcher : IDisposable
     {
         _programs.Remove(pid);
         var exitStatus = (waitStatus & 0x7f) == 0 ? (waitStatus >> 8) & 0xff : 128 + (waitStatus & 0x7f);
+        var name = _session.ProcessName(pid);
         _onEvent(_session.KernelEvent("Process", "Stop", pid, new Dictionary<string, object?>
         {
             ["ProcessID"] = pid,
-            ["ImageFileName"] = _session.ProcessName(pid),
+            ["ImageFileName"] = name,
             ["ExitStatus"] = exitStatus,
-        }));
+        }, name));
     }
 
     public void Dispose()

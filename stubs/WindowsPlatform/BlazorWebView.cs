@@ -31,9 +31,6 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
 
         public RootComponentsCollection RootComponents { get; } = new();
 
-        /// <summary>The address the page is served at, once started.</summary>
-        public Uri? Address { get; private set; }
-
         /// <summary>What the Windows handler does when the view is connected: serve the host page and mount the root components.</summary>
         internal void Start(IServiceProvider services)
         {
@@ -61,16 +58,16 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
             app.Lifetime.ApplicationStopping.Register(() => Microsoft.UI.Xaml.Application.Current.Exit());
             app.StartAsync().GetAwaiter().GetResult();
 
-            Address = new Uri(app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
+            var address = new Uri(app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
                 .Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/");
-            manager = new SocketWebViewManager(services, Address, app.Environment.WebRootFileProvider,
+            manager = new SocketWebViewManager(services, address, app.Environment.WebRootFileProvider,
                 RootComponents.JSComponents, Path.GetRelativePath(contentRoot, hostPage));
             foreach (var root in RootComponents)
             {
                 _ = manager.Dispatcher.InvokeAsync(() => manager.AddRootComponentAsync(root.ComponentType!, root.Selector!,
                     ParameterView.FromDictionary(root.Parameters ?? new Dictionary<string, object?>())));
             }
-            Console.WriteLine($"ET Ducky Desktop is running: open {Address} in a browser.");
+            Console.WriteLine($"ET Ducky Desktop is running: open {address} in a browser.");
         }
     }
 

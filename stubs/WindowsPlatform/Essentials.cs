@@ -15,12 +15,8 @@ namespace Microsoft.Maui
 {
     internal static class WindowsPlatform
     {
-        private static bool s_registered;
-
         public static void Register()
         {
-            if (s_registered) return;
-            s_registered = true;
             var fileSystem = new StandInFileSystem();
             SetHook(typeof(FileSystem), "SetCurrent", fileSystem);
             SetHook(typeof(Preferences), "SetDefault", new StandInPreferences(Path.Combine(fileSystem.AppDataDirectory, "preferences.json")));
@@ -80,8 +76,7 @@ namespace Microsoft.Maui
             lock (_gate)
             {
                 if (value == null) _values.Remove(key); else _values[key] = value;
-                Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-                File.WriteAllText(_path, JsonSerializer.Serialize(_values));
+                Save();
             }
         }
 
@@ -90,9 +85,12 @@ namespace Microsoft.Maui
             lock (_gate)
             {
                 foreach (var key in _values.Keys.Where(match).ToList()) _values.Remove(key);
-                File.WriteAllText(_path, JsonSerializer.Serialize(_values));
+                Save();
             }
         }
+
+        /// <summary>Writes the values to the file; the caller holds the lock.</summary>
+        private void Save() => File.WriteAllText(_path, JsonSerializer.Serialize(_values));
     }
 
     internal sealed class StandInPreferences : JsonFileStore, IPreferences

@@ -10,10 +10,7 @@ namespace Microsoft.UI.Xaml
 
     public sealed class ApplicationInitializationCallbackParams { }
 
-    public sealed class LaunchActivatedEventArgs
-    {
-        public string Arguments { get; init; } = string.Empty;
-    }
+    public sealed class LaunchActivatedEventArgs { }
 
     public class Application
     {
@@ -29,10 +26,7 @@ namespace Microsoft.UI.Xaml
         {
             s_uiThread = Thread.CurrentThread;
             callback(new ApplicationInitializationCallbackParams());
-            Current.OnLaunched(new LaunchActivatedEventArgs
-            {
-                Arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1))
-            });
+            Current.OnLaunched(new LaunchActivatedEventArgs());
             foreach (var action in s_queue.GetConsumingEnumerable())
             {
                 try { action(); }
@@ -55,10 +49,7 @@ namespace Microsoft.UI.Xaml
         }
     }
 
-    public sealed class WindowEventArgs : EventArgs
-    {
-        public bool Handled { get; set; }
-    }
+    public sealed class WindowEventArgs : EventArgs { }
 
     public class Window
     {
@@ -76,9 +67,7 @@ namespace Microsoft.UI.Windowing
 
     public class OverlappedPresenter : AppWindowPresenter
     {
-        public bool IsMaximized { get; private set; }
-
-        public void Maximize() => IsMaximized = true;
+        public void Maximize() { }
     }
 
     public class AppWindow

@@ -13,7 +13,7 @@ namespace ETDucky.Core.Capture;
 public abstract class EtwSession : IDisposable
 {
     public static EtwSession Open(string sessionName) =>
-        OperatingSystem.IsWindows() ? new TraceEventEtwSession(sessionName) : new LocalActivitySession(sessionName);
+        OperatingSystem.IsWindows() ? new TraceEventEtwSession(sessionName) : new LocalActivitySession();
 
     /// <summary>The providers registered on this machine (what a session can enable).</summary>
     public static IEnumerable<Guid> GetPublishedProviders() =>
