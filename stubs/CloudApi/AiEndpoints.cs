@@ -75,8 +75,8 @@ public static class AiEndpoints
                 foreach (var f in failures.Take(5))
                     answer.AppendLine($"- {f.Key.Item1} {f.Key.Item2} `{f.Key.Item3}` -> **{f.Key.Item4}** ({f.Count()}x)");
             }
-            var words = Regex.Matches(question.ToLowerInvariant(), @"[\w.\-]{4,}").Select(m => m.Value).ToHashSet();
-            var matching = rows.Where(r => words.Any(w => string.Join(' ', r).ToLowerInvariant().Contains(w))).ToList();
+            var words = QuestionWords(question).ToList();
+            var matching = rows.Where(r => words.Any(string.Join(' ', r).ToLowerInvariant().Contains)).ToList();
             if (matching.Count > 0)
                 answer.AppendLine().AppendLine($"{matching.Count} of the events mention words of your question, first: `{string.Join(" | ", matching[0])}`.");
         }
@@ -170,6 +170,10 @@ public static class AiEndpoints
         }
         return answer.ToString();
     }
+
+    /// <summary>The words of four characters or more in a question, lower-cased, each once, in the order they first appear.</summary>
+    internal static IEnumerable<string> QuestionWords(string text) =>
+        Regex.Matches(text.ToLowerInvariant(), @"[\w.\-]{4,}").Select(m => m.Value).Distinct();
 
     internal static Dictionary<string, string> Sections(string prompt)
     {

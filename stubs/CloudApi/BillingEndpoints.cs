@@ -34,7 +34,7 @@ public static class BillingEndpoints
 
         app.MapGet("/api/subscription/info", (HttpContext c) =>
         {
-            if (c.UserId() is not { } user) return Results.Json(new { error = "Sign in required" }, statusCode: 401);
+            if (c.UserId() is not { } user) return FleetEndpoints.Error(401, "Sign in required");
             var tier = billing.Tier(user);
             return Results.Ok(new
             {
@@ -45,7 +45,7 @@ public static class BillingEndpoints
 
         app.MapGet("/api/usage/current", (HttpContext c) =>
         {
-            if (c.UserId() is not { } user) return Results.Json(new { error = "Sign in required" }, statusCode: 401);
+            if (c.UserId() is not { } user) return FleetEndpoints.Error(401, "Sign in required");
             var now = DateTime.UtcNow;
             var limit = BillingState.QueriesPerMonth[billing.Tier(user)];
             // No AI query is counted against the plan here.
@@ -58,12 +58,12 @@ public static class BillingEndpoints
 
         app.MapPost("/api/stripe/create-checkout-session", (HttpContext c, CheckoutRequest body) =>
         {
-            if (c.UserId() == null) return Results.Json(new { error = "Sign in required" }, statusCode: 401);
-            if (body.Tier is < 1 or > 3) return Results.Json(new { error = $"Unknown plan {body.Tier}" }, statusCode: 400);
+            if (c.UserId() == null) return FleetEndpoints.Error(401, "Sign in required");
+            if (body.Tier is < 1 or > 3) return FleetEndpoints.Error(400, $"Unknown plan {body.Tier}");
             return Results.Ok(new
             {
                 sessionId = "cs_" + Guid.NewGuid().ToString("N"),
-                url = $"{c.Request.Scheme}://{c.Request.Host}/billing/checkout?plan={BillingState.TierNames[body.Tier]}&email={Uri.EscapeDataString(body.EmailAddress ?? "")}",
+                url = $"{SignInProvider.Issuer(c)}/billing/checkout?plan={BillingState.TierNames[body.Tier]}&email={Uri.EscapeDataString(body.EmailAddress ?? "")}",
             });
         });
 
@@ -72,8 +72,8 @@ public static class BillingEndpoints
             "Cloud API stand-in: no payment is taken here and the plan stays Free.</p></body></html>", "text/html"));
 
         app.MapPost("/api/stripe/create-portal-session", (HttpContext c, PortalRequest body) => c.UserId() == null
-            ? Results.Json(new { error = "Sign in required" }, statusCode: 401)
-            : Results.Ok(new { url = $"{c.Request.Scheme}://{c.Request.Host}/billing/portal?returnUrl={Uri.EscapeDataString(body.ReturnUrl ?? "")}" }));
+            ? FleetEndpoints.Error(401, "Sign in required")
+            : Results.Ok(new { url = $"{SignInProvider.Issuer(c)}/billing/portal?returnUrl={Uri.EscapeDataString(body.ReturnUrl ?? "")}" }));
 
         app.MapGet("/billing/portal", () => Results.Content(
             "<!DOCTYPE html><html><body><h1>Billing portal</h1><p>Cloud API stand-in: no payment is taken here. " +

@@ -25,13 +25,14 @@ public static class DesktopEndpoints
         var settings = app.Configuration.GetSection("StandIn:Desktop").Get<DesktopReleaseSettings>() ?? new();
         // Not a Windows installer: bytes that name the release, so the download can be checked.
         var installer = Encoding.UTF8.GetBytes($"ET Ducky Desktop {settings.Version} setup (cloud API stand-in)\n");
+        var sha256Hash = settings.Sha256Hash ?? Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant();
 
         // Absolute: on Linux a rooted path such as "/downloads/..." parses as an absolute file URI.
         app.MapGet("/api/desktop/version", (HttpContext c) => Results.Ok(new
         {
             version = settings.Version,
-            downloadUrl = settings.DownloadUrl ?? $"{c.Request.Scheme}://{c.Request.Host}/downloads/JalnoLia_Setup.exe",
-            sha256Hash = settings.Sha256Hash ?? Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant(),
+            downloadUrl = settings.DownloadUrl ?? $"{SignInProvider.Issuer(c)}/downloads/JalnoLia_Setup.exe",
+            sha256Hash,
             autoUpdate = settings.AutoUpdate,
             releaseNotes = $"Release {settings.Version}.",
         }));

@@ -22,7 +22,7 @@ public static class DynamicEtwAnswers
     /// <summary>Topics the kernel logger's event groups cover (file, registry, process, network, disk).</summary>
     private static readonly HashSet<string> KernelTopics = Stems("file folder write read save delete disk registry key setting process program start crash launch network connect internet download");
 
-    private static string Json(object value) => JsonSerializer.Serialize(value, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+    private static string Json(object value) => JsonSerializer.Serialize(value, JsonSerializerOptions.Web);
 
     /// <summary>Words of four letters or more, by their first four letters, so "writes" meets "write".</summary>
     private static HashSet<string> Stems(string text) => Words(text).Select(w => w[..4]).ToHashSet();
@@ -39,8 +39,10 @@ public static class DynamicEtwAnswers
     {
         var sections = AiEndpoints.Sections(prompt);
         if (!sections.ContainsKey("CAPTURE PROFILE SELECTION") || !sections.TryGetValue("REPORTED ISSUE", out var issue)) return null;
+        var issueWords = Words(issue).ToList();
         var best = Regex.Matches(sections.GetValueOrDefault("PROFILES", ""), @"^- (\S+) \(\d+s\): (.*)$", RegexOptions.Multiline)
-            .Select(m => (Name: m.Groups[1].Value, Shared: Words(issue).Where(w => Stems(m.Groups[1].Value + " " + m.Groups[2].Value).Contains(w[..4])).Distinct().ToList()))
+            .Select(m => (Name: m.Groups[1].Value, Stems: Stems(m.Groups[1].Value + " " + m.Groups[2].Value)))
+            .Select(p => (p.Name, Shared: issueWords.Where(w => p.Stems.Contains(w[..4])).Distinct().ToList()))
             .OrderByDescending(p => p.Shared.Count)
             .FirstOrDefault();
         var answer = best.Shared is not { Count: > 0 }

@@ -10,7 +10,7 @@ public static class FleetEndpoints
 {
     public record LiveStartRequest(string? ServerAgentId, string? AgentId);
     public record MultiStartRequest(List<string>? ServerAgentIds);
-    public record RemoteDesktopRequest(string? ServerAgentId, int ShareMonitorIndex);
+    public record RemoteDesktopRequest(string? ServerAgentId);
     public record RuleUpdate(bool? IsEnabled);
     public record TokenCreateRequest(string? Name, int? MaxAgents, int? ExpiresInDays, bool AllowPublicDownload);
 
@@ -145,13 +145,17 @@ public static class FleetEndpoints
 
         // ── Seats and retention (billing stays unpaid: free seats and the free retention tier; the
         //    organisation's plan is Free unless a test sets it in BillingState) ──
-        app.MapGet("/api/agent-seats/info", (HttpContext c) => InOrg(c, state, org => Results.Ok(new
+        app.MapGet("/api/agent-seats/info", (HttpContext c) => InOrg(c, state, org =>
         {
-            totalSeats = FleetOrg.FreeSeats, usedSeats = org.Agents.Count,
-            availableSeats = Math.Max(0, FleetOrg.FreeSeats - org.Agents.Count),
-            freeSeatsIncluded = FleetOrg.FreeSeats, purchasedSeats = 0, tier = billing.Tier(c.OrgId()),
-            subscriptionTier = BillingState.TierNames[billing.Tier(c.OrgId())],
-        })));
+            var tier = billing.Tier(c.OrgId());
+            return Results.Ok(new
+            {
+                totalSeats = FleetOrg.FreeSeats, usedSeats = org.Agents.Count,
+                availableSeats = Math.Max(0, FleetOrg.FreeSeats - org.Agents.Count),
+                freeSeatsIncluded = FleetOrg.FreeSeats, purchasedSeats = 0, tier,
+                subscriptionTier = BillingState.TierNames[tier],
+            });
+        }));
         app.MapGet("/api/stripe/retention-info", (HttpContext c) => InOrg(c, state, org => Results.Ok(new
         {
             retentionTier = 1, tierName = "Standard", retentionDays = 7, billedAgents = 0, estimatedMonthly = "$0.00",
@@ -172,6 +176,16 @@ public static class FleetEndpoints
         if (org == null) return Error(403, "Not a member of this organization");
         lock (org) return handler(org);
     }
+
+    /// <summary>Runs a handler on an agent of the request's organisation that is not offline (InOrg); else 404 or 409.</summary>
+    internal static IResult OnAgent(HttpContext context, FleetState state, string agentId, Func<FleetOrg, FleetAgent, IResult> handler) =>
+        InOrg(context, state, org =>
+        {
+            var agent = org.Agent(agentId);
+            if (agent == null) return Error(404, "Agent not found");
+            if (agent.Status == "Offline") return Error(409, $"{agent.ServerName} is offline");
+            return handler(org, agent);
+        });
 
     private static IResult StartSession(FleetOrg org, string kind, List<string> agentIds)
     {

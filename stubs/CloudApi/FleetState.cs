@@ -237,8 +237,7 @@ public class TroubleshootingJob
     public string? ReportJson { get; set; }
     public string? Error { get; set; }
 
-    /// <summary>The proposed action waiting for its decision, and its number.</summary>
+    /// <summary>The proposed action waiting for its decision (a run proposes one, action 1).</summary>
     public TaskCompletionSource<(string Decision, string? Command)>? PendingAction { get; set; }
-    public int PendingIndex { get; set; }
     public EventFeed Feed { get; } = new();
 }

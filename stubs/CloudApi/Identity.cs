@@ -10,9 +10,13 @@ public static class Identity
     {
         var header = context.Request.Headers.Authorization.ToString();
         return header.StartsWith("Bearer ", StringComparison.Ordinal) && header.Length > 7
-            ? context.RequestServices.GetRequiredService<SignInProvider>().Validate(header[7..], "JWT")
+            ? context.UserId(header[7..])
             : null;
     }
+
+    /// <summary>The user id of a valid token of this stand-in (as the bearer token or the screen channel's access_token), or null.</summary>
+    public static string? UserId(this HttpContext context, string? token) =>
+        token == null ? null : context.RequestServices.GetRequiredService<SignInProvider>().Validate(token, "JWT");
 
     /// <summary>The organisation the request names in X-Clerk-Org-Id, or null.</summary>
     public static string? OrgId(this HttpContext context)

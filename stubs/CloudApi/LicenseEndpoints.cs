@@ -11,10 +11,10 @@ public static class LicenseEndpoints
             Results.Ok(new { isValid = false, message = "License key not recognised", tier = 0, quotaInfo = (object?)null }));
 
         app.MapGet("/api/license/current", (HttpContext c) => c.UserId() == null
-            ? Results.Json(new { error = "Sign in required" }, statusCode: 401)
-            : Results.Json(new { error = "No license on this account" }, statusCode: 404));
+            ? FleetEndpoints.Error(401, "Sign in required")
+            : FleetEndpoints.Error(404, "No license on this account"));
 
         foreach (var path in new[] { "/api/session/start", "/api/session/end", "/api/analyze" })
-            app.MapPost(path, () => Results.Json(new { error = "License key not valid" }, statusCode: 403));
+            app.MapPost(path, () => FleetEndpoints.Error(403, "License key not valid"));
     }
 }

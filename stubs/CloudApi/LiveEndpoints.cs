@@ -20,14 +20,13 @@ public record AgentEvent(string AgentId, string ServerName, DateTime Timestamp, 
 /// </summary>
 public class EventFeed
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly List<(string Name, string Data)> _sent = new();
     private readonly List<Channel<(string Name, string Data)>> _listeners = new();
     private bool _closed;
 
     public void Publish(string name, object data)
     {
-        var item = (name, JsonSerializer.Serialize(data, Json));
+        var item = (name, JsonSerializer.Serialize(data, JsonSerializerOptions.Web));
         lock (_sent)
         {
             if (_closed) return;
@@ -154,11 +153,8 @@ public static class LiveEndpoints
             catch (OperationCanceledException) { }
         });
 
-        app.MapPost("/api/agents/{agentId}/collection/start", (HttpContext c, string agentId, CollectionRequest body) => FleetEndpoints.InOrg(c, state, org =>
+        app.MapPost("/api/agents/{agentId}/collection/start", (HttpContext c, string agentId, CollectionRequest body) => FleetEndpoints.OnAgent(c, state, agentId, (_, agent) =>
         {
-            var agent = org.Agent(agentId);
-            if (agent == null) return FleetEndpoints.Error(404, "Agent not found");
-            if (agent.Status == "Offline") return FleetEndpoints.Error(409, $"{agent.ServerName} is offline");
             var seconds = body.DurationSeconds ?? body.DurationMinutes * 60;
             agent.CollectingUntil = seconds is { } s ? DateTime.UtcNow.AddSeconds(s) : DateTime.MaxValue;
             return Results.Ok(new { agentId, collecting = true, until = seconds == null ? (DateTime?)null : agent.CollectingUntil });
@@ -304,7 +300,7 @@ public static class LiveEndpoints
                          .GroupBy(m => m.Groups[2].Value).OrderByDescending(g => g.Count()).Take(6))
                 text.AppendLine($"- `{g.Key}`: {g.Count()} connections, from {string.Join(", ", g.Select(m => m.Groups[1].Value).Distinct())}");
         }
-        var words = Regex.Matches(q, @"[\w.\-]{4,}").Select(m => m.Value).Where(w => !StopWords.Contains(w)).Distinct().ToList();
+        var words = AiEndpoints.QuestionWords(question).Where(w => !StopWords.Contains(w)).ToList();
         var matching = events.Where(e => words.Any(w => $"{e.ProviderName} {e.Message}".Contains(w, StringComparison.OrdinalIgnoreCase))).ToList();
         if (matching.Count > 0)
         {

@@ -45,7 +45,7 @@ public static class RemoteDesktopEndpoints
             // The channel names no organisation: the session is looked up in every fleet.
             var (org, session) = state.Orgs.Select(o => { lock (o) return (o, o.Sessions.FirstOrDefault(s => s.SessionId == sessionId && s.Kind == "remote-desktop")); })
                 .FirstOrDefault(x => x.Item2 != null);
-            var refusal = token == null || c.RequestServices.GetRequiredService<SignInProvider>().Validate(token, "JWT") == null ? "Sign in required"
+            var refusal = c.UserId(token) == null ? "Sign in required"
                 : session == null ? "Remote desktop session not found"
                 : Ended(org!, session) ? "The session has ended" : null;
             if (refusal != null)

@@ -21,11 +21,8 @@ public static class TroubleshootingEndpoints
     {
         var state = app.Services.GetRequiredService<FleetState>();
 
-        app.MapPost("/api/agents/{agentId}/troubleshooting/run", (HttpContext c, string agentId, RunRequest body) => FleetEndpoints.InOrg(c, state, org =>
+        app.MapPost("/api/agents/{agentId}/troubleshooting/run", (HttpContext c, string agentId, RunRequest body) => FleetEndpoints.OnAgent(c, state, agentId, (org, agent) =>
         {
-            var agent = org.Agent(agentId);
-            if (agent == null) return FleetEndpoints.Error(404, "Agent not found");
-            if (agent.Status == "Offline") return FleetEndpoints.Error(409, $"{agent.ServerName} is offline");
             FleetTicket? ticket = null;
             if (!string.IsNullOrEmpty(body.TicketId))
             {
@@ -50,7 +47,7 @@ public static class TroubleshootingEndpoints
         app.MapPost("/api/troubleshooting/jobs/{jobId}/action", (HttpContext c, string jobId, ActionRequest body) => InJob(c, state, jobId, (_, job) =>
         {
             if (body.Decision is not ("approve" or "skip")) return FleetEndpoints.Error(400, "The decision is approve or skip");
-            if (job.PendingAction == null || job.PendingIndex != body.Index) return FleetEndpoints.Error(409, $"No action {body.Index} is waiting for a decision");
+            if (job.PendingAction == null || body.Index != 1) return FleetEndpoints.Error(409, $"No action {body.Index} is waiting for a decision");
             return job.PendingAction.TrySetResult((body.Decision, string.IsNullOrWhiteSpace(body.Command) ? null : body.Command.Trim()))
                 ? Results.NoContent() : FleetEndpoints.Error(409, $"Action {body.Index} was already decided");
         }));
@@ -94,7 +91,7 @@ public static class TroubleshootingEndpoints
 
         var faults = events.Count(e => e.Level <= 2 && e.Message.Contains(role.Process));
         var slow = events.Count(e => e.Level == 3 && e.Message.Contains(role.Process));
-        var words = Regex.Matches(job.Issue.ToLowerInvariant(), @"[\w.\-]{4,}").Select(m => m.Value).Distinct().ToList();
+        var words = AiEndpoints.QuestionWords(job.Issue).ToList();
         var naming = events.Where(e => words.Any(w => e.Message.Contains(w, StringComparison.OrdinalIgnoreCase))).ToList();
         var busiest = events.Select(e => Regex.Match(e.Message, @"^Process started: (\S+)")).Where(m => m.Success)
             .GroupBy(m => m.Groups[1].Value).OrderByDescending(g => g.Count()).Take(3).Select(g => $"{g.Key} ({g.Count()})").ToList();
@@ -116,7 +113,6 @@ public static class TroubleshootingEndpoints
         if (faults + slow > 0)
         {
             var command = $"Restart-Service -Name {role.Service}";
-            job.PendingIndex = 1;
             job.PendingAction = new TaskCompletionSource<(string, string?)>(TaskCreationOptions.RunContinuationsAsynchronously);
             feed.Publish("action_proposed", new { index = 1, command, message = $"{role.Process} faulted {faults} times and answered slowly {slow} times: restart {role.Service}?" });
             var decided = await Task.WhenAny(job.PendingAction.Task, Task.Delay(DecisionWait)) == job.PendingAction.Task;
@@ -144,7 +140,7 @@ public static class TroubleshootingEndpoints
 
         job.ReportSummary = $"{LiveEndpoints.Notice}\n\nReported issue on {server}: {job.Issue}\n" +
                             string.Join("\n", queries.Select(q => $"- {q.Question} {q.Answer}")) + $"\n{action}";
-        job.ReportJson = JsonSerializer.Serialize(new { server, events = events.Count, faults, slow, busiest, naming = naming.Count, action }, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        job.ReportJson = JsonSerializer.Serialize(new { server, events = events.Count, faults, slow, busiest, naming = naming.Count, action }, JsonSerializerOptions.Web);
         feed.Publish("summary", new { summary = job.ReportSummary });
         await Task.Delay(StepPause);
         job.Status = "Completed";
