@@ -103,9 +103,10 @@ public static class SystemEventMapper
     private static SystemEvent Build(RawEtwEvent e, EventType type, string operation, string? path, params string[] shown)
     {
         var details = e.Payload
-            .Where(p => !shown.Contains(p.Key) && !HiddenFields.Contains(p.Key) && p.Key is not ("Status" or "NtStatus" or "ElapsedTimeMSec")
-                        && !string.IsNullOrEmpty(Convert.ToString(p.Value, CultureInfo.InvariantCulture)))
-            .Select(p => $"{p.Key}={Convert.ToString(p.Value, CultureInfo.InvariantCulture)}");
+            .Where(p => !shown.Contains(p.Key) && !HiddenFields.Contains(p.Key) && p.Key is not ("Status" or "NtStatus" or "ElapsedTimeMSec"))
+            .Select(p => (p.Key, Text: Convert.ToString(p.Value, CultureInfo.InvariantCulture)))
+            .Where(p => !string.IsNullOrEmpty(p.Text))
+            .Select(p => $"{p.Key}={p.Text}");
         return new SystemEvent
         {
             Timestamp = e.Timestamp,

@@ -18,7 +18,6 @@ public sealed record ProviderInventoryEntry(Guid Guid, string Name, ProviderTier
 /// <summary>The ETW providers a capture session can enable on one host.</summary>
 public sealed class ProviderInventory
 {
-    public string HostLabel { get; init; } = string.Empty;
     public IReadOnlyList<ProviderInventoryEntry> Providers { get; init; } = Array.Empty<ProviderInventoryEntry>();
 }
 
@@ -32,7 +31,7 @@ public static class ProviderInventoryCollector
             .Select(p => new ProviderInventoryEntry(p.Guid, p.Name ?? p.Guid.ToString("B"), TierOf(p.Guid, p.Name)))
             .ToList();
         logger?.Information("Provider inventory of {Host}: {Count} providers", hostLabel, providers.Count);
-        return new ProviderInventory { HostLabel = hostLabel, Providers = providers };
+        return new ProviderInventory { Providers = providers };
     }
 
     private static string? NameOf(Guid guid)

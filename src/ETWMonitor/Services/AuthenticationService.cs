@@ -221,7 +221,7 @@ namespace ETWMonitor.Services
                         }
                         else
                         {
-                            var lastSelected = await SecureStorage.GetAsync("SubdomainSel_ActiveSlug");
+                            var lastSelected = await SecureStorage.GetAsync(EtwMonitor.Desktop.Services.SubdomainSelectionService.KEY_ACTIVE_SLUG);
                             if (!string.IsNullOrEmpty(lastSelected)
                                 && subdomains.Any(s => s.Slug == lastSelected))
                             {

@@ -28,6 +28,6 @@ public sealed class BudgetExceededException : Exception
 }
 
 /// <summary>What a session captured so far: the event count and a breakdown by event kind.</summary>
-public sealed record DynamicSessionSnapshot(DateTime TakenAtUtc, long TotalEvents, IReadOnlyList<DynamicEventBucket> Breakdown);
+public sealed record DynamicSessionSnapshot(long TotalEvents, IReadOnlyList<DynamicEventBucket> Breakdown);
 
 public sealed record DynamicEventBucket(string ProviderName, int EventId, string? TaskName, string? Opcode, long Count);

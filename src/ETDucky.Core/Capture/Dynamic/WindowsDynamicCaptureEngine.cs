@@ -121,7 +121,6 @@ public sealed class WindowsDynamicCaptureEngine : IAsyncDisposable
     public BudgetCaps GetBudget() => _caps;
 
     public DynamicSessionSnapshot GetEvidenceSnapshot() => new(
-        DateTime.UtcNow,
         Interlocked.Read(ref _totalEvents),
         _breakdown.Select(b => new DynamicEventBucket(b.Key.Provider, b.Key.EventId, b.Key.Task, b.Key.Opcode, b.Value))
             .OrderByDescending(b => b.Count)

@@ -13,7 +13,7 @@ public static class SidecarProfileSession
     public static async Task<SidecarProfileResult> RunAsync(CaptureProfile profile, TimeSpan duration, ILogger logger, CancellationToken ct)
     {
         var startedAtUtc = DateTime.UtcNow;
-        await using var engine = new WindowsDynamicCaptureEngine(logger);
+        var engine = new WindowsDynamicCaptureEngine(logger);
         await engine.StartAsync(profile, ct);
         try
         {

@@ -64,7 +64,7 @@ public class AIAnalysisService
 
     public event EventHandler<AIInsight>? InsightGenerated;
 
-    public bool IsEnabled { get; private set; }
+    public bool IsEnabled => _loop != null;
 
     /// <summary>The insights so far, oldest first (a copy).</summary>
     public IEnumerable<AIInsight> RecentInsights
@@ -77,7 +77,6 @@ public class AIAnalysisService
         lock (_lock)
         {
             if (IsEnabled) return;
-            IsEnabled = true;
             _loop = new CancellationTokenSource();
             _ = RunAsync(_loop.Token);
         }
@@ -87,7 +86,6 @@ public class AIAnalysisService
     {
         lock (_lock)
         {
-            IsEnabled = false;
             _loop?.Cancel();
             _loop = null;
         }

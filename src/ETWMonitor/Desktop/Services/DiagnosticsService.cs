@@ -14,8 +14,6 @@ public enum DiagnosticActionType
 /// </summary>
 public class DiagnosticResult
 {
-    public DiagnosticActionType Action { get; init; }
-    public string? Target { get; init; }
     /// <summary>False when the check could not run, e.g. the folder to scan does not exist.</summary>
     public bool Success { get; init; }
     public string Summary { get; init; } = string.Empty;
@@ -45,7 +43,7 @@ public class DiagnosticsService
             }
             catch (Exception ex)
             {
-                return new DiagnosticResult { Action = action, Target = target, Summary = $"{action} failed", Details = ex.Message };
+                return new DiagnosticResult { Summary = $"{action} failed", Details = ex.Message };
             }
         });
     }
@@ -58,14 +56,13 @@ public class DiagnosticsService
             .ToList();
         if (drives.Count == 0)
         {
-            return new DiagnosticResult { Action = DiagnosticActionType.CheckFreeDiskSpace, Summary = "No fixed drives found" };
+            return new DiagnosticResult { Summary = "No fixed drives found" };
         }
 
         // The fullest drive decides the rating.
         var lowest = drives.MinBy(d => d.Percent);
         return new DiagnosticResult
         {
-            Action = DiagnosticActionType.CheckFreeDiskSpace,
             Success = true,
             Summary = $"{FormatSize(lowest.Free)} free on {lowest.Name} ({lowest.Percent:F0}%)",
             Details = string.Join("\n", drives.Select(d => $"{d.Name}: {FormatSize(d.Free)} free of {FormatSize(d.Total)} ({d.Percent:F1}% free)")),
@@ -79,8 +76,6 @@ public class DiagnosticsService
         {
             return new DiagnosticResult
             {
-                Action = DiagnosticActionType.ScanFolderForLargeFiles,
-                Target = folder,
                 Summary = $"Folder not found: {folder}",
                 Details = $"{folder} does not exist on this machine, so nothing was scanned."
             };
@@ -101,8 +96,6 @@ public class DiagnosticsService
         if (large.Count > listed.Count) details += $"\n... and {large.Count - listed.Count} more";
         return new DiagnosticResult
         {
-            Action = DiagnosticActionType.ScanFolderForLargeFiles,
-            Target = folder,
             Success = true,
             Summary = large.Count == 0
                 ? $"No large files in {folder}"

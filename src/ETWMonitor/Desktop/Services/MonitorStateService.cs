@@ -118,8 +118,6 @@ public class MonitorStateService
         return new SessionProfile
         {
             Name = "monitor",
-            Version = 1,
-            Description = "Local monitoring with the providers enabled in the settings.",
             KernelProviders = new KernelProviderConfig
             {
                 FileSystem = m.EnableFileSystem, Registry = m.EnableRegistry, Process = m.EnableProcess,

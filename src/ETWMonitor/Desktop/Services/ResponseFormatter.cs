@@ -49,22 +49,24 @@ public static partial class ResponseFormatter
             html.Append("<div class=\"etd-fmt-preamble\">");
             preambleOpen = true;
         }
+        // Writes the open code block and closes it.
+        void CloseCode()
+        {
+            html.Append("<pre class=\"etd-fmt-codeblock\">").Append(WebUtility.HtmlEncode(code!.ToString().TrimEnd('\n'))).Append("</pre>");
+            code = null;
+        }
 
         foreach (var raw in (text ?? "").Replace("\r\n", "\n").Split('\n'))
         {
             var line = raw.TrimEnd();
+            var trimmed = line.TrimStart();
             if (code != null)
             {
-                if (line.TrimStart().StartsWith("```"))
-                {
-                    html.Append("<pre class=\"etd-fmt-codeblock\">").Append(WebUtility.HtmlEncode(code.ToString().TrimEnd('\n'))).Append("</pre>");
-                    code = null;
-                }
+                if (trimmed.StartsWith("```")) CloseCode();
                 else code.Append(raw).Append('\n');
                 continue;
             }
 
-            var trimmed = line.TrimStart();
             if (trimmed.StartsWith("```"))
             {
                 FlushParagraph();
@@ -118,11 +120,7 @@ public static partial class ResponseFormatter
 
         FlushParagraph();
         // An unclosed fence still shows its code.
-        if (code != null)
-        {
-            Block();
-            html.Append("<pre class=\"etd-fmt-codeblock\">").Append(WebUtility.HtmlEncode(code.ToString().TrimEnd('\n'))).Append("</pre>");
-        }
+        if (code != null) CloseCode();
         if (preambleOpen) html.Append("</div>");
         if (inSection) html.Append("</div></details>");
         return html.ToString();

@@ -30,7 +30,7 @@ public class SubdomainSelectionService
     private List<SubdomainSummary> _subdomains = [];
     private SubdomainSummary? _activeSubdomain;
 
-    private const string KEY_ACTIVE_SLUG = "SubdomainSel_ActiveSlug";
+    internal const string KEY_ACTIVE_SLUG = "SubdomainSel_ActiveSlug";
     private const string KEY_ACTIVE_URL = "SubdomainSel_ActiveBaseUrl";
 
     public IReadOnlyList<SubdomainSummary> Subdomains => _subdomains;
