@@ -2,13 +2,17 @@
 // ETW. It yields the raw events the Windows kernel logger would give for this machine's own
 // activity: FileIO events for files under a watched folder (setting ETW_WATCHED_FOLDER, default
 // ~/ETW-Watched), Process Start/Stop events and TcpIp Connect/Accept/Disconnect events, each
-// charged to the process that caused it. User-mode providers and the other kernel groups are
-// accepted and yield nothing. Compiled into ETDucky.Core, which opens it on non-Windows systems.
+// charged to the process that caused it. The kernel groups come from the session's kernel
+// provider or, while the session runs, from enabling the kernel logger's provider, whose keywords
+// name the groups (none or all: every group); disabling it stops them. User-mode providers and the
+// other kernel groups are accepted and yield nothing. Compiled into ETDucky.Core, which opens it on
+// non-Windows systems.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using ETDucky.Core.Capture.Dynamic;
 using ETDucky.Core.Capture.Profiles;
+using Microsoft.Diagnostics.Tracing.Parsers;
 
 namespace ETDucky.Core.Capture;
 
@@ -23,8 +27,9 @@ internal sealed class LocalActivitySession : EtwSession
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "ETW-Watched");
 
     private readonly ConcurrentDictionary<int, string> _processNames = new();
-    private readonly CancellationTokenSource _stop = new();
+    private CancellationTokenSource _stop = new();
     private KernelProviderConfig _kernel = new();
+    private Action<RawEtwEvent>? _onEvent;
     private ProcessActivityWatcher? _processes;
     private FileActivityWatcher? _files;
     private TcpActivityWatcher? _tcp;
@@ -32,47 +37,71 @@ internal sealed class LocalActivitySession : EtwSession
 
     public override void EnableKernelProvider(KernelProviderConfig kernel) => _kernel = kernel;
 
+    /// <summary>The kernel logger's provider sets the groups its keywords name; while the session runs, they take effect at once.</summary>
     public override void EnableProvider(ProviderSpec provider)
     {
+        if (provider.Guid != RawEtwEvent.KernelProviderGuid) return;
+        var keywords = (KernelTraceEventParser.Keywords)provider.KeywordsAny;
+        bool Names(KernelTraceEventParser.Keywords group) => provider.KeywordsAny == 0 || (keywords & group) != 0;
+        Restart(new KernelProviderConfig
+        {
+            FileSystem = Names(KernelTraceEventParser.Keywords.FileIOInit | KernelTraceEventParser.Keywords.FileIO | KernelTraceEventParser.Keywords.DiskFileIO),
+            Process = Names(KernelTraceEventParser.Keywords.Process),
+            Network = Names(KernelTraceEventParser.Keywords.NetworkTCPIP),
+        });
     }
 
     public override void DisableProvider(Guid providerGuid)
     {
+        if (providerGuid == RawEtwEvent.KernelProviderGuid) Restart(new KernelProviderConfig());
+    }
+
+    private void Restart(KernelProviderConfig kernel)
+    {
+        _kernel = kernel;
+        if (_onEvent == null) return; // not started yet: Start watches these groups
+        StopWatchers();
+        Start(_onEvent);
     }
 
     public override void Start(Action<RawEtwEvent> onEvent)
     {
+        _onEvent = onEvent;
         if (!_kernel.FileSystem && !_kernel.Process && !_kernel.Network) return;
         // Process starts also name the processes that file and TCP events are charged to.
         _processes = new ProcessActivityWatcher(this, _kernel.Process ? onEvent : _ => { });
         if (_kernel.FileSystem) _files = new FileActivityWatcher(this, WatchedFolder, onEvent);
         if (_kernel.Network) _tcp = new TcpActivityWatcher(this, onEvent, _stop.Token);
-        _thread = Run("process and file activity", Loop);
+        var (processes, files, stop) = (_processes, _files, _stop.Token);
+        _thread = Run("process and file activity", () => Loop(processes, files, stop));
     }
 
     /// <summary>
     /// Execs and process events are read before file events, so a program that starts and at once
     /// touches a file is known by name when its file event is read.
     /// </summary>
-    private void Loop()
+    private static void Loop(ProcessActivityWatcher processes, FileActivityWatcher? files, CancellationToken stop)
     {
-        var fds = new[] { _processes!.ExecFd, _processes.Fd, _files?.Fd ?? -1 }.Select(fd => new Libc.PollFd { Fd = fd, Events = 1 }).ToArray();
-        while (!_stop.IsCancellationRequested)
+        var fds = new[] { processes.ExecFd, processes.Fd, files?.Fd ?? -1 }.Select(fd => new Libc.PollFd { Fd = fd, Events = 1 }).ToArray();
+        while (!stop.IsCancellationRequested)
         {
             if (Libc.poll(fds, (ulong)fds.Length, 250) <= 0) continue;
-            if ((fds[0].Revents & 1) != 0) _processes.ReadExecs();
-            if ((fds[1].Revents & 1) != 0) _processes.ReadAll();
-            if ((fds[2].Revents & 1) != 0) _files!.ReadAll();
+            if ((fds[0].Revents & 1) != 0) processes.ReadExecs();
+            if ((fds[1].Revents & 1) != 0) processes.ReadAll();
+            if ((fds[2].Revents & 1) != 0) files!.ReadAll();
         }
     }
 
-    public override void Dispose()
+    public override void Dispose() => StopWatchers();
+
+    private void StopWatchers()
     {
         _stop.Cancel();
         _thread?.Join(TimeSpan.FromSeconds(2));
         _tcp?.Dispose();
         _files?.Dispose();
         _processes?.Dispose();
+        (_thread, _tcp, _files, _processes, _stop) = (null, null, null, null, new CancellationTokenSource());
     }
 
     /// <summary>The process's name as the kernel logger reports it (here its comm), remembered past its exit.</summary>

@@ -107,21 +107,40 @@ public class DynamicEtwTests
         {
             // Built as MauiProgram builds it, with the log it is given at its construction.
             var loop = ActivatorUtilities.CreateInstance<DesktopLiveHypothesisLoopService>(_program.Services);
-            var request = new DesktopHypothesisLoopRequest { ReportedIssue = "Saving a file fails; watch for 2 seconds", MaxRounds = 3 };
+            var request = new DesktopHypothesisLoopRequest { ReportedIssue = "Saving a file fails; watch for 3 seconds", MaxRounds = 3 };
             var progress = new Recorder<DesktopHypothesisLoopProgress>();
+            // Once the kernel logger is enabled and the capture runs, another program writes 40 files in the watched folder.
+            var watched = Directory.CreateTempSubdirectory("etw-live-").FullName;
+            Environment.SetEnvironmentVariable("ETW_WATCHED_FOLDER", watched);
+            Task? writer = null;
+            progress.OnReport = p =>
+            {
+                if (p.Stage != "capturing" || writer != null) return;
+                writer = Task.Run(async () =>
+                {
+                    await Task.Delay(500);
+                    using var sh = Process.Start("sh", new[] { "-c", $"for i in $(seq 40); do echo saved > \"{watched}/saved$i.txt\"; done" })!;
+                    await sh.WaitForExitAsync();
+                });
+            };
 
             var packet = await loop.RunAsync(request, progress);
+            await writer!;
 
             Assert.Equal(new[] { "captured", "concluded" }, packet.Rounds.Select(r => r.Status));
             Assert.StartsWith("Computed by the cloud stand-in from the prompt, standing in for the language model: enabling Windows Kernel", packet.Rounds[0].Notes);
             Assert.Contains("Ops: +Windows Kernel", packet.Rounds[0].Notes);
-            Assert.Equal(2, packet.Rounds[0].Result!.Duration.TotalSeconds);
-            // The planner saw the kernel logger enabled in the session and the capture's count.
-            Assert.Contains("the last capture holds 0 events; concluding.", packet.Rounds[1].Notes);
-            Assert.Contains("Conclusion: No event was captured", packet.Rounds[1].Notes);
-            Assert.Contains(progress.Reports, p => p.Stage == "capturing" && p.DurationSeconds == 2);
+            var captured = packet.Rounds[0].Result!;
+            Assert.Equal(3, captured.Duration.TotalSeconds);
+            var creates = captured.Breakdown.Single(b => b.TaskName == "FileIO" && b.Opcode == "Create");
+            Assert.True(creates.Count == 40, string.Join("; ", captured.Breakdown));
+            // The planner saw the kernel logger enabled in the session and concluded from the capture's counts.
+            Assert.Contains($"the last capture holds {captured.TotalEvents} events; concluding.", packet.Rounds[1].Notes);
+            Assert.Contains($"Conclusion: {captured.TotalEvents} events were captured while the issue was watched; the most frequent: ", packet.Rounds[1].Notes);
+            Assert.Contains("Windows Kernel FileIO/Create (40)", packet.Rounds[1].Notes);
+            Assert.Contains(progress.Reports, p => p.Stage == "capturing" && p.DurationSeconds == 3);
             Assert.Equal(("done", 2), (progress.Reports[^1].Stage, progress.Reports[^1].RoundIndex));
-            Assert.Contains("### Round 2 — profile `live (planner-driven)` (0 events in 0.0s)", packet.RenderForPrompt());
+            Assert.Contains($"### Round 1 — profile `live (planner-driven)` ({captured.TotalEvents:N0} events in 3.0s)", packet.RenderForPrompt());
 
             // A cancel during the capture ends the run, and the session is stopped all the same.
             using var cancel = new CancellationTokenSource();
