@@ -87,9 +87,9 @@ public static class AiEndpoints
         }
         if (sections.TryGetValue("Conversation so far", out var history))
         {
-            var turns = history.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            var turns = history.Split('\n').Where(t => t.StartsWith("User: ") || t.StartsWith("Assistant: ")).ToList();
             var lastUser = turns.LastOrDefault(t => t.StartsWith("User: "));
-            answer.AppendLine().AppendLine($"This continues a conversation of {turns.Length} earlier messages{(lastUser != null ? $"; you last asked: \"{lastUser[6..]}\"" : "")}.");
+            answer.AppendLine().AppendLine($"This continues a conversation of {turns.Count} earlier messages{(lastUser != null ? $"; you last asked: \"{lastUser[6..]}\"" : "")}.");
         }
 
         // Providers for what the question is about and the events do not show.

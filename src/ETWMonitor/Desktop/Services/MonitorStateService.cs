@@ -185,7 +185,7 @@ public class MonitorStateService
                     ProcessName = "ET Ducky",
                     ProcessId = Environment.ProcessId,
                     Operation = "MonitorStatus",
-                    Result = IsMonitoring ? "SUCCESS" : "STOPPED",
+                    Result = "SUCCESS", // the monitor's state is in Details: stopped is no failed operation
                     Details = $"Monitoring {state}; {_totalEvents} events captured, {_events.Count} held.",
                 },
             };
