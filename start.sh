@@ -32,5 +32,5 @@ os.makedirs(os.path.dirname(path), exist_ok=True)
 json.dump(prefs, open(path, "w"))
 PY
 
-# The sign-in authority is the stand-in too.
-ETWMONITOR_AUTH_AUTHORITY="$CLOUD_URL" ETWMONITOR_WEBVIEW_URL="http://127.0.0.1:${WEBVIEW_PORT}" dotnet src/ETWMonitor/bin/Debug/net10.0/ET_Ducky.dll "$@"
+# The sign-in authority and the installer downloads' API address are the stand-in too.
+ETWMONITOR_AUTH_AUTHORITY="$CLOUD_URL" ETWMONITOR_API_BASE="$CLOUD_URL" ETWMONITOR_WEBVIEW_URL="http://127.0.0.1:${WEBVIEW_PORT}" dotnet src/ETWMonitor/bin/Debug/net10.0/ET_Ducky.dll "$@"

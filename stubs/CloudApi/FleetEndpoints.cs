@@ -2,6 +2,8 @@
 // registration tokens (with a stand-in installer), seats and retention, and the start of sessions
 // on agents, over the in-memory fleets of FleetState. Every call needs the stand-in's bearer token
 // and, except the installer downloads, an organisation of the stand-in user in X-Clerk-Org-Id.
+// The desktop page fetches the installer from its own origin on this machine, so that download
+// answers cross-origin requests from loopback origins (CORS).
 using System.Text;
 
 namespace CloudApi;
@@ -140,7 +142,8 @@ public static class FleetEndpoints
         app.MapDelete("/api/agent-tokens/{id:int}", (HttpContext c, int id) => InOrg(c, state, org =>
             org.Tokens.RemoveAll(t => t.Id == id) > 0 ? Results.NoContent() : Error(404, "Token not found")));
         app.MapGet("/api/agent-tokens/{id:int}/installer", (HttpContext c, int id) =>
-            c.UserId() == null ? Error(401, "Sign in required") : Installer(state.FindToken(id), publicLink: false));
+            c.UserId() == null ? Error(401, "Sign in required") : Installer(state.FindToken(id), publicLink: false))
+            .RequireCors(cors => cors.SetIsOriginAllowed(origin => new Uri(origin).IsLoopback).WithHeaders("Authorization"));
         app.MapGet("/api/agent-tokens/{id:int}/installer/public", (int id) => Installer(state.FindToken(id), publicLink: true));
 
         // ── Seats and retention (billing stays unpaid: free seats and the free retention tier; the

@@ -19,7 +19,10 @@ namespace CloudApi
             builder.Services.AddSingleton<SignInProvider>();
             builder.Services.AddSingleton<FleetState>();
             builder.Services.AddSingleton<BillingState>();
+            builder.Services.AddCors();
             var app = builder.Build();
+            // The desktop app's page (its own origin on this machine) fetches installer downloads.
+            app.UseCors();
             // Each area of the API maps its endpoints here.
             app.MapAuth();
             app.MapAi();

@@ -196,20 +196,7 @@ public class FleetTests
         }
         var buildSecret = await CreateAsync("Build agents");
 
-        // The installer's address is the code's own fixed host: the browser's request to it is
-        // answered here with what the stand-in serves for it, so no request leaves this machine.
-        using var http = new HttpClient();
-        await s.Page.RouteAsync("https://api.agent-portal.example/**", async route =>
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(s.Cloud.Address, new Uri(route.Request.Url).PathAndQuery));
-            request.Headers.TryAddWithoutValidation("Authorization", route.Request.Headers.GetValueOrDefault("authorization"));
-            using var response = await http.SendAsync(request);
-            await route.FulfillAsync(new()
-            {
-                Status = (int)response.StatusCode, BodyBytes = await response.Content.ReadAsByteArrayAsync(),
-                Headers = new Dictionary<string, string> { ["Access-Control-Allow-Origin"] = "*" },
-            });
-        });
+        // The page fetches the installer from the stand-in (ETWMONITOR_API_BASE), across origins, with its bearer token.
         var download = await s.Page.RunAndWaitForDownloadAsync(() => s.Page.ClickAsync("button:has-text('Download')"));
         Assert.Equal("ETDucky_Installer_Build_agents.exe", download.SuggestedFilename);
         Assert.Contains($"REG_TOKEN={buildSecret}", await File.ReadAllTextAsync((await download.PathAsync())!));

@@ -10,9 +10,12 @@ namespace ETWMonitor.Tests.Support;
 /// </summary>
 public static class SignIn
 {
-    /// <summary>What points the program's sign-in authority at the stand-in (start.sh sets the same).</summary>
-    public static Dictionary<string, string> Env(CloudStandIn cloud) =>
-        new() { ["ETWMONITOR_AUTH_AUTHORITY"] = cloud.Address.AbsoluteUri.TrimEnd('/') };
+    /// <summary>What points the program's sign-in authority and installer downloads at the stand-in (start.sh sets the same).</summary>
+    public static Dictionary<string, string> Env(CloudStandIn cloud) => new()
+    {
+        ["ETWMONITOR_AUTH_AUTHORITY"] = cloud.Address.AbsoluteUri.TrimEnd('/'),
+        ["ETWMONITOR_API_BASE"] = cloud.Address.AbsoluteUri.TrimEnd('/'),
+    };
 
     /// <summary>Starts the program against the stand-in (or restarts it on its data folder) and opens /license.</summary>
     public static Task<AppProcess> StartAsync(CloudStandIn cloud, string? dataHome = null) =>

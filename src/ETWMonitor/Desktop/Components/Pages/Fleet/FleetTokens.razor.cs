@@ -141,7 +141,7 @@ namespace EtwMonitor.Desktop.Components.Pages.Fleet
             try
             {
                 var bearer  = await Api.GetRawBearerToken();
-                var apiBase = "https://api.agent-portal.example";
+                var apiBase = Environment.GetEnvironmentVariable("ETWMONITOR_API_BASE") ?? "https://api.agent-portal.example";
                 var url     = $"{apiBase}/api/agent-tokens/{t.Id}/installer";
                 var safeName = t.Name.Replace(" ", "_");
                 await JS.InvokeVoidAsync("ETDucky_DownloadBlob", url, bearer, $"ETDucky_Installer_{safeName}.exe");
