@@ -28,6 +28,23 @@ public class DynamicEtwTests
         public void Emit(LogEvent e) { lock (Messages) Messages.Add(e.RenderMessage()); }
     }
 
+    /// <summary>Once the capture runs, another program writes <paramref name="count"/> files in the watched folder; the result awaits that program.</summary>
+    private static Func<Task> WriteFilesWhenCapturing(Recorder<DesktopHypothesisLoopProgress> progress, string watched, int count)
+    {
+        Task? writer = null;
+        progress.OnReport = p =>
+        {
+            if (p.Stage != "capturing" || writer != null) return;
+            writer = Task.Run(async () =>
+            {
+                await Task.Delay(1000);
+                using var sh = Process.Start("sh", new[] { "-c", $"for i in $(seq {count}); do echo saved > \"{watched}/file$i.txt\"; done" })!;
+                await sh.WaitForExitAsync();
+            });
+        };
+        return () => writer!;
+    }
+
     private async Task<AuthenticationService> SignInAsync()
     {
         var auth = _program.Services.GetRequiredService<AuthenticationService>();
@@ -52,21 +69,10 @@ public class DynamicEtwTests
         var auth = await SignInAsync();
         try
         {
-            // Once the capture runs, another program writes five files in the watched folder.
             var progress = new Recorder<DesktopHypothesisLoopProgress>();
-            Task? writer = null;
-            progress.OnReport = p =>
-            {
-                if (p.Stage != "capturing" || writer != null) return;
-                writer = Task.Run(async () =>
-                {
-                    await Task.Delay(1000);
-                    using var sh = Process.Start("sh", new[] { "-c", $"for i in 1 2 3 4 5; do echo report > \"{watched}/report$i.txt\"; done" })!;
-                    await sh.WaitForExitAsync();
-                });
-            };
+            var written = WriteFilesWhenCapturing(progress, watched, 5);
             var packet = await loop.RunAsync(request, progress);
-            await writer!;
+            await written();
 
             Assert.Equal(new[] { "captured", "already-ran" }, packet.Rounds.Select(r => r.Status));
             var captured = packet.Rounds[0];
@@ -109,23 +115,13 @@ public class DynamicEtwTests
             var loop = ActivatorUtilities.CreateInstance<DesktopLiveHypothesisLoopService>(_program.Services);
             var request = new DesktopHypothesisLoopRequest { ReportedIssue = "Saving a file fails; watch for 3 seconds", MaxRounds = 3 };
             var progress = new Recorder<DesktopHypothesisLoopProgress>();
-            // Once the kernel logger is enabled and the capture runs, another program writes 40 files in the watched folder.
+            // Once the kernel logger is enabled and the capture runs, 40 files are written in the watched folder.
             var watched = Directory.CreateTempSubdirectory("etw-live-").FullName;
             Environment.SetEnvironmentVariable("ETW_WATCHED_FOLDER", watched);
-            Task? writer = null;
-            progress.OnReport = p =>
-            {
-                if (p.Stage != "capturing" || writer != null) return;
-                writer = Task.Run(async () =>
-                {
-                    await Task.Delay(500);
-                    using var sh = Process.Start("sh", new[] { "-c", $"for i in $(seq 40); do echo saved > \"{watched}/saved$i.txt\"; done" })!;
-                    await sh.WaitForExitAsync();
-                });
-            };
+            var written = WriteFilesWhenCapturing(progress, watched, 40);
 
             var packet = await loop.RunAsync(request, progress);
-            await writer!;
+            await written();
 
             Assert.Equal(new[] { "captured", "concluded" }, packet.Rounds.Select(r => r.Status));
             Assert.StartsWith("Computed by the cloud stand-in from the prompt, standing in for the language model: enabling Windows Kernel", packet.Rounds[0].Notes);
