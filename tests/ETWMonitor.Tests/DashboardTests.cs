@@ -65,12 +65,11 @@ public class DashboardTests
         await Expect(main).ToContainTextAsync("Folder not found");
 
         await SelectAsync(page, "Sort Order", "Oldest First");
-        var times = await insights.Locator(".mud-card-header .mud-typography-caption").AllInnerTextsAsync();
-        Assert.Equal(times.Order(), times);
+        // The list is sorted again after the popover closes.
+        await Wait.Until(async () => await insights.Locator(".mud-card-header .mud-typography-caption").AllInnerTextsAsync() is var times && times.SequenceEqual(times.Order()));
         Assert.Contains("failed operation", await insights.First.InnerTextAsync());
         await SelectAsync(page, "Sort Order", "By Severity");
-        var ranks = (await Chips(insights)).Select(c => Array.IndexOf(new[] { "High", "Medium", "Low" }, c)).ToList();
-        Assert.Equal(ranks.Order(), ranks);
+        await Wait.Until(async () => (await Chips(insights)).Select(c => Array.IndexOf(new[] { "High", "Medium", "Low" }, c)).ToList() is var ranks && ranks.SequenceEqual(ranks.Order()));
 
         await eventInsight.GetByText("Show Related Events").ClickAsync();
         var related = eventInsight.Locator("table");

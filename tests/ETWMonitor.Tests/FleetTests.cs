@@ -95,7 +95,7 @@ public class FleetTests
 
         await s.MenuAsync("Overview", "standin-web-01");
         await s.Row("standin-db-01").Locator("button").Nth(1).ClickAsync();
-        await s.Page.WaitForURLAsync("**/fleet/remote-desktop/*");
+        await Expect(s.Page).ToHaveURLAsync(new Regex("/fleet/remote-desktop/"));
         await s.LeftAsync("Agent Overview");
         var remote = s.Fleet().Sessions.Last();
         Assert.Equal(("remote-desktop", db.AgentId), (remote.Kind, Assert.Single(remote.AgentIds)));
