@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using CloudApi;
 using ETWMonitor.Tests.Support;
 using static ETWMonitor.Tests.Support.Wait;
+using static Microsoft.Playwright.Assertions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Playwright;
 
@@ -71,7 +72,7 @@ public class RemoteDesktopTests : IClassFixture<SignedInFleet>
             "() => { const e = document.getElementById('ducky-chat-scroll'); return e.scrollHeight > e.clientHeight && e.scrollTop + e.clientHeight >= e.scrollHeight - 1; }"));
 
         await page.ClickAsync("button:has-text('Disconnect')");
-        await Assertions.Expect(page).ToHaveURLAsync(new Regex("/fleet$"));
+        await Expect(page).ToHaveURLAsync(new Regex("/fleet$"));
         var status = await Api().GetFromJsonAsync<JsonElement>($"/api/remote-desktop/sessions/{remoteId}/status");
         Assert.Equal("Ended", status.GetProperty("session").GetProperty("status").GetString());
         Assert.Equal(agentId, status.GetProperty("session").GetProperty("agentId").GetString());
@@ -87,7 +88,7 @@ public class RemoteDesktopTests : IClassFixture<SignedInFleet>
         await page.WaitForSelectorAsync("text=Connection failed: Remote desktop session not found");
         Assert.False(await page.IsVisibleAsync(Canvas));
         await page.ClickAsync("button:has-text('Return to Dashboard')");
-        await Assertions.Expect(page).ToHaveURLAsync(new Regex("/fleet$"));
+        await Expect(page).ToHaveURLAsync(new Regex("/fleet$"));
         await page.CloseAsync();
     }
 
@@ -97,7 +98,7 @@ public class RemoteDesktopTests : IClassFixture<SignedInFleet>
     {
         var page = await _fleet.App.OpenAsync("/fleet");
         await page.Locator("tr", new() { HasText = server }).Locator("button").Nth(1).ClickAsync();
-        await Assertions.Expect(page).ToHaveURLAsync(new Regex("/fleet/remote-desktop/"));
+        await Expect(page).ToHaveURLAsync(new Regex("/fleet/remote-desktop/"));
         await page.WaitForSelectorAsync("text=● Connected", new() { Timeout = 30000 });
         return page;
     }
