@@ -1,3 +1,4 @@
+// Stand-in for the cloud API's caller identity: the bearer token the stand-in issued, and the active organisation.
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CloudApi;

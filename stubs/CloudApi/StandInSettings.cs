@@ -1,3 +1,4 @@
+// Stand-in for the cloud API's accounts: the one user the stand-in signs in, its workspaces and organisations.
 namespace CloudApi;
 
 /// <summary>

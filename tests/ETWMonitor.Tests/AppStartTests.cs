@@ -7,7 +7,8 @@ public class AppStartTests
     [Fact]
     public async Task Start_ServesTheLayoutWithItsMenu_AndUnknownAddressesShowTheNotFoundPage()
     {
-        await using var app = await AppProcess.StartAsync();
+        await using var cloud = await CloudStandIn.StartAsync();
+        await using var app = await AppProcess.StartAsync(cloud: cloud.Address);
 
         var page = await app.OpenAsync("/no-such-page");
 
@@ -18,8 +19,8 @@ public class AppStartTests
         Assert.Contains("404 - Page Not Found", await page.InnerTextAsync(".mud-alert"));
         await page.ClickAsync("text=Go to Dashboard");
         await page.WaitForURLAsync(new Uri(app.Address, "/").AbsoluteUri);
-        // App.OnStart ran: its silent update check logged its outcome.
-        Assert.Contains("update", app.Output, StringComparison.OrdinalIgnoreCase);
+        // App.OnStart ran: its silent update check asked the stand-in and logged its outcome.
+        await Wait.Until(() => app.Output.Contains("Desktop is up to date"));
     }
 
     [Fact]

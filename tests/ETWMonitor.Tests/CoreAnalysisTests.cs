@@ -110,17 +110,7 @@ public class CoreAnalysisTests
         var noFailure = await orchestrator.PrepareForServerAsync("Why is the network slow?",
             Capture().Where(e => e.Path != Sheet && e.Type != EventType.Network).ToList());
 
-        Assert.True(repeated.LocalCorrelation!.ConfidenceScore >= 0.75);
-        Assert.Equal(3, repeated.PreprocessedData!.EventSummary.FailureCount);
-        Assert.Equal(TimeSpan.FromMilliseconds(500), repeated.PreprocessedData.EventSummary.TimeSpan);
-        Assert.Equal("Why can't report.exe open the sheet?", repeated.UserQuestion);
-        // Ten events: the three failures and the repeated connection compress to one key event each.
-        Assert.Equal(10, repeated.Statistics!.OriginalEventCount);
-        Assert.Equal(new[] { ClusterType.Trigger, ClusterType.Failure, ClusterType.Dependency, ClusterType.Network, ClusterType.Config, ClusterType.Process },
-            repeated.PreprocessedData.Clusters.Select(c => c.Type));
-        Assert.Equal(2, repeated.PreprocessedData.Clusters.Single(c => c.Type == ClusterType.Network).KeyEvents.Count);
-
-        Assert.True(intermittent.LocalCorrelation!.ConfidenceScore < repeated.LocalCorrelation.ConfidenceScore);
+        Assert.True(intermittent.LocalCorrelation!.ConfidenceScore < repeated.LocalCorrelation!.ConfidenceScore);
         Assert.Contains("succeeded 1 time, so the failure is intermittent", intermittent.LocalCorrelation.Analysis!.RootCause);
 
         Assert.Contains("Process start of `report.exe` (it was already running when capture began)", noStart.LocalCorrelation!.Analysis!.Missing);

@@ -17,11 +17,7 @@ public class DesktopUpdateTests
         return (await AppProcess.StartAsync(dataHome: dataHome, cloud: cloud.Address), cloud);
     }
 
-    private static async Task WaitForLogAsync(AppProcess app, string text)
-    {
-        for (var i = 0; i < 300 && !app.Output.Contains(text); i++) await Task.Delay(100);
-        Assert.Contains(text, app.Output);
-    }
+    private static Task WaitForLogAsync(AppProcess app, string text) => Wait.Until(() => app.Output.Contains(text), tries: 300);
 
     private static string Installer(AppProcess app) => Path.Combine(app.DataHome, "tmp", "JalnoLia_Setup.exe");
 

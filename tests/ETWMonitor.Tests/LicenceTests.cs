@@ -98,10 +98,9 @@ public class LicenceTests
     }
 
     /// <summary>Waits until the log a Windows-program stand-in keeps in the app's data folder shows the text.</summary>
-    internal static async Task LogShows(AppProcess app, string name, string text)
+    internal static Task LogShows(AppProcess app, string name, string text)
     {
         var path = Path.Combine(app.DataHome, name + ".log");
-        for (var i = 0; i < 100 && !(File.Exists(path) && File.ReadAllText(path).Contains(text)); i++) await Task.Delay(100);
-        Assert.Contains(text, File.Exists(path) ? File.ReadAllText(path) : "");
+        return Wait.Until(() => File.Exists(path) && File.ReadAllText(path).Contains(text), tries: 100);
     }
 }

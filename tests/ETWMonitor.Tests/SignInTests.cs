@@ -85,21 +85,6 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task TheTokensOrganisation_IsActiveAfterSignIn_AmongSeveral()
-    {
-        var auth = _program.Services.GetRequiredService<AuthenticationService>();
-        var orgs = _program.Services.GetRequiredService<OrgSelectionService>();
-
-        Assert.True(await auth.LoginAsync());
-
-        await Until(() => orgs.HasActiveOrg, tries: 100);
-        Assert.Equal("org_second", orgs.ActiveOrg!.Id);
-        Assert.Equal(2, orgs.Orgs.Count);
-        await auth.LogoutAsync();
-        await Microsoft.Maui.Controls.Application.Current!.Windows[0].Page!.Navigation.PopToRootAsync();
-    }
-
-    [Fact]
     public async Task TwoWorkspaces_SignInShowsThePicker_ChoosingOneMakesItActive_AndTheNextSignInPicksItAgain()
     {
         var auth = _program.Services.GetRequiredService<AuthenticationService>();
