@@ -11,6 +11,8 @@ namespace ETWMonitor.Tests.Support;
 public sealed class AppProcess : IAsyncDisposable
 {
     public static readonly string RepoRoot = FindRepoRoot();
+    /// <summary>The build output the program runs from, its install folder.</summary>
+    public static readonly string OutputDir = Path.Combine(RepoRoot, "src", "ETWMonitor", "bin", Configuration, "net10.0");
     private readonly Process _process;
     private readonly List<string> _output = new();
     private IPlaywright? _playwright;
@@ -19,10 +21,10 @@ public sealed class AppProcess : IAsyncDisposable
     public string DataHome { get; }
     public Uri Address { get; private set; } = null!;
 
-    private AppProcess(string dataHome, IDictionary<string, string>? env, params string[] args)
+    private AppProcess(string appDir, string dataHome, IDictionary<string, string>? env, params string[] args)
     {
         DataHome = dataHome;
-        var appDll = Path.Combine(RepoRoot, "src", "ETWMonitor", "bin", Configuration, "net10.0", "ET_Ducky.dll");
+        var appDll = Path.Combine(appDir, "ET_Ducky.dll");
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(appDll);
         foreach (var a in args) psi.ArgumentList.Add(a);
@@ -40,10 +42,10 @@ public sealed class AppProcess : IAsyncDisposable
 
     public string Output { get { lock (_output) return string.Join("\n", _output); } }
 
-    /// <summary>Runs the program to its end; returns its exit code and output.</summary>
-    public static async Task<(int ExitCode, string Output)> RunToExitAsync(string dataHome, params string[] args)
+    /// <summary>Runs the program from the given folder to its end; returns its exit code and output.</summary>
+    public static async Task<(int ExitCode, string Output)> RunToExitAsync(string appDir, string dataHome, params string[] args)
     {
-        var app = new AppProcess(dataHome, null, args);
+        var app = new AppProcess(appDir, dataHome, null, args);
         await app._process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
         return (app._process.ExitCode, app.Output);
     }
@@ -56,7 +58,7 @@ public sealed class AppProcess : IAsyncDisposable
     {
         dataHome ??= Directory.CreateTempSubdirectory("etw-app-").FullName;
         if (cloud != null) SeedPreference(dataHome, "jalnolia_last_base_url", cloud.AbsoluteUri.TrimEnd('/'));
-        var app = new AppProcess(dataHome, env);
+        var app = new AppProcess(OutputDir, dataHome, env);
         var deadline = DateTime.UtcNow.AddSeconds(120);
         while (DateTime.UtcNow < deadline && !app._process.HasExited)
         {
