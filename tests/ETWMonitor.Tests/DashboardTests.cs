@@ -17,7 +17,10 @@ public class DashboardTests
     public async Task Dashboard_AIMonitoringAndDiagnosticsGiveInsights_ThePageSearchesFiltersSortsAndShowsRelatedEvents()
     {
         var watched = Directory.CreateTempSubdirectory("etw-watched-").FullName;
-        await using var app = await AppProcess.StartAsync(new Dictionary<string, string> { ["ETW_WATCHED_FOLDER"] = watched });
+        var systemDrive = Directory.CreateTempSubdirectory("etw-c-").FullName;
+        using (var file = File.Create(Path.Combine(Directory.CreateDirectory(Path.Combine(systemDrive, "Users")).FullName, "disk.vhd")))
+            file.SetLength(200L << 20);
+        await using var app = await AppProcess.StartAsync(new Dictionary<string, string> { ["ETW_WATCHED_FOLDER"] = watched, ["SYSTEM_DRIVE"] = systemDrive });
         var page = await app.OpenAsync("/");
         var card = page.Locator(".mud-main-content .mud-card");
         await Expect(page.Locator(".mud-main-content")).ToContainTextAsync("Dashboard");
@@ -40,7 +43,8 @@ public class DashboardTests
         var shown = double.Parse(Regex.Match(await card.InnerTextAsync(), @"([\d.]+) GB free on /").Groups[1].Value);
         Assert.InRange(shown, free - 0.5, free + 0.5);
         await page.ClickAsync("text=Scan Large Files");
-        await Expect(card).ToContainTextAsync(@"Folder not found: C:\");
+        await Expect(card).ToContainTextAsync(@"1 large file in C:\ (200 MB)");
+        Assert.Contains(@"200 MB  " + Path.Combine(app.DataHome, @"C:\", "Users", "disk.vhd"), await card.InnerTextAsync());
 
         await page.ClickAsync(".mud-navmenu >> text=AI Insights");
         var main = page.Locator(".mud-main-content");
@@ -59,10 +63,10 @@ public class DashboardTests
         var severity = (await eventInsight.Locator(".mud-card-header .mud-chip").InnerTextAsync()).Trim();
         Assert.Contains(severity, new[] { "Medium", "High" });
         await SelectAsync(page, "Severity Filter", severity);
-        await Expect(main).Not.ToContainTextAsync("Folder not found");
+        await Expect(main).Not.ToContainTextAsync("GB free on");
         Assert.All(await Chips(insights), chip => Assert.Equal(severity, chip));
         await SelectAsync(page, "Severity Filter", "All Severities");
-        await Expect(main).ToContainTextAsync("Folder not found");
+        await Expect(main).ToContainTextAsync("GB free on");
 
         await SelectAsync(page, "Sort Order", "Oldest First");
         // The list is sorted again after the popover closes.

@@ -39,7 +39,7 @@ public class InsightsTests
 
         var result = await diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, folder);
         await ai.AnalyzeDiagnosticResultAsync("Scan for large files", result);
-        var missing = await diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, @"C:\");
+        var missing = await diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, Path.Combine(folder, "gone"));
 
         Assert.True(result.Success);
         Assert.Equal($"3 large files in {folder} (550 MB)", result.Summary);
@@ -57,7 +57,7 @@ public class InsightsTests
         Assert.Equal(InsightSeverity.Medium, insight.Severity);
 
         Assert.False(missing.Success);
-        Assert.Equal(@"Folder not found: C:\", missing.Summary);
+        Assert.Equal($"Folder not found: {Path.Combine(folder, "gone")}", missing.Summary);
         Assert.Equal(InsightSeverity.Low, missing.Severity);
     }
 

@@ -33,6 +33,12 @@ public sealed class AppProcess : IAsyncDisposable
         psi.Environment["ETWMONITOR_WEBVIEW_URL"] = "http://127.0.0.1:0";
         psi.Environment["PATH"] = Path.Combine(RepoRoot, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         foreach (var (k, v) in env ?? new Dictionary<string, string>()) psi.Environment[k] = v;
+        // As start.sh does with SYSTEM_DRIVE: C:\ is a link of that name in the program's working folder.
+        if (env != null && env.TryGetValue("SYSTEM_DRIVE", out var systemDrive))
+        {
+            psi.WorkingDirectory = dataHome;
+            File.CreateSymbolicLink(Path.Combine(dataHome, @"C:\"), systemDrive);
+        }
         _process = Process.Start(psi)!;
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
         _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
