@@ -18,8 +18,7 @@ public class DashboardTests
     {
         var watched = Directory.CreateTempSubdirectory("etw-watched-").FullName;
         var systemDrive = Directory.CreateTempSubdirectory("etw-c-").FullName;
-        using (var file = File.Create(Path.Combine(Directory.CreateDirectory(Path.Combine(systemDrive, "Users")).FullName, "disk.vhd")))
-            file.SetLength(200L << 20);
+        InsightsTests.Fill(Path.Combine(systemDrive, "Users", "disk.vhd"), 200L << 20);
         await using var app = await AppProcess.StartAsync(new Dictionary<string, string> { ["ETW_WATCHED_FOLDER"] = watched, ["SYSTEM_DRIVE"] = systemDrive });
         var page = await app.OpenAsync("/");
         var card = page.Locator(".mud-main-content .mud-card");

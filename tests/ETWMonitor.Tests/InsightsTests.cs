@@ -17,7 +17,8 @@ public class InsightsTests
 
     public InsightsTests(InProcessProgram program) => _program = program;
 
-    private static void Fill(string path, long bytes)
+    /// <summary>A file of the given size (sparse), its folders created.</summary>
+    internal static void Fill(string path, long bytes)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var file = File.Create(path);

@@ -11,11 +11,11 @@ namespace ETWMonitor.Tests.Support;
 public static class SignIn
 {
     /// <summary>What points the program's sign-in authority and installer downloads at the stand-in (start.sh sets the same).</summary>
-    public static Dictionary<string, string> Env(CloudStandIn cloud) => new()
+    public static Dictionary<string, string> Env(CloudStandIn cloud)
     {
-        ["ETWMONITOR_AUTH_AUTHORITY"] = cloud.Address.AbsoluteUri.TrimEnd('/'),
-        ["ETWMONITOR_API_BASE"] = cloud.Address.AbsoluteUri.TrimEnd('/'),
-    };
+        var address = cloud.Address.AbsoluteUri.TrimEnd('/');
+        return new() { ["ETWMONITOR_AUTH_AUTHORITY"] = address, ["ETWMONITOR_API_BASE"] = address };
+    }
 
     /// <summary>Starts the program against the stand-in (or restarts it on its data folder) and opens /license.</summary>
     public static Task<AppProcess> StartAsync(CloudStandIn cloud, string? dataHome = null) =>
