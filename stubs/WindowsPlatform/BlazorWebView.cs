@@ -2,7 +2,8 @@
 // the same XAML surface (HostPage, RootComponents), but the page is served to a browser on
 // 127.0.0.1 instead of a WebView2 control. The served Microsoft.AspNetCore.Components.WebView
 // WebViewManager runs with the MAUI app's own service provider, its content is served over
-// Kestrel and its IPC messages travel over a WebSocket. The address is the setting
+// Kestrel and its IPC messages travel over a WebSocket, one tab at a time (the latest to attach;
+// the one before is closed). The address is the setting
 // ETWMONITOR_WEBVIEW_URL (default http://127.0.0.1:5080; port 0 picks a free one).
 using System.Collections.ObjectModel;
 using System.Net.WebSockets;
@@ -126,12 +127,13 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
             if (!context.WebSockets.IsWebSocketRequest) { context.Response.StatusCode = 400; return; }
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
             var outbox = Channel.CreateUnbounded<string>(new UnboundedChannelOptions { SingleReader = true });
-            Interlocked.Exchange(ref _outbox, outbox)?.Writer.TryComplete();
             var sending = Task.Run(async () =>
             {
                 await foreach (var message in outbox.Reader.ReadAllAsync())
                     await socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
+                socket.Abort();
             });
+            var attached = false;
 
             var buffer = new byte[64 * 1024];
             var text = new MemoryStream();
@@ -145,7 +147,16 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
                     if (!result.EndOfMessage) continue;
                     var message = Encoding.UTF8.GetString(text.GetBuffer(), 0, (int)text.Length);
                     text.SetLength(0);
-                    MessageReceived(_baseUri, message);
+                    // A web view shows one page: the tab's first message attaches it in place of the
+                    // tab before, which is closed; until then, and after, the other page's messages
+                    // stay with that page.
+                    var attach = !attached;
+                    attached = true;
+                    _ = Dispatcher.InvokeAsync(() =>
+                    {
+                        if (attach) Interlocked.Exchange(ref _outbox, outbox)?.Writer.TryComplete();
+                        if (_outbox == outbox) MessageReceived(_baseUri, message);
+                    });
                 }
             }
             catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) { }

@@ -1,4 +1,5 @@
 using ETWMonitor.Tests.Support;
+using static Microsoft.Playwright.Assertions;
 
 namespace ETWMonitor.Tests;
 
@@ -18,7 +19,7 @@ public class AppStartTests
             Assert.Contains(item, menu);
         Assert.Contains("404 - Page Not Found", await page.InnerTextAsync(".mud-alert"));
         await page.ClickAsync("text=Go to Dashboard");
-        await page.WaitForURLAsync(new Uri(app.Address, "/").AbsoluteUri);
+        await Expect(page).ToHaveURLAsync(new Uri(app.Address, "/").AbsoluteUri);
         // App.OnStart ran: its silent update check asked the stand-in and logged its outcome.
         await Wait.Until(() => app.Output.Contains("Desktop is up to date"));
     }

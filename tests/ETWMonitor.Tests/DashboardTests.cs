@@ -82,7 +82,7 @@ public class DashboardTests
         await Expect(related).ToHaveCountAsync(0);
 
         await page.ClickAsync("text=Back to Dashboard");
-        await page.WaitForURLAsync(new Uri(app.Address, "/").AbsoluteUri);
+        await Expect(page).ToHaveURLAsync(new Uri(app.Address, "/").AbsoluteUri);
         await Expect(main).Not.ToContainTextAsync("AI Insights History");
         await Expect(card).ToContainTextAsync("GB free on /");
     }

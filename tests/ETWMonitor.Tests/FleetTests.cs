@@ -87,7 +87,7 @@ public class FleetTests
         var db = s.Fleet().Agents.Single(a => a.ServerName == "standin-db-01");
 
         await s.Row("standin-web-01").Locator("button").Nth(0).ClickAsync();
-        await s.Page.WaitForURLAsync($"**/fleet/live-session/*?agentId={web.AgentId}");
+        await Expect(s.Page).ToHaveURLAsync(new Regex($"/fleet/live-session/[^?]+\\?agentId={Regex.Escape(web.AgentId)}"));
         await s.LeftAsync("Agent Overview");
         var live = Assert.Single(s.Fleet().Sessions);
         Assert.Equal(("live", web.AgentId), (live.Kind, Assert.Single(live.AgentIds)));
@@ -105,7 +105,7 @@ public class FleetTests
         await s.Row("standin-web-01").Locator("button").Nth(3).ClickAsync();
         await s.Row("standin-db-01").Locator("button").Nth(3).ClickAsync();
         await s.Page.ClickAsync("button:has-text('Multi-Agent Session (2)')");
-        await s.Page.WaitForURLAsync("**/fleet/multi-session/*");
+        await Expect(s.Page).ToHaveURLAsync(new Regex("/fleet/multi-session/"));
         await s.LeftAsync("Agent Overview");
         var multi = s.Fleet().Sessions.Last();
         Assert.Equal("multi", multi.Kind);

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using ETWMonitor.Tests.Support;
+using static Microsoft.Playwright.Assertions;
 using static ETWMonitor.Tests.Support.Wait;
 using Microsoft.Playwright;
 
@@ -48,7 +49,7 @@ public class LiveSessionTests : IClassFixture<SignedInFleet>
     {
         var page = await OpenFleetAsync();
         await AgentButton(page, "standin-web-01", 0).ClickAsync();
-        await page.WaitForURLAsync(new Regex("/fleet/live-session/[^?]+\\?agentId="));
+        await Expect(page).ToHaveURLAsync(new Regex("/fleet/live-session/[^?]+\\?agentId="));
         var stream = Listen(Regex.Match(page.Url, "live-session/([^?]+)").Groups[1].Value);
         // Collection started on the agent: its events reach the session.
         await Until(() => stream.Contains("event: event"));
@@ -76,7 +77,7 @@ public class LiveSessionTests : IClassFixture<SignedInFleet>
     {
         var page = await OpenFleetAsync();
         await AgentButton(page, "standin-build-01", 0).ClickAsync();
-        await page.WaitForURLAsync(new Regex("/fleet/live-session/"));
+        await Expect(page).ToHaveURLAsync(new Regex("/fleet/live-session/"));
 
         await page.FillAsync(Ask, "What happened?");
         await page.PressAsync(Ask, "Enter");
@@ -92,7 +93,7 @@ public class LiveSessionTests : IClassFixture<SignedInFleet>
         await AgentButton(page, "standin-web-01", 3).ClickAsync();
         await AgentButton(page, "standin-db-01", 3).ClickAsync();
         await page.ClickAsync("text=Multi-Agent Session (2)");
-        await page.WaitForURLAsync(new Regex("/fleet/multi-session/"));
+        await Expect(page).ToHaveURLAsync(new Regex("/fleet/multi-session/"));
 
         var panels = page.Locator(".mud-grid .mud-paper");
         await Until(async () => await panels.CountAsync() == 2);
