@@ -40,7 +40,8 @@ public class InsightsTests
 
         var result = await diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, folder);
         await ai.AnalyzeDiagnosticResultAsync("Scan for large files", result);
-        var missing = await diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, Path.Combine(folder, "gone"));
+        var gone = Path.Combine(folder, "gone");
+        var missing = await diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, gone);
 
         Assert.True(result.Success);
         Assert.Equal($"3 large files in {folder} (550 MB)", result.Summary);
@@ -58,7 +59,7 @@ public class InsightsTests
         Assert.Equal(InsightSeverity.Medium, insight.Severity);
 
         Assert.False(missing.Success);
-        Assert.Equal($"Folder not found: {Path.Combine(folder, "gone")}", missing.Summary);
+        Assert.Equal($"Folder not found: {gone}", missing.Summary);
         Assert.Equal(InsightSeverity.Low, missing.Severity);
     }
 
