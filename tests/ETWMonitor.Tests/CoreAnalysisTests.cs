@@ -185,7 +185,8 @@ public class CoreAnalysisTests
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("kb-").FullName, "kb.docx");
         var markdown = "# Access denied on report.xlsx\n\nSee [the log](https://example.org/log).\n\n## Steps\n\n1. Check permissions\n2. Retry\n\n" +
-                       "- report.exe\n\n> Run as the file's owner.\n\n```\nicacls report.xlsx\n```\n\n| Process | Count |\n|---|---|\n| report.exe | 3 |\n";
+                       "- report.exe\n\n> Run as the file's owner.\n\n```\nicacls report.xlsx\n```\n\n| Process | Count |\n|---|---|\n| report.exe | 3 |\n" +
+                       "\n1. Log off\n\nThen:\n\n3. Log on\n";
 
         KbDocxRenderer.Render(path, markdown);
 
@@ -195,7 +196,12 @@ public class CoreAnalysisTests
         Assert.Contains(("Heading1", "Access denied on report.xlsx"), styled);
         Assert.Contains(("Heading2", "Steps"), styled);
         var listItems = body.Elements<Paragraph>().Where(p => p.ParagraphProperties?.NumberingProperties != null).Select(p => p.InnerText);
-        Assert.Equal(new[] { "Check permissions", "Retry", "report.exe" }, listItems);
+        Assert.Equal(new[] { "Check permissions", "Retry", "report.exe", "Log off", "Log on" }, listItems);
+        // Each ordered list restarts at its own first number: 1, 1 and 3.
+        var numbering = doc.MainDocumentPart.NumberingDefinitionsPart!.Numbering!.Elements<NumberingInstance>();
+        int? Start(string item) => numbering.Single(n => n.NumberID!.Value == body.Elements<Paragraph>().Single(p => p.InnerText == item)
+            .ParagraphProperties!.NumberingProperties!.NumberingId!.Val!.Value).Descendants<StartOverrideNumberingValue>().SingleOrDefault()?.Val?.Value;
+        Assert.Equal(new int?[] { 1, 1, 3 }, new[] { Start("Check permissions"), Start("Log off"), Start("Log on") });
         var table = Assert.Single(body.Elements<Table>());
         Assert.Equal(new[] { "ProcessCount", "report.exe3" }, table.Elements<TableRow>().Select(r => r.InnerText));
         Assert.Contains(body.Descendants<Hyperlink>(), h => h.InnerText == "the log");

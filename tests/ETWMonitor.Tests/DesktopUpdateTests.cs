@@ -61,15 +61,17 @@ public class DesktopUpdateTests
         Assert.False(File.Exists(Installer(app)));
     }
 
-    [Fact]
-    public async Task WrongHash_DeletesTheInstallerWithoutRunningIt()
+    [Theory]
+    [InlineData("0000000000000000000000000000000000000000000000000000000000000000", "hash mismatch")]
+    [InlineData("", "Server omitted sha256Hash - aborting")]
+    public async Task WrongOrMissingHash_DeletesTheInstallerWithoutRunningIt(string hash, string refusal)
     {
         var (app, cloud) = await StartAsync(false, "--StandIn:Desktop:Version=9.1.0", "--StandIn:Desktop:AutoUpdate=true",
-            "--StandIn:Desktop:Sha256Hash=" + new string('0', 64));
+            "--StandIn:Desktop:Sha256Hash=" + hash);
         await using var _ = cloud;
         await using var __ = app;
 
-        await WaitForLogAsync(app, "hash mismatch");
+        await WaitForLogAsync(app, refusal);
         await AssertDeletedAsync(app);
         Assert.DoesNotContain("installer launch", app.Output);
     }

@@ -20,7 +20,7 @@ public class SignInTests
     public SignInTests(InProcessProgram program) => _program = program;
 
     [Fact]
-    public async Task SignInFromLicense_ShowsTheUserWithTheWorkspaceActive_ARestartStaysSignedIn_SignOutLasts()
+    public async Task SignInFromLicense_ShowsTheUserWithTheWorkspaceActive_ARestartStaysSignedIn_AnExpiredTokenIsRefreshed_SignOutLasts()
     {
         await using var cloud = await CloudStandIn.StartAsync();
         string dataHome;
@@ -30,6 +30,15 @@ public class SignInTests
             await SignIn.SignInAsync(app);
             Assert.Contains("\"jalnolia_last_subdomain_slug\":\"standin\"", File.ReadAllText(Stored(dataHome, "preferences")));
         }
+        await using (var app = await SignIn.StartAsync(cloud, dataHome))
+        {
+            var page = await app.OpenAsync("/license");
+            await page.WaitForSelectorAsync("text=Email: user@standin.local");
+        }
+        // The stored access token has expired since; the stored refresh token renews it at the next start.
+        var secure = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Stored(dataHome, "securestorage")))!;
+        secure["Auth_TokenExpiry"] = DateTime.UtcNow.AddMinutes(-1).ToString("O");
+        File.WriteAllText(Stored(dataHome, "securestorage"), System.Text.Json.JsonSerializer.Serialize(secure));
         await using (var app = await SignIn.StartAsync(cloud, dataHome))
         {
             var page = await app.OpenAsync("/license");

@@ -109,9 +109,9 @@ namespace ETWMonitor.Services
                     expiry = parsedExpiry;
                 }
 
-                if (DateTime.UtcNow >= expiry)
+                if (DateTime.UtcNow >= expiry && string.IsNullOrEmpty(savedRefresh))
                 {
-                    // Token expired — clear stored session
+                    // Token expired and nothing to refresh it with — clear stored session
                     await ClearStoredSessionAsync();
                     return;
                 }
@@ -121,7 +121,12 @@ namespace ETWMonitor.Services
                 _userId = savedUserId;
                 _email = savedEmail;
                 _tokenExpiry = expiry;
-                NotifyAuthenticationStateChanged();
+                // An expired token is renewed with the stored refresh token before listeners hear
+                // of the session; if that fails, the session stays stored for the next start.
+                if (DateTime.UtcNow >= expiry)
+                    await GetFreshTokenAsync();
+                if (IsAuthenticated)
+                    NotifyAuthenticationStateChanged();
             }
             catch (Exception)
             {

@@ -110,12 +110,15 @@ public class ChatHistoryService
         {
             var options = new JsonSerializerOptions { WriteIndented = true };
             var json = JsonSerializer.Serialize(_chatHistory, options);
-            await File.WriteAllTextAsync(_chatHistoryPath, json);
+            // Cleared before the write, so a message added while it is pending marks the history
+            // dirty again.
             _isDirty = false;
+            await File.WriteAllTextAsync(_chatHistoryPath, json);
             _logger.LogInformation($"Saved {_chatHistory.Count} chat messages to disk");
         }
         catch (Exception ex)
         {
+            _isDirty = true;
             _logger.LogError(ex, "Error saving chat history to disk");
         }
     }

@@ -107,27 +107,22 @@ public sealed class DesktopUpdateService
             if (installerPath == null) return;
 
             // --- Integrity gate ---
-            // When RequireUpdateHashAndSignature is ON we refuse to run ANY
-            // installer that (a) ships no hash, (b) has a bad hash, or (c) isn't
-            // signed by a pinned vendor certificate. When OFF the legacy
-            // behaviour is preserved: missing hash warns, hash mismatch aborts,
+            // We refuse to run ANY installer that (a) ships no hash or (b) has a
+            // bad hash. When RequireUpdateHashAndSignature is ON it must also
+            // (c) be signed by a pinned vendor certificate; when OFF the
             // signature isn't checked.
             var settings = _settingsService.GetSettings();
             bool enforce = settings.RequireUpdateHashAndSignature;
             _logger?.LogInformation("Desktop update integrity enforcement: {State}",
-                enforce ? "ON (hash mandatory + signature pin)" : "OFF (legacy best-effort)");
+                enforce ? "ON (hash mandatory + signature pin)" : "OFF (hash mandatory)");
 
             // (a) hash presence
             if (string.IsNullOrEmpty(info.Sha256Hash))
             {
-                if (enforce)
-                {
-                    _logger?.LogError("Server omitted sha256Hash - aborting desktop update (RequireUpdateHashAndSignature on).");
-                    TryDeleteFile(installerPath);
-                    await ShowMessageAsync("Update failed", "The update could not be verified and was not installed. Please try again later.");
-                    return;
-                }
-                _logger?.LogWarning("Server omitted sha256Hash - proceeding UNVERIFIED (legacy mode; enable RequireUpdateHashAndSignature to enforce).");
+                _logger?.LogError("Server omitted sha256Hash - aborting desktop update.");
+                TryDeleteFile(installerPath);
+                await ShowMessageAsync("Update failed", "The update could not be verified and was not installed. Please try again later.");
+                return;
             }
             else if (!await VerifyHashAsync(installerPath, info.Sha256Hash))
             {

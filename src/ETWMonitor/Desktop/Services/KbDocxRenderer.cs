@@ -392,14 +392,28 @@ internal static class KbDocxRenderer
 
     private static void EmitList(OpenXmlElement parent, ListBlock list, RenderContext ctx, int depth)
     {
-        // Every ordered list points at one shared numbering instance, and every bulleted list at
-        // the other.
-        var numId = list.IsOrdered ? ctx.OrderedId : ctx.UnorderedId;
+        // Every bulleted list points at one shared numbering instance. Each ordered list gets its
+        // own instance of the ordered definition, restarting at the list's first number.
+        var numId = list.IsOrdered ? AddOrderedInstance(ctx, depth, list.OrderedStart) : ctx.UnorderedId;
 
         foreach (var item in list.OfType<ListItemBlock>())
         {
             EmitListItem(parent, item, ctx, numId, depth);
         }
+    }
+
+    private static int AddOrderedInstance(RenderContext ctx, int depth, string? orderedStart)
+    {
+        var numbering = ctx.MainPart.NumberingDefinitionsPart!.Numbering!;
+        var numId = numbering.Elements<NumberingInstance>().Max(n => n.NumberID!.Value) + 1;
+        // The instance shares abstract definition 0 with instance OrderedId; the override sets the
+        // start of the list's own level, e.g. 3 for "3. three".
+        var start = int.TryParse(orderedStart, out var first) ? first : 1;
+        numbering.Append(new NumberingInstance(
+            new AbstractNumId { Val = 0 },
+            new LevelOverride(new StartOverrideNumberingValue { Val = start }) { LevelIndex = depth }
+        ) { NumberID = numId });
+        return numId;
     }
 
     private static void EmitListItem(OpenXmlElement parent, ListItemBlock item, RenderContext ctx, int numId, int depth)
@@ -653,7 +667,8 @@ internal static class KbDocxRenderer
                     break;
 
                 case AutolinkInline al:
-                    AppendHyperlinkSimple(p, al.Url, al.Url, ctx);
+                    // An e-mail autolink holds the bare address; its target gets the mail scheme.
+                    AppendHyperlinkSimple(p, al.IsEmail ? "mailto:" + al.Url : al.Url, al.Url, ctx);
                     break;
 
                 case HtmlInline html:
@@ -919,7 +934,7 @@ internal static class KbDocxRenderer
         });
     }
 
-    // Lightweight PNG / JPEG pixel-size probe. Does not decode the image body.
+    // Lightweight PNG / JPEG / GIF / BMP pixel-size probe. Does not decode the image body.
     // Returns (width, height) in pixels, or a 1200x800 fallback if unknown.
     private static (int width, int height) ReadImageDimensions(string path)
     {
@@ -940,11 +955,25 @@ internal static class KbDocxRenderer
                 return ReadJpegDimensions(fs);
             }
 
-            // Only 0x89 'P' is tested. GIF, BMP and other files fall through to the default size.
+            // Only 0x89 'P' is tested for PNG. Other files fall through to the default size.
             if (magic[0] == 0x89 && magic[1] == 0x50)
             {
                 // PNG: width at bytes 16-19, height at 20-23 of the file.
                 return ReadPngDimensions(fs);
+            }
+
+            var header = new byte[24];
+            if (magic[0] == 'G' && magic[1] == 'I' && fs.Read(header, 0, 8) == 8)
+            {
+                // GIF: width at bytes 6-7, height at 8-9, little-endian.
+                return (header[4] | header[5] << 8, header[6] | header[7] << 8);
+            }
+
+            if (magic[0] == 'B' && magic[1] == 'M' && fs.Read(header, 0, 24) == 24)
+            {
+                // BMP: width at bytes 18-21, height at 22-25, little-endian; a negative height
+                // means the rows are stored top-down.
+                return (BitConverter.ToInt32(header, 16), Math.Abs(BitConverter.ToInt32(header, 20)));
             }
         }
         catch

@@ -98,6 +98,8 @@ public class OrgSelectionService
         // LoadOrgsAsync swallows errors, so an empty list is the only failure signal that reaches
         // this method.
         await LoadOrgsAsync();
+        // A logout while the list was loading has already cleared the selection.
+        if (!_auth.IsAuthenticated) return;
 
         // If the user has zero orgs OR the orgs endpoint failed, we MUST still fire
         // ActiveOrgChanged so consumers waiting on EnsureInitializedAsync unblock
@@ -180,6 +182,8 @@ public class OrgSelectionService
             var wrapper = await response.Content.ReadFromJsonAsync<OrgListResponse>(
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
+            // A list that arrives after a logout is dropped, so ClearSelection's empty list stays.
+            if (!_auth.IsAuthenticated) return;
             // A null body becomes an empty list, which InitializeAsync treats as failure.
             _orgs = wrapper?.Organizations ?? [];
             _logger.LogInformation("[OrgSel] Loaded {Count} orgs", _orgs.Count);

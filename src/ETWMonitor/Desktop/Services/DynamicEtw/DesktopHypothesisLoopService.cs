@@ -52,11 +52,10 @@ public sealed class DesktopHypothesisLoopService
             var duration=selection.DurationSecondsOverride.HasValue?TimeSpan.FromSeconds(Math.Clamp(selection.DurationSecondsOverride.Value,10,120)):profile.DefaultDuration;
             progress?.Report(DesktopProgress.Capturing(idx,selection.ProfileName,(int)duration.TotalSeconds,selection.Rationale));
             _logger.LogInformation("DesktopHypothesisLoop round {Round}: running '{Profile}' for {Sec}s",idx,selection.ProfileName,duration.TotalSeconds);
-            // This also catches cancellation raised during a capture and records it as a sidecar
-            // error. The check at the top of the next round then throws, unless this was the last
-            // round.
+            // A capture failure is recorded as a sidecar error; a cancellation during the capture
+            // is not caught and ends the run.
             SidecarProfileResult sidecarResult; try { sidecarResult=await SidecarProfileSession.RunAsync(profile,duration,_serilog,ct); }
-            catch(Exception ex){ _logger.LogWarning(ex,"DesktopHypothesisLoop round {Round}: sidecar threw — recording and continuing",idx); rounds.Add(DesktopHypothesisRoundOutcome.SidecarError(idx,selection,ex.Message)); progress?.Report(DesktopProgress.RoundComplete(idx,$"Capture failed: {ex.Message}")); continue; }
+            catch(Exception ex) when(!ct.IsCancellationRequested){ _logger.LogWarning(ex,"DesktopHypothesisLoop round {Round}: sidecar threw — recording and continuing",idx); rounds.Add(DesktopHypothesisRoundOutcome.SidecarError(idx,selection,ex.Message)); progress?.Report(DesktopProgress.RoundComplete(idx,$"Capture failed: {ex.Message}")); continue; }
             rounds.Add(DesktopHypothesisRoundOutcome.Captured(idx,selection,sidecarResult));
             progress?.Report(DesktopProgress.RoundComplete(idx,$"{selection.ProfileName}: {sidecarResult.TotalEvents:N0} events / {sidecarResult.Duration.TotalSeconds:0.0}s / {sidecarResult.Breakdown.Count} distinct types"));
             // The loop ends early only when both hold: at least 100 events and a selector
