@@ -155,6 +155,8 @@ public class FleetTests
 
         await s.Page.Locator(".mud-tab", new() { HasText = "Rules" }).ClickAsync();
         await s.Row("High CPU").Locator("input[type=checkbox]").ClickAsync();
+        // Once the server accepts, the switch shows the rule off.
+        await Expect(s.Row("High CPU").Locator(".mud-switch-base")).Not.ToHaveClassAsync(new Regex("mud-checked"));
         await s.Row("Low disk space").Locator("button").ClickAsync();
         await Expect(s.Row("Low disk space")).ToHaveCountAsync(0);
         await s.Page.Locator(".mud-tab", new() { HasText = "Channels" }).ClickAsync();
@@ -242,15 +244,39 @@ public class FleetTests
     }
 
     [Fact]
-    public async Task SwitchingTheOrganisation_ReloadsThePageWithTheOtherOrganisationsData()
+    public async Task SwitchingTheOrganisation_ReloadsThePageWithTheOtherOrganisationsData_OverASlowerLoad_AndNotThePagesLeft()
     {
         await using var s = await Session.StartAsync("--StandIn:Organizations:1:Id=org_second",
             "--StandIn:Organizations:1:Name=Second Org", "--StandIn:Organizations:1:Slug=second", "--StandIn:ActiveOrganization=org_second");
-        await s.MenuAsync("Tickets", "second-web-01");
-        await s.Page.ClickAsync("button[title='Switch organization']");
-        await s.Page.ClickAsync("button:has-text('Stand-in Org')");
-        await Expect(s.Row("Website returns 502 after deploy")).ToContainTextAsync("standin-web-01");
-        await Expect(s.Main).Not.ToContainTextAsync("second-web-01");
+        await s.MenuAsync("Overview", "second-web-01");
+        await s.MenuAsync("Alerts", "High CPU");
+        // The second organisation's fleet is busy, so its tickets come only after the switch.
+        var second = s.Fleet("org_second");
+        using var busy = new SemaphoreSlim(0);
+        var held = new SemaphoreSlim(0);
+        var holder = new Thread(() => { lock (second) { held.Release(); busy.Wait(); } });
+        holder.Start();
+        await held.WaitAsync();
+        try
+        {
+            await s.Page.ClickAsync(".mud-nav-link-text:text-is('Tickets')");
+            await Expect(s.Main.Locator(".mud-progress-linear")).ToBeVisibleAsync();
+            var switchedAt = s.Cloud.Requests.Count;
+            await s.Page.ClickAsync("button[title='Switch organization']");
+            await s.Page.ClickAsync("button:has-text('Stand-in Org')");
+            await Expect(s.Row("Website returns 502 after deploy")).ToContainTextAsync("standin-web-01");
+            // The slower, earlier load then ends: its tickets do not replace the list.
+            busy.Release();
+            await s.Page.WaitForTimeoutAsync(2000);
+            await Expect(s.Main).Not.ToContainTextAsync("second-web-01");
+            await Expect(s.Main.Locator(".mud-progress-linear")).ToHaveCountAsync(0);
+            Assert.DoesNotContain(s.Cloud.Requests.Skip(switchedAt), r => r.Contains("/api/alerts") || r.Contains("/api/reports"));
+        }
+        finally
+        {
+            busy.Release();
+            holder.Join();
+        }
     }
 }
 

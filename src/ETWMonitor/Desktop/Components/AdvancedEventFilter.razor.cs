@@ -293,9 +293,8 @@ public class AdvancedEventFilter : ComponentBase
     }
 
     /// <summary>
-    /// Each chip removal clears one value and reapplies. The process name and operation chips go
-    /// through ApplyFilters, which pushes all five values. The path, result and PID chips push only
-    /// their own value before OnApplyFilters.
+    /// Each chip removal clears one value and reapplies through ApplyFilters, which pushes all five
+    /// values, so an edit not yet pushed is applied rather than overwritten by the parent.
     /// </summary>
     private void BuildActiveFilters(RenderTreeBuilder builder)
     {
@@ -337,8 +336,7 @@ public class AdvancedEventFilter : ComponentBase
                 AddFilterChip(chips, 13, "Path: ", FilterPath, async () =>
                 {
                     FilterPath = "";
-                    await FilterPathChanged.InvokeAsync(FilterPath);
-                    await OnApplyFilters.InvokeAsync();
+                    await ApplyFilters();
                 });
             }
             if (!string.IsNullOrEmpty(FilterResult))
@@ -346,8 +344,7 @@ public class AdvancedEventFilter : ComponentBase
                 AddFilterChip(chips, 14, "Result: ", FilterResult, async () =>
                 {
                     FilterResult = "";
-                    await FilterResultChanged.InvokeAsync(FilterResult);
-                    await OnApplyFilters.InvokeAsync();
+                    await ApplyFilters();
                 });
             }
             if (FilterPid.HasValue && FilterPid.Value > 0)
@@ -357,8 +354,7 @@ public class AdvancedEventFilter : ComponentBase
                 AddFilterChip(chips, 15, "PID: ", FilterPid, async () =>
                 {
                     FilterPid = null;
-                    await FilterPidChanged.InvokeAsync(FilterPid);
-                    await OnApplyFilters.InvokeAsync();
+                    await ApplyFilters();
                 });
             }
         }));
@@ -423,9 +419,8 @@ public class AdvancedEventFilter : ComponentBase
     private async Task HandleResultChanged(string? value)
     {
         FilterResult = value ?? "";
-        // The new value reaches the parent before OnApplyFilters, so the parent applies with it.
-        await FilterResultChanged.InvokeAsync(FilterResult);
-        await OnApplyFilters.InvokeAsync();
+        // All values reach the parent before OnApplyFilters, so the parent applies with them.
+        await ApplyFilters();
     }
 
     private bool HasActiveFilters => !string.IsNullOrEmpty(FilterProcessName) ||

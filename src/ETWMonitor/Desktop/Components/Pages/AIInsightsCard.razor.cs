@@ -50,11 +50,16 @@ public partial class AIInsightsCard : ComponentBase, IDisposable
         _runningDiag = true;
         StateHasChanged();
         
-        var result = await Diagnostics.RunActionAsync(DiagnosticActionType.CheckFreeDiskSpace);
-        await AIAnalysis.AnalyzeDiagnosticResultAsync("Card-triggered: Check free disk space", result);
-        
-        _runningDiag = false;
-        StateHasChanged();
+        try
+        {
+            var result = await Diagnostics.RunActionAsync(DiagnosticActionType.CheckFreeDiskSpace);
+            await AIAnalysis.AnalyzeDiagnosticResultAsync("Card-triggered: Check free disk space", result);
+        }
+        finally
+        {
+            _runningDiag = false;
+            StateHasChanged();
+        }
     }
     
     private async Task RunLargeFileScan()
@@ -62,11 +67,16 @@ public partial class AIInsightsCard : ComponentBase, IDisposable
         _runningDiag = true;
         StateHasChanged();
         
-        var result = await Diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, "C:\\");
-        await AIAnalysis.AnalyzeDiagnosticResultAsync("Card-triggered: Scan C:\\ for large files", result);
-        
-        _runningDiag = false;
-        StateHasChanged();
+        try
+        {
+            var result = await Diagnostics.RunActionAsync(DiagnosticActionType.ScanFolderForLargeFiles, "C:\\");
+            await AIAnalysis.AnalyzeDiagnosticResultAsync("Card-triggered: Scan C:\\ for large files", result);
+        }
+        finally
+        {
+            _runningDiag = false;
+            StateHasChanged();
+        }
     }
 
     private async Task AnalyzeNow()

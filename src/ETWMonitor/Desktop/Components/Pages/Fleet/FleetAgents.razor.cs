@@ -5,7 +5,7 @@ using EtwMonitor.Desktop.Services;
 namespace EtwMonitor.Desktop.Components.Pages.Fleet;
 
 [Route("/fleet/agents")]
-public partial class FleetAgents : ComponentBase
+public partial class FleetAgents : ComponentBase, IDisposable
 {
     [Inject] private IDialogService DialogService { get; set; } = null!;
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
@@ -41,6 +41,9 @@ public partial class FleetAgents : ComponentBase
         // after clearing _loading.
         _ = InvokeAsync(async () => { await LoadAgents(); StateHasChanged(); });
     }
+
+    // A page left stops following org changes.
+    public void Dispose() => OrgService.ActiveOrgChanged -= OnOrgChanged;
 
     private async Task LoadAgents()
     {

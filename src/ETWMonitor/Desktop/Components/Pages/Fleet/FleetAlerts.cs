@@ -18,7 +18,7 @@ namespace EtwMonitor.Desktop.Components.Pages.Fleet;
 /// web dashboard.
 /// </summary>
 [Route("/fleet/alerts")]
-public class FleetAlerts : ComponentBase
+public class FleetAlerts : ComponentBase, IDisposable
 {
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
     [Inject] private OrgSelectionService OrgService { get; set; } = null!;
@@ -217,10 +217,10 @@ public class FleetAlerts : ComponentBase
                     cell.OpenComponent<MudSwitch<bool>>(0);
                     cell.AddComponentParameter(1, "Value", rule.IsEnabled);
                     cell.AddComponentParameter(2, "Color", Color.Primary);
-                    // The handler starts ToggleRule without awaiting it, so the callback returns
-                    // before the PATCH completes. The switch's Value comes from rule.IsEnabled,
-                    // which changes only after the server accepts.
-                    cell.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<bool>(this, (bool v) => { _ = ToggleRule(rule, v); }));
+                    // The callback awaits ToggleRule, so the page re-renders once the PATCH
+                    // completes. The switch's Value comes from rule.IsEnabled, which changes only
+                    // after the server accepts.
+                    cell.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<bool>(this, (bool v) => ToggleRule(rule, v)));
                     cell.CloseComponent();
                 });
                 AddCell(row, null, cell => AddDeleteButton(cell, () => DeleteRule(rule)));
@@ -430,6 +430,9 @@ public class FleetAlerts : ComponentBase
         // API errors through the snackbar.
         _ = InvokeAsync(async () => { await LoadAll(); StateHasChanged(); });
     }
+
+    // A page left stops following org changes.
+    public void Dispose() => OrgService.ActiveOrgChanged -= OnOrgChanged;
 
     private async Task LoadAll()
     {

@@ -9,7 +9,7 @@ using EtwMonitor.Desktop.Services;
 namespace EtwMonitor.Desktop.Components.Pages.Fleet;
 
 [Route("/fleet")]
-public class FleetDashboard : ComponentBase
+public class FleetDashboard : ComponentBase, IDisposable
 {
     public class SummaryDto
     {
@@ -464,6 +464,9 @@ public class FleetDashboard : ComponentBase
             StateHasChanged();
         });
     }
+
+    // A page left stops following org changes.
+    public void Dispose() => OrgService.ActiveOrgChanged -= OnOrgChanged;
 
     private async Task Refresh()
     {

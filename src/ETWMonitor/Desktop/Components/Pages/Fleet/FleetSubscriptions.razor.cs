@@ -8,7 +8,7 @@ using MudBlazor;
 namespace EtwMonitor.Desktop.Components.Pages.Fleet
 {
     [Route("/fleet/subscriptions")]
-    public class FleetSubscriptions : ComponentBase
+    public class FleetSubscriptions : ComponentBase, IDisposable
     {
         [Inject] private ISnackbar Snackbar { get; set; } = null!;
         [Inject] private OrgSelectionService OrgService { get; set; } = null!;
@@ -298,6 +298,9 @@ namespace EtwMonitor.Desktop.Components.Pages.Fleet
             // for the reload.
             _ = InvokeAsync(async () => { await LoadAllAsync(); StateHasChanged(); });
         }
+
+        // A page left stops following org changes.
+        public void Dispose() => OrgService.ActiveOrgChanged -= OnOrgChanged;
 
         private async Task LoadAllAsync()
         {

@@ -33,6 +33,8 @@ public class FleetTickets : ComponentBase
 
     private List<TicketListEntry> _tickets = new();
     private bool _loading;
+    /// <summary>Counts loads, so only the latest one (e.g. for a newly picked org) sets the list and the flag.</summary>
+    private int _loadCount;
     private string? _error;
 
     /// <summary>
@@ -216,7 +218,7 @@ public class FleetTickets : ComponentBase
         {
             cell.OpenComponent<MudText>(101);
             cell.AddComponentParameter(102, "Style", "font-size: 0.85rem;");
-            cell.AddAttribute(103, "ChildContent", (RenderFragment)(t => t.AddContent(104, ticket.ServerName ?? ticket.AgentId)));
+            cell.AddAttribute(103, "ChildContent", (RenderFragment)(t => t.AddContent(104, string.IsNullOrEmpty(ticket.ServerName) ? ticket.AgentId : ticket.ServerName)));
             cell.CloseComponent();
             // The agent id is added as a caption only when a server name was shown in its place,
             // so the id never appears twice.
@@ -292,12 +294,16 @@ public class FleetTickets : ComponentBase
         // Cleared up front so an earlier failure's message is not shown next to fresh results.
         _error = null;
         _loading = true;
+        var load = ++_loadCount;
         try
         {
-            _tickets = await Api.OrgGetAsync<List<TicketListEntry>>("/api/tickets");
+            var tickets = await Api.OrgGetAsync<List<TicketListEntry>>("/api/tickets");
+            // A load overtaken by a later one (another org picked meanwhile) is dropped.
+            if (load == _loadCount) _tickets = tickets;
         }
         catch (FleetApiException fex)
         {
+            if (load != _loadCount) return;
             _error = fex.Message;
             // Replaced, not kept, so tickets from a previous load or org never show under the
             // error.
@@ -305,8 +311,9 @@ public class FleetTickets : ComponentBase
         }
         finally
         {
-            // Runs on every exit path, so the Refresh button is always re-enabled.
-            _loading = false;
+            // Runs on every exit path of the latest load, so the Refresh button is always
+            // re-enabled once it ends.
+            if (load == _loadCount) _loading = false;
         }
     }
 

@@ -6,7 +6,7 @@ using MudBlazor;
 
 namespace EtwMonitor.Desktop.Components.Pages.Fleet
 {
-    public partial class FleetTokens : ComponentBase
+    public partial class FleetTokens : ComponentBase, IDisposable
     {
         [Inject] private IJSRuntime      JS           { get; set; } = null!;
         [Inject] private ISnackbar       Snackbar     { get; set; } = null!;
@@ -58,6 +58,9 @@ namespace EtwMonitor.Desktop.Components.Pages.Fleet
             catch (FleetApiException ex) { Snackbar.Add("Failed to load tokens: " + ex.Message, Severity.Error); }
             _loading = false;
         }
+
+        // A page left stops following org changes.
+        public void Dispose() => OrgService.ActiveOrgChanged -= OnOrgChanged;
 
         // ── Create ────────────────────────────────────────────────────────────
         private void OpenCreateForm()

@@ -8,7 +8,7 @@ using EtwMonitor.Desktop.Services;
 
 namespace EtwMonitor.Desktop.Components.Pages.Fleet;
 
-public class RunTroubleshootingDialog : ComponentBase
+public class RunTroubleshootingDialog : ComponentBase, IDisposable
 {
     [CascadingParameter] private IMudDialogInstance? MudDialog { get; set; }
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
@@ -508,9 +508,10 @@ public class RunTroubleshootingDialog : ComponentBase
     private async Task PollJobAsync()
     {
         if (string.IsNullOrEmpty(_currentJobId)) return;
-        // The whole wait is capped at 6 minutes. With a 2.5 s delay before each request, that is
-        // at most about 144 polls.
-        var cts = new CancellationTokenSource(TimeSpan.FromMinutes(6));
+        // The whole wait is capped at 6 minutes, and ends when the dialog goes. With a 2.5 s delay
+        // before each request, that is at most about 144 polls.
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(_streamCts!.Token);
+        cts.CancelAfter(TimeSpan.FromMinutes(6));
         while (!cts.Token.IsCancellationRequested)
         {
             // The delay comes before the first request, so the job is never fetched the moment it
@@ -674,6 +675,7 @@ public class RunTroubleshootingDialog : ComponentBase
         // A decision needs both a job and an open proposal. A second click after the proposal is
         // cleared does nothing.
         if (string.IsNullOrEmpty(_currentJobId) || _pendingAction == null) return;
+        var decided = _pendingAction;
         _actionSending = true;
         StateHasChanged();
         try
@@ -685,9 +687,12 @@ public class RunTroubleshootingDialog : ComponentBase
                 : new { index = _pendingAction.Index, decision, command = command.Trim() };
             await Api.OrgPostAsync($"/api/troubleshooting/jobs/{_currentJobId}/action", body);
             // Clearing the proposal only after a successful POST leaves the panel in place for a
-            // retry when the request fails.
-            _pendingAction = null;
-            _actionEditMode = false;
+            // retry when the request fails. A newer proposal that arrived meanwhile stays.
+            if (_pendingAction == decided)
+            {
+                _pendingAction = null;
+                _actionEditMode = false;
+            }
             _streamLog.Add(new StreamLogEntry { Text = decision == "skip" ? "⊘ Action skipped." : "✓ Action approved.", Style = "color: #34d399;" });
             Snackbar.Add(decision == "skip" ? "Action skipped." : "Action approved.", Severity.Success);
         }
@@ -743,7 +748,10 @@ public class RunTroubleshootingDialog : ComponentBase
     }
 
     /// <summary>
-    /// Closes the dialog only. A run still polling is not cancelled here.
+    /// Closes the dialog only. A run still polling stops when the dialog is disposed.
     /// </summary>
     private void Close() => MudDialog?.Close();
+
+    /// <summary>Ends the stream and the polling of a run still going when the dialog goes.</summary>
+    public void Dispose() => _streamCts?.Cancel();
 }

@@ -354,23 +354,26 @@ public class _OrgPicker : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// The service may raise this event off the renderer's thread, so both the re-render and the
-    /// parent callback go through InvokeAsync. Every transient flag is reset, because any change of
-    /// active org ends a switch, closes the switcher and ends loading.
+    /// The service may raise this event off the renderer's thread, so the state changes, the
+    /// re-render and the parent callback all go through InvokeAsync. Every transient flag is reset,
+    /// because any change of active org ends a switch, closes the switcher and ends loading.
     /// </summary>
     private void OnOrgChanged(object? sender, EventArgs e)
     {
-        // Cancel the timeout — we got our answer.
-        _timeoutCts?.Cancel();
-        _switching = false;
-        _switchingOrgId = null;
-        _showSwitcher = false;
-        _initializing = false;
-        InvokeAsync(StateHasChanged);
-        // The parent is notified only when an org is actually active, not when the service has
-        // just moved to needing a pick.
-        if (OrgService.HasActiveOrg)
-            InvokeAsync(() => OnOrgSelected.InvokeAsync());
+        InvokeAsync(async () =>
+        {
+            // Cancel the timeout — we got our answer.
+            _timeoutCts?.Cancel();
+            _switching = false;
+            _switchingOrgId = null;
+            _showSwitcher = false;
+            _initializing = false;
+            StateHasChanged();
+            // The parent is notified only when an org is actually active, not when the service has
+            // just moved to needing a pick.
+            if (OrgService.HasActiveOrg)
+                await OnOrgSelected.InvokeAsync();
+        });
     }
 
     /// <summary>
