@@ -117,9 +117,14 @@ public class SignInTests
         Assert.True(await auth.LoginAsync());
         Assert.IsNotType<SubdomainPickerPage>(shell.CurrentPage);
         Assert.Equal("second", _program.Services.GetRequiredService<SubdomainSelectionService>().ActiveSubdomain?.Slug);
-        var next = (SubdomainPickerViewModel)_program.Services.GetRequiredService<SubdomainPickerPage>().BindingContext;
+        var nextPage = _program.Services.GetRequiredService<SubdomainPickerPage>();
+        var next = (SubdomainPickerViewModel)nextPage.BindingContext;
         await next.LoadSubdomainsAsync();
         Assert.Equal("second", Assert.Single(next.RecentSubdomains).Slug);
+        // The page's bound "Recent" list shows it too.
+        var recent = nextPage.FindByName<CollectionView>("RecentList");
+        await Until(() => recent.IsVisible, tries: 50);
+        Assert.Equal("second", Assert.Single(recent.ItemsSource.Cast<SubdomainSelectionService.SubdomainSummary>()).Slug);
     }
 
     private static string Stored(string dataHome, string name) => Path.Combine(dataHome, "ET_Ducky", "Data", name + ".json");

@@ -78,7 +78,8 @@ public class SubdomainPickerViewModel : INotifyPropertyChanged
     /// </summary>
     private void LoadRecentSubdomains()
     {
-        _recentSubdomains.Clear();
+        // Filled into a new list that is set through RecentSubdomains, so bound views update.
+        var recent = new List<SubdomainSelectionService.SubdomainSummary>();
         
         var recentSlugs = new List<string>();
         for (int i = 0; i < 5; i++)
@@ -95,9 +96,11 @@ public class SubdomainPickerViewModel : INotifyPropertyChanged
             var subdomain = _allSubdomains.FirstOrDefault(s => s.Slug == slug);
             if (subdomain != null)
             {
-                _recentSubdomains.Add(subdomain);
+                recent.Add(subdomain);
             }
         }
+
+        RecentSubdomains = recent;
     }
 
     private void OnSearchTextChanged(string? searchText)
@@ -182,7 +185,8 @@ public class SubdomainPickerViewModel : INotifyPropertyChanged
     public List<SubdomainSelectionService.SubdomainSummary> RecentSubdomains
     {
         get => _recentSubdomains;
-        set { _recentSubdomains = value; OnPropertyChanged(); }
+        // HasRecentSubdomains derives from this field, so it is notified too.
+        set { _recentSubdomains = value; OnPropertyChanged(nameof(HasRecentSubdomains)); OnPropertyChanged(); }
     }
 
     public bool HasRecentSubdomains => _recentSubdomains.Count > 0;

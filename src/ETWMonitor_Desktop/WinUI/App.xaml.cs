@@ -50,7 +50,7 @@ namespace ETWMonitor_Desktop.WinUI
     {
         // The installer's uninstall registry key.
         private const string UninstallKey =
-            @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{5b3782fd-b819-43b3-a4a5-301ee9d0e272}}_is1";
+            @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{5b3782fd-b819-43b3-a4a5-301ee9d0e272}_is1";
 
         /// <summary>
         /// Any argument can request uninstall. Case and leading dashes or slashes are ignored, so
@@ -68,8 +68,8 @@ namespace ETWMonitor_Desktop.WinUI
 
         public static void Run()
         {
-            // Trailing separators are trimmed so the path prefix test below compares directory
-            // names without them.
+            // Trailing separators are trimmed; the path prefix test below adds one, so a sibling
+            // directory whose name starts with the install directory's does not match.
             var installDir = AppContext.BaseDirectory?.TrimEnd('\\', '/');
             var selfPid = Environment.ProcessId;
 
@@ -86,7 +86,7 @@ namespace ETWMonitor_Desktop.WinUI
                     // running.
                     try { path = p.MainModule?.FileName; } catch { /* access denied / native */ }
                     if (!string.IsNullOrEmpty(installDir) && path != null &&
-                        path.StartsWith(installDir, StringComparison.OrdinalIgnoreCase))
+                        path.StartsWith(installDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     {
                         TaskKillTree(p.Id);
                     }
