@@ -252,7 +252,7 @@ public class FleetTests
         await s.MenuAsync("Alerts", "High CPU");
         // The second organisation's fleet is busy, so its tickets come only after the switch.
         var second = s.Fleet("org_second");
-        using var busy = new SemaphoreSlim(0);
+        using var busy = new ManualResetEventSlim();
         var held = new SemaphoreSlim(0);
         var holder = new Thread(() => { lock (second) { held.Release(); busy.Wait(); } });
         holder.Start();
@@ -266,7 +266,7 @@ public class FleetTests
             await s.Page.ClickAsync("button:has-text('Stand-in Org')");
             await Expect(s.Row("Website returns 502 after deploy")).ToContainTextAsync("standin-web-01");
             // The slower, earlier load then ends: its tickets do not replace the list.
-            busy.Release();
+            busy.Set();
             await s.Page.WaitForTimeoutAsync(2000);
             await Expect(s.Main).Not.ToContainTextAsync("second-web-01");
             await Expect(s.Main.Locator(".mud-progress-linear")).ToHaveCountAsync(0);
@@ -274,7 +274,7 @@ public class FleetTests
         }
         finally
         {
-            busy.Release();
+            busy.Set();
             holder.Join();
         }
     }

@@ -36,9 +36,7 @@ public class SignInTests
             await page.WaitForSelectorAsync("text=Email: user@standin.local");
         }
         // The stored access token has expired since; the stored refresh token renews it at the next start.
-        var secure = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Stored(dataHome, "securestorage")))!;
-        secure["Auth_TokenExpiry"] = DateTime.UtcNow.AddMinutes(-1).ToString("O");
-        File.WriteAllText(Stored(dataHome, "securestorage"), System.Text.Json.JsonSerializer.Serialize(secure));
+        AppProcess.SeedPreference(dataHome, "Auth_TokenExpiry", DateTime.UtcNow.AddMinutes(-1).ToString("O"), "securestorage");
         await using (var app = await SignIn.StartAsync(cloud, dataHome))
         {
             var page = await app.OpenAsync("/license");

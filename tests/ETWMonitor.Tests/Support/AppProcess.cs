@@ -92,10 +92,10 @@ public sealed class AppProcess : IAsyncDisposable
         return page;
     }
 
-    /// <summary>Writes one value into the program's saved preferences, as the start script seeds them.</summary>
-    public static void SeedPreference(string dataHome, string key, string value)
+    /// <summary>Writes one value into the program's saved preferences (or another of its stores, e.g. "securestorage"), as the start script seeds them.</summary>
+    public static void SeedPreference(string dataHome, string key, string value, string store = "preferences")
     {
-        var path = Path.Combine(dataHome, "ET_Ducky", "Data", "preferences.json");
+        var path = Path.Combine(dataHome, "ET_Ducky", "Data", store + ".json");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var prefs = File.Exists(path)
             ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path))!
