@@ -6,14 +6,14 @@ namespace EtwMonitor.Desktop;
 
 public partial class App : Application
 {
-    private readonly ETWMonitor.Services.AuthenticationService _auth;
+    private readonly AuthenticationService _auth;
     private readonly OrgSelectionService _orgSelection;
-    private readonly EtwMonitor.Desktop.Services.DesktopUpdateService _updateService;
+    private readonly DesktopUpdateService _updateService;
 
     public App(
-        ETWMonitor.Services.AuthenticationService auth,
+        AuthenticationService auth,
         OrgSelectionService orgSelection,
-        EtwMonitor.Desktop.Services.DesktopUpdateService updateService)
+        DesktopUpdateService updateService)
     {
         _auth = auth;
         _orgSelection = orgSelection;

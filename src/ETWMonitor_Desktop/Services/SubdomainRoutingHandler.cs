@@ -59,8 +59,7 @@ public class SubdomainRoutingHandler : DelegatingHandler
                 "Add the host to ISubdomainContext.KnownHosts via discovery, or use a different HttpClient.");
         }
 
-        var newUri = new Uri(new Uri(_context.BaseUrl), request.RequestUri.PathAndQuery);
-        request.RequestUri = newUri;
+        request.RequestUri = new Uri(new Uri(_context.BaseUrl), request.RequestUri.PathAndQuery);
 
         return await base.SendAsync(request, cancellationToken);
     }

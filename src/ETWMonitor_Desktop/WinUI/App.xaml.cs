@@ -190,15 +190,15 @@ namespace ETWMonitor_Desktop.WinUI
                 var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 // Null or empty entries are dropped, so an unknown install or app data path is
                 // never passed to rmdir.
-                var targets = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(
-                    new[]
+                var targets = new[]
                     {
                         installDir,
                         string.IsNullOrEmpty(localAppData) ? null : Path.Combine(localAppData, "JalnoLia"),
                         string.IsNullOrEmpty(localAppData) ? null : Path.Combine(localAppData, "ETWMonitor"),
-                    },
-                    t => !string.IsNullOrEmpty(t)),
-                    t => t!));
+                    }
+                    .Where(t => !string.IsNullOrEmpty(t))
+                    .Select(t => t!)
+                    .ToArray();
                 if (targets.Length == 0) return;
 
                 // "&" runs each rmdir even if the previous one failed.
