@@ -128,7 +128,7 @@ public class FleetLiveSession : ComponentBase, IDisposable
         if (_active)
         {
             builder.OpenComponent<MudChip<string>>(24);
-            builder.AddComponentParameter(25, "Size", (Size?)Size.Small);
+            builder.AddComponentParameter(25, "Size", Size.Small);
             builder.AddComponentParameter(26, "Style", "background: rgba(16,185,129,0.15); color: #10b981; border: 1px solid rgba(16,185,129,0.3); font-weight: 700; animation: pulse 2s infinite;");
             builder.AddComponentParameter(27, "ChildContent", (RenderFragment)(chip => chip.AddContent(28, "● LIVE")));
             builder.CloseComponent();

@@ -86,7 +86,7 @@ public class FleetMultiSession : ComponentBase, IDisposable
         if (_active)
         {
             builder.OpenComponent<MudChip<string>>(24);
-            builder.AddComponentParameter(25, "Size", (Size?)Size.Small);
+            builder.AddComponentParameter(25, "Size", Size.Small);
             builder.AddComponentParameter(26, "Style", "background: rgba(139,92,246,0.15); color: #8B5CF6; border: 1px solid rgba(139,92,246,0.3); font-weight: 700;");
             builder.AddAttribute(27, "ChildContent", (RenderFragment)(chip =>
             {

@@ -238,7 +238,7 @@ public class FleetTickets : ComponentBase
         builder.AddAttribute(113, "ChildContent", (RenderFragment)(cell =>
         {
             cell.OpenComponent<MudChip<string>>(114);
-            cell.AddComponentParameter(115, "Size", (Size?)Size.Small);
+            cell.AddComponentParameter(115, "Size", Size.Small);
             cell.AddComponentParameter(116, "Style", StatusChipStyle(ticket.Status));
             // The raw status text is shown even when StatusChipStyle does not recognise it.
             cell.AddAttribute(117, "ChildContent", (RenderFragment)(t => t.AddContent(118, ticket.Status)));

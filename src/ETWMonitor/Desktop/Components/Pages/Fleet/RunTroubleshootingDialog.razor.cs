@@ -331,7 +331,7 @@ public class RunTroubleshootingDialog : ComponentBase, IDisposable
                 if (!string.IsNullOrEmpty(ticket.Status))
                 {
                     b.OpenComponent<MudChip<string>>(305);
-                    b.AddAttribute(306, "Size", (Size?)Size.Small);
+                    b.AddAttribute(306, "Size", Size.Small);
                     b.AddAttribute(307, "Style", "margin-left: 6px;");
                     b.AddAttribute(308, "ChildContent", (RenderFragment)(c => c.AddContent(309, ticket.Status)));
                     b.CloseComponent();

@@ -47,7 +47,7 @@ public class _RetentionTierCard : ComponentBase
             // The chip background uses alpha 22 (about 13% opacity), lighter than the border's 33
             // (about 20%).
             card.OpenComponent<MudChip<string>>(18);
-            card.AddComponentParameter(19, "Size", (Size?)Size.Small);
+            card.AddComponentParameter(19, "Size", Size.Small);
             card.AddComponentParameter(20, "Style", $"background: {Color}22; color: {Color}; font-size: 0.72rem; font-weight: 700;");
             card.AddAttribute(21, "ChildContent", (RenderFragment)(chip =>
             {
