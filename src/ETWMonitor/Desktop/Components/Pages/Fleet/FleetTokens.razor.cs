@@ -85,7 +85,7 @@ namespace EtwMonitor.Desktop.Components.Pages.Fleet
             try
             {
                 var orgId = OrgService.ActiveOrg?.Id ?? "";
-                var reveal = await Api.OrgPostAsync<TokenRevealDto>("/api/agent-tokens/create", new
+                _revealToken = await Api.OrgPostAsync<TokenRevealDto>("/api/agent-tokens/create", new
                 {
                     name               = _newName,
                     maxAgents          = _newMaxAgents,
@@ -93,7 +93,6 @@ namespace EtwMonitor.Desktop.Components.Pages.Fleet
                     orgId,
                     allowPublicDownload = _newPublicDownload,
                 });
-                _revealToken = reveal;
                 _showCreate  = false;
                 Snackbar.Add($"Token '{_revealToken.Name}' created — copy it now!", Severity.Success);
                 await LoadTokens();
