@@ -223,7 +223,6 @@ public class FleetLiveSession : ComponentBase, IDisposable
             }
             catch (FleetApiException) { }
         }
-        await Task.CompletedTask;
     }
 
     private async Task StreamEventsAsync(CancellationToken ct)
