@@ -95,7 +95,7 @@ public sealed class DesktopLiveHypothesisLoopService
             .ToList();
 
         // 2. Construct the real engine.
-        var engine = new WindowsDynamicCaptureEngine(_serilog, (BudgetCaps?)null, (IProviderCostCatalog?)null);
+        var engine = new WindowsDynamicCaptureEngine(_serilog, null, null);
 
         // 3. Start the session with an empty profile. Per-round enabling happens via
         //    EnableProviderAsync / DisableProviderAsync.
