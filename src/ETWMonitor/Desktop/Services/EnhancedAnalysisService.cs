@@ -496,8 +496,8 @@ public class EnhancedAnalysisService
         {
             // Only the first matching event's path goes into the commands. Other affected files
             // are not listed.
-            var accessErrors = errors.First(e => e.Result.Contains("ACCESS", StringComparison.OrdinalIgnoreCase));
-            var fileName = Path.GetFileName(accessErrors.Path) ?? accessErrors.Path;
+            var accessError = errors.First(e => e.Result.Contains("ACCESS", StringComparison.OrdinalIgnoreCase));
+            var fileName = Path.GetFileName(accessError.Path) ?? accessError.Path;
             
             patterns.Add(new RemediationPattern
             {
@@ -506,15 +506,15 @@ public class EnhancedAnalysisService
                 Commands = new List<string>
                 {
                     "# Check current file permissions",
-                    $"icacls \"{accessErrors.Path}\"",
+                    $"icacls \"{accessError.Path}\"",
                     "",
                     "# Grant current user full control (if you own the file)",
-                    $"icacls \"{accessErrors.Path}\" /grant %USERNAME%:F",
+                    $"icacls \"{accessError.Path}\" /grant %USERNAME%:F",
                     "",
                     "# Or run application as Administrator (right-click > Run as Administrator)"
                 },
                 Verification = "Run the application again and verify the access denied error no longer appears.",
-                Rollback = $"To revert permissions: `icacls \"{accessErrors.Path}\" /reset`"
+                Rollback = $"To revert permissions: `icacls \"{accessError.Path}\" /reset`"
             });
         }
         
