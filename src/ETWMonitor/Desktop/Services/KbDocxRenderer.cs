@@ -883,7 +883,7 @@ internal static class KbDocxRenderer
         {
             var scale = (double)MaxImageWidthEmu / cx;
             cx = MaxImageWidthEmu;
-            cy = (long)((double)cy * scale);
+            cy = (long)(cy * scale);
         }
 
         return (cx, cy);
@@ -987,7 +987,7 @@ internal static class KbDocxRenderer
 
     private static (int width, int height) ReadJpegDimensions(Stream fs)
     {
-        var marker = new byte[4];
+        var frameHeader = new byte[4];
         var len = new byte[2];
         // A marker needs at least two bytes left. Any exit without finding a SOF returns the
         // 1200x800 fallback.
@@ -1046,13 +1046,13 @@ internal static class KbDocxRenderer
             if (isSofCore)
             {
                 // SOF0-SOF15: precision(1) + height(2) + width(2).
-                if (fs.Read(marker, 0, 1) != 1 || fs.Read(marker, 0, 4) != 4)
+                if (fs.Read(frameHeader, 0, 1) != 1 || fs.Read(frameHeader, 0, 4) != 4)
                 {
                     break;
                 }
 
-                var h = (marker[0] << 8) | marker[1];
-                var w = (marker[2] << 8) | marker[3];
+                var h = (frameHeader[0] << 8) | frameHeader[1];
+                var w = (frameHeader[2] << 8) | frameHeader[3];
                 return (w, h);
             }
 
