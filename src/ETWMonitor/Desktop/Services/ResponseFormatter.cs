@@ -43,7 +43,7 @@ public static partial class ResponseFormatter
             paragraph.Clear();
         }
         // Everything outside a section goes into the one preamble before the first section.
-        void Block()
+        void OpenPreamble()
         {
             if (inSection || preambleOpen) return;
             html.Append("<div class=\"etd-fmt-preamble\">");
@@ -70,7 +70,7 @@ public static partial class ResponseFormatter
             if (trimmed.StartsWith("```"))
             {
                 FlushParagraph();
-                Block();
+                OpenPreamble();
                 code = new StringBuilder();
                 continue;
             }
@@ -94,26 +94,26 @@ public static partial class ResponseFormatter
                 }
                 else
                 {
-                    Block();
+                    OpenPreamble();
                     html.Append("<div class=\"etd-fmt-subheading\">").Append(Inline(heading.Groups[2].Value)).Append("</div>");
                 }
             }
             else if (StepLine().Match(trimmed) is { Success: true } step)
             {
                 FlushParagraph();
-                Block();
+                OpenPreamble();
                 html.Append("<div class=\"etd-fmt-step\"><span class=\"etd-fmt-step-num\">").Append(step.Groups[1].Value).Append(".</span> ")
                     .Append(Inline(step.Groups[2].Value)).Append("</div>");
             }
             else if (BulletLine().Match(trimmed) is { Success: true } bullet)
             {
                 FlushParagraph();
-                Block();
+                OpenPreamble();
                 html.Append("<div class=\"etd-fmt-bullet\"><span class=\"etd-fmt-bullet-dot\">•</span>").Append(Inline(bullet.Groups[1].Value)).Append("</div>");
             }
             else
             {
-                Block();
+                OpenPreamble();
                 paragraph.Add(Inline(trimmed));
             }
         }
