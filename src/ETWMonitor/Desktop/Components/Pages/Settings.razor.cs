@@ -406,20 +406,20 @@ namespace EtwMonitor.Desktop.Components.Pages
                 if (_selectedByokProvider == "Claude")
                 {
                     _settings.AIProviders.Claude.Enabled = true;
-                    // StripWhitespace keeps only characters 0x21–0x7E, so ordinary spaces, tabs
+                    // StripNonPrintableAscii keeps only characters 0x21–0x7E, so ordinary spaces, tabs
                     // and line breaks are removed too. For example, " sk-ab c\n" becomes "sk-abc",
                     // and null becomes "". Preferences above still hold the key exactly as typed.
-                    _settings.AIProviders.Claude.ApiKey = StripWhitespace(_userApiKey);
+                    _settings.AIProviders.Claude.ApiKey = StripNonPrintableAscii(_userApiKey);
                 }
                 else if (_selectedByokProvider == "ChatGPT")
                 {
                     _settings.AIProviders.ChatGPT.Enabled = true;
-                    _settings.AIProviders.ChatGPT.ApiKey = StripWhitespace(_userApiKey);
+                    _settings.AIProviders.ChatGPT.ApiKey = StripNonPrintableAscii(_userApiKey);
                 }
                 else if (_selectedByokProvider == "Copilot")
                 {
                     _settings.AIProviders.Copilot.Enabled = true;
-                    // In this branch the key goes into settings as typed, without StripWhitespace.
+                    // In this branch the key goes into settings as typed, without StripNonPrintableAscii.
                     _settings.AIProviders.Copilot.ApiKey = _userApiKey;
                     _settings.AIProviders.Copilot.Endpoint = _azureEndpoint;
                     _settings.AIProviders.Copilot.Model = _azureDeployment;
@@ -528,7 +528,7 @@ namespace EtwMonitor.Desktop.Components.Pages
         /// JsonSerializer → response.Content.ReadAsStringAsync throws
         /// "Character decoding failed".
         /// </summary>
-        private static string StripWhitespace(string? s)
+        private static string StripNonPrintableAscii(string? s)
             => System.Text.RegularExpressions.Regex.Replace(s ?? "", @"[^\x21-\x7E]", "");
 
         private async Task SaveSettings()
